@@ -1,0 +1,12 @@
+namespace Brimerel.E1.TrayApplication
+{
+    using System.Windows.Forms;
+
+    public enum ShowDialogReply
+    {
+        Incomplete,
+        Open,
+        Busy
+    }
+
+}
