@@ -14,7 +14,7 @@ namespace Common.ComAdapters.Example
             ICounter counter = native.Create();
             Console.WriteLine($"COM object: {counter.GetType()}, IsComObject {Marshal.IsComObject(counter)}, refcount {native.RefCount}");
 
-            var adapter = new ComAdapter<ICounter>(counter);
+            var adapter = new ComAdapter<ICounter>(counter, c => Console.WriteLine($"Disposing callback: refcount {native.RefCount} before the release"));
             var other = new ComAdapter<ICounter>(counter);
             adapter.Call(c => Console.WriteLine($"Call: Next() = {c.Next()}"));
             adapter.TryCall(c => Console.WriteLine($"TryCall: Next() = {c.Next()}"));

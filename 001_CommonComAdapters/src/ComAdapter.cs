@@ -16,7 +16,7 @@ namespace Common.ComAdapters
         {
         }
 
-        private ComAdapter(T comObject, Action<T> disposingCallback)
+        public ComAdapter(T comObject, Action<T> disposingCallback)
         {
             if (comObject == null)
             {

@@ -26,12 +26,14 @@ namespace Tests.ComAdapters
         public void DisposeReleasesTheComObjectAndEndsItsUse()
         {
             var native = new CounterComObject();
-            var adapter = new ComAdapter<ICounter>(native.Create());
+            int countSeenByCallback = -1;
+            var adapter = new ComAdapter<ICounter>(native.Create(), c => countSeenByCallback = native.RefCount);
             bool ran = false;
 
             adapter.Dispose();
             adapter.TryCall(c => ran = true);
 
+            Assert.True(countSeenByCallback > 0);
             Assert.Equal(0, native.RefCount);
             Assert.False(ran);
             Assert.Throws<ObjectDisposedException>(() => adapter.Call(c => c.Next()));
