@@ -1,14 +1,15 @@
 #!/usr/bin/python3
 """Stand-in for the maker's cloud (the servers that register pipettes and command them over MQTT).
 
-`cloud.py serve` makes its own CA in --dir (trusted for Mono with `cert-sync --user`), starts mosquitto as the
+`cloud.py serve [--http-port 8090] [--mqtt-port 8883] [--dir cloud-data]` makes its own CA in --dir (trusted for Mono with `cert-sync --user`), starts mosquitto as the
 MQTT broker (TLS on localhost, client certificates signed by that CA required) and serves over HTTP on localhost:
   POST /device-connect   register a device: mints a certificate + key signed by the CA and a device id
   GET  /broker-endpoint  the broker's host and port
   GET  /files/<name>     program files and firmware packages placed in <dir>/files
   PUT  /upload/<asset>   receiver of the secure upload URLs (stored in <dir>/uploads)
 Over MQTT it answers linking code requests, secure upload URL requests and device shadow get/update, and records
-everything a device publishes. The tester drives it with the other sub-commands (they call the running server):
+everything a device publishes. The tester drives it with the other sub-commands (they call the running server;
+give them the same --http-port):
   cloud.py link <deviceId> <code>                 link a new user with the code shown on the pipette
   cloud.py command <deviceId> <KEY> [name=value]  send a remote command (a value files/<name> becomes its URL)
   cloud.py published [<deviceId>]                 list what devices published
@@ -229,19 +230,20 @@ def admin(url, path, body=None):
 
 def main():
     ap = argparse.ArgumentParser(description=__doc__, formatter_class=argparse.RawDescriptionHelpFormatter)
-    ap.add_argument('--http-port', type=int, default=8090)
+    common = argparse.ArgumentParser(add_help=False)
+    common.add_argument('--http-port', type=int, default=8090)
     sub = ap.add_subparsers(dest='cmd', required=True)
-    s = sub.add_parser('serve')
+    s = sub.add_parser('serve', parents=[common])
     s.add_argument('--mqtt-port', type=int, default=8883)
     s.add_argument('--dir', default='cloud-data')
-    s = sub.add_parser('link')
+    s = sub.add_parser('link', parents=[common])
     s.add_argument('device')
     s.add_argument('code')
-    s = sub.add_parser('command')
+    s = sub.add_parser('command', parents=[common])
     s.add_argument('device')
     s.add_argument('key')
     s.add_argument('params', nargs='*', help='name=value')
-    s = sub.add_parser('published')
+    s = sub.add_parser('published', parents=[common])
     s.add_argument('device', nargs='?', default='')
     a = ap.parse_args()
     url = 'http://localhost:%d' % a.http_port

@@ -29,7 +29,7 @@ namespace Tests.CloudWrapper
             HttpPort = FreePort();
             MqttPort = FreePort();
             _cloud = Process.Start(new ProcessStartInfo("/usr/bin/python3",
-                $"{Path.Combine(root, "stubs", "cloud", "cloud.py")} --http-port {HttpPort} serve --mqtt-port {MqttPort} --dir {Folder}")
+                $"{Path.Combine(root, "stubs", "cloud", "cloud.py")} serve --http-port {HttpPort} --mqtt-port {MqttPort} --dir {Folder}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
