@@ -43,7 +43,7 @@ def mint(d, name, ext=None):
 class Cloud:
     def __init__(self, d, http_port, mqtt_port):
         self.dir, self.http_port, self.mqtt_port = d, http_port, mqtt_port
-        self.devices = {}    # deviceId -> {type, model, serialNumber, linkCode, users}
+        self.devices = {}    # deviceId -> {type, model, serialNumber, region, linkCode, assets}
         self.shadows = {}    # deviceId -> {desired, reported}
         self.published = []  # (time, deviceId, topic, payload)
         self.lock = threading.Lock()
@@ -113,11 +113,12 @@ class Cloud:
                     for part in ('desired', 'reported'):
                         shadow[part].update((body.get('state') or {}).get(part) or {})
                 return
-            device = self.devices.setdefault(dev, {'users': {}})
+            device = self.devices.setdefault(dev, {})
             device['type'] = t[1]
             base = '/'.join(t[:3])
             if t[3] == 'linkcode':
-                device['linkCode'] = '%06d' % random.randrange(1000000)
+                if not device.get('linkCode'):  # a code stays pending until a user links with it
+                    device['linkCode'] = '%06d' % random.randrange(1000000)
                 self.publish(base + '/linkcode', {'linkCode': device['linkCode']})
             elif t[3:5] == ['file', 'secureuploadurl']:
                 asset = uuid.uuid4().hex
@@ -132,7 +133,7 @@ class Cloud:
             return 400, {'error': 'no linking code %s pending for %s' % (code, dev)}
         principal = str(uuid.uuid4())
         cert, key = mint(self.dir, 'user-' + principal)
-        device['users'][principal] = code
+        device['linkCode'] = None
         self.publish('tfc/%s/%s/linkuser/%s' % (device['type'], dev, code),
                      {'principalId': principal, 'certificateMetadata': {'privateKey': key, 'certificate': cert}})
         return 200, {'principalId': principal}
@@ -156,7 +157,7 @@ class Cloud:
         dev = '%s-%s' % (body['type'], uuid.uuid4().hex[:12])
         cert, key = mint(self.dir, dev)
         self.devices[dev] = {'type': body['type'], 'model': body['model'], 'serialNumber': body['serialNumber'],
-                             'region': region, 'users': {}}
+                             'region': region}
         return 200, {'message': 'registered', 'deviceId': dev, 'certificatePem': cert, 'privateKey': key}
 
 
