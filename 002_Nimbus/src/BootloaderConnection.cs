@@ -160,12 +160,12 @@ namespace Nimbus
                 this.Parsers.AddParser(deleteResultParser);
                 WriteLine("fsys del " + path);
 
-                // The wait result is ignored; success depends only on what the parser saw, so a
-                // timeout still gives false when the parser never set Result.
+                // Success depends only on what the parser saw; Result stays null when no reply
+                // comes within 10 s, and a missing reply is a failure.
                 responseFound.Wait(10000);
 
                 this.Parsers.RemoveParser(deleteResultParser);
-                if(deleteResultParser.Result == false)
+                if(deleteResultParser.Result != true)
                 {
                     this.TextOutputMethod("ERROR: Path " + path + " cannot be deleted!");
                     return false;

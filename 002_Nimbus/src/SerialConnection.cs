@@ -265,11 +265,11 @@ namespace Nimbus
         this.Parsers.AddParser(parser);
         this.WriteLine("fsys del " + path);
        
-        // The wait result is ignored; success depends only on parser.Result, so a timeout counts
-        // as failure only if Result stays false.
+        // Success depends only on parser.Result, which stays null when no reply comes within
+        // 10 s; a missing reply is a failure.
         responseEvent.Wait(10000);
         this.Parsers.RemoveParser(parser);
-        if (parser.Result == false)
+        if (parser.Result != true)
         {
           TextOutputMethod("ERROR: Path " + path + " cannot be deleted!");
           return false;
