@@ -1,10 +1,16 @@
 /* Stand-in for a USB serial adapter's modem lines (LD_PRELOAD library).
  * A pseudo-terminal refuses the modem-line ioctls (TIOCMGET/TIOCMSET/TIOCMBIS/TIOCMBIC), so Mono's
  * SerialPort cannot open one. Where the real call fails with ENOTTY or EINVAL, this answers as an
- * adapter would: the lines are held and every change succeeds. All other ioctls pass through. */
+ * adapter would: the lines are held and every change succeeds. All other ioctls pass through.
+ * Closing a pty: Mono's SerialPort.Close does not wake a read still waiting in poll() on another thread;
+ * if the descriptor number were freed, the next open would get it and that stale read would take the
+ * new connection's bytes. So a pty descriptor is pointed at /dev/null instead of being freed. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
+#include <fcntl.h>
+#include <string.h>
+#include <unistd.h>
 #include <stdarg.h>
 #include <sys/ioctl.h>
 
@@ -31,4 +37,19 @@ int ioctl(int fd, unsigned long request, ...)
         }
     }
     return rc;
+}
+
+int close(int fd)
+{
+    static int (*real_close)(int);
+    if (!real_close)
+        real_close = (int (*)(int))dlsym(RTLD_NEXT, "close");
+    char *name = isatty(fd) ? ttyname(fd) : NULL;
+    if (name && strncmp(name, "/dev/pts/", 9) == 0)
+    {
+        int null = open("/dev/null", O_RDWR);
+        if (null >= 0 && dup2(null, fd) == fd)
+            return real_close(null);
+    }
+    return real_close(fd);
 }
