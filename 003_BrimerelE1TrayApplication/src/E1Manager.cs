@@ -1,4 +1,4 @@
-using CloudWrapper;
+using Brimerel.E1.CloudWrapper;
 using Nimbus;
 using System;
 using System.Collections.Generic;
@@ -533,7 +533,7 @@ namespace Brimerel.E1.TrayApplication
             {
                 return GetPipetteConnection("<device-password>", Port, pc, isUsb);
             }
-            return SerialConnection.ConnectionError.Open;
+            return SerialConnection.ConnectionError.COULD_NOT_OPEN_PORT;
         }
 
         private void Close()
@@ -559,7 +559,7 @@ namespace Brimerel.E1.TrayApplication
 
         private SerialConnection.ConnectionError GetPipetteConnection(string pwd, string port, ParserContainer pc, bool isUsb)
         {
-            SerialConnection.ConnectionError ret = SerialConnection.ConnectionError.Open;
+            SerialConnection.ConnectionError ret = SerialConnection.ConnectionError.COULD_NOT_OPEN_PORT;
 
             if (isUsb)
             {
@@ -574,19 +574,19 @@ namespace Brimerel.E1.TrayApplication
                 {
                     _connection = BluetoothConnection.GetBluetoothConnection(port, TextDisplayMethod, null, pc, pwd, string.Empty, true, _bltAddress);
                     ret = _connection.Open();
-                    if (ret == SerialConnection.ConnectionError.RadioFailure)
+                    if (ret == SerialConnection.ConnectionError.SYSTEM_FAILURE_WHILE_OPENING_PORT)
                     {
                         _bltSystemFailureCounter++;
-                        ret = SerialConnection.ConnectionError.Open;
+                        ret = SerialConnection.ConnectionError.COULD_NOT_OPEN_PORT;
                     }
-                    else if (ret == SerialConnection.ConnectionError.Success)
+                    else if (ret == SerialConnection.ConnectionError.NO_ERROR)
                     {
                         _bltSystemFailureCounter = 0;
                     }
                 }
                 else
                 {
-                    ret = SerialConnection.ConnectionError.RadioFailure;
+                    ret = SerialConnection.ConnectionError.SYSTEM_FAILURE_WHILE_OPENING_PORT;
                 }
             }
 

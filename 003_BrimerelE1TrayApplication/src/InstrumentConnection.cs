@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using Newtonsoft.Json;
 using InTheHand.Net.Bluetooth;
-using Nimbus.SerialConnection;
+using static Nimbus.SerialConnection;
 using Brimerel.E1.Common;
 using Brimerel.E1.CloudWrapper;
 
@@ -181,7 +181,7 @@ namespace Brimerel.E1.TrayApplication
         case "stage":
           return Statics.DEVICE_CONNECT_STAGE_URL;
         case "cust":
-          return _settingsManager.MqttBrokerCustomUrl;
+          return _settingsManager.DeviceConnectCustomUrl;
         default:
           throw new Exception("Incorrect setting in App.config: element TfsAwsAccount");
       }
@@ -547,18 +547,18 @@ namespace Brimerel.E1.TrayApplication
                   Thread.Sleep(1000); //MF-47 Can't be sure whether or not radio is ready to be accessed at this point. 
 
                   ConnectionError error = _e1Manager.OpenConnection(false, BluetoothAddr);
-                  if (error == ConnectionError.NoError)
+                  if (error == ConnectionError.NO_ERROR)
                   {
                     success = true;
                   }
                   else
                   {
                     BluetoothAccessEnabled = false;
-                    if (error == ConnectionError.BluetoothSystemFailure)
+                    if (error == ConnectionError.SYSTEM_FAILURE_WHILE_OPENING_PORT)
                     {
                       BluetoothSystemFailure = true; //MF-399
                     }
-                    else if (error == ConnectionError.BluetoothConnectionFailure)
+                    else if (error == ConnectionError.COULD_NOT_OPEN_PORT)
                     {
                       BluetoothRetryDelayCounter = 10;
                     }
@@ -570,7 +570,7 @@ namespace Brimerel.E1.TrayApplication
           else
           {
             ConsoleWriter.WriteLine((InstrumentInfo.SerialNumber == null ? "???????" : InstrumentInfo.SerialNumber) + " " + "open" + " " + Id);
-            if (_e1Manager.OpenConnection(true, string.Empty) == ConnectionError.NoError)
+            if (_e1Manager.OpenConnection(true, string.Empty) == ConnectionError.NO_ERROR)
             {
               success = true;
             }
@@ -624,7 +624,7 @@ namespace Brimerel.E1.TrayApplication
         SetCurrentStub(e1CommLock, true);
 
         _replyReceived_Ping = false;
-        if (type == InstrumentStateMachineEvents.PingEventArgs.PingType.Proxy)
+        if (type == InstrumentStateMachineEvents.PingEventArgs.PingType.PROXY)
         {
           _e1Manager.PingProxy();
         }
@@ -1095,7 +1095,7 @@ namespace Brimerel.E1.TrayApplication
           lock (e1CommLock)
           {
             SetCurrentStub(e1CommLock, true);
-            byte[] pfx = Certificate.Create(privateKey, certificate).Export(X509ContentType.Pfx, InstrumentInfo.CpuId);
+            byte[] pfx = Certificate.Create(certificate, privateKey).Export(X509ContentType.Pfx, InstrumentInfo.CpuId);
             _e1Manager.WriteBytesToPath("user.pfx", pfx, InstrumentInfo.UserPath);
             _e1Manager.WriteStringToPath("userpid.xml", "<principalId>" + selectedSlot.PrincipalId + "</principalId>", InstrumentInfo.UserPath);
             SetCurrentStub(e1CommLock, false);
@@ -1888,11 +1888,11 @@ namespace Brimerel.E1.TrayApplication
                 string extractFolder = Application.UserAppDataPath + "\\" + ExtractFolder + "\\";
                 if (success)
                 {
-                  for (E1SWUpdater.E1Updater.FileIds fileId = E1SWUpdater.E1Updater.FileIds.CURRBAT; fileId < E1SWUpdater.E1Updater.FileIds.END; fileId++)
+                  for (E1SWUpdater.E1Updater.FileIds fileId = E1SWUpdater.E1Updater.FileIds.CURRBAT; fileId < E1SWUpdater.E1Updater.FileIds.COUNT_OF; fileId++)
                   {
                     if (E1SWUpdater.E1Updater.FileIds.RELEASE != fileId)
                     {
-                      _e1Manager.ShowProgressUpdateFwDialog(command.Parameters.Version, (int)fileId, (int)E1SWUpdater.E1Updater.FileIds.END);
+                      _e1Manager.ShowProgressUpdateFwDialog(command.Parameters.Version, (int)fileId, (int)E1SWUpdater.E1Updater.FileIds.COUNT_OF);
                       try
                       {
                         int fileNumber = (int)fileId;
@@ -1943,7 +1943,7 @@ namespace Brimerel.E1.TrayApplication
                   }
                   if (success)
                   {
-                    _e1Manager.ShowProgressUpdateFwDialog(command.Parameters.Version, (int)E1SWUpdater.E1Updater.FileIds.END, (int)E1SWUpdater.E1Updater.FileIds.END);
+                    _e1Manager.ShowProgressUpdateFwDialog(command.Parameters.Version, (int)E1SWUpdater.E1Updater.FileIds.COUNT_OF, (int)E1SWUpdater.E1Updater.FileIds.COUNT_OF);
                     _e1Manager.PingCloud();
                   }
                   if (success)
@@ -2038,7 +2038,7 @@ namespace Brimerel.E1.TrayApplication
         {
           SetCurrentStub(e1CommLock, true);
           bool success = false;
-          if (_e1Manager.OpenConnection(InstrumentInfo.ConnectionType == ConnectionType.USB, string.Empty) == ConnectionError.NoError)
+          if (_e1Manager.OpenConnection(InstrumentInfo.ConnectionType == ConnectionType.USB, string.Empty) == ConnectionError.NO_ERROR)
           {
             success = true;
           }
@@ -2070,8 +2070,7 @@ namespace Brimerel.E1.TrayApplication
           success = GetMetaData();
           if (success)
           {
-            if (InstrumentInfo.FirmwareVersion == command.Parameters.Version)
-              success = true;
+            success = InstrumentInfo.FirmwareVersion == command.Parameters.Version;
           }
           else
           {
@@ -2430,7 +2429,7 @@ namespace Brimerel.E1.TrayApplication
       if (error is E1Error)
       {
         E1Error e1Error = (E1Error)error;
-        return e1Error != E1Error.NoError;
+        return e1Error != E1Error.TFC_ERROR_NO_ERROR;
       }
       else if (error is ProxyError)
       {

@@ -395,10 +395,10 @@ public class InstrumentStateMachine : HsmMachine
         }
         else if (args is InstrumentStateMachineEvents.TimeoutEventArgs)
         {
-            // On CONNECT or ALL the machine re-enters IsmConnect itself, which runs exit then
+            // On CONNECT or OPEN the machine re-enters IsmConnect itself, which runs exit then
             // entry again. That kills both timeouts and sends a fresh Open request.
             if (((InstrumentStateMachineEvents.TimeoutEventArgs)args).Id == InstrumentStateMachineEvents.TimeoutEventArgs.TimeoutId.CONNECT ||
-                ((InstrumentStateMachineEvents.TimeoutEventArgs)args).Id == InstrumentStateMachineEvents.TimeoutEventArgs.TimeoutId.ALL)
+                ((InstrumentStateMachineEvents.TimeoutEventArgs)args).Id == InstrumentStateMachineEvents.TimeoutEventArgs.TimeoutId.OPEN)
             {
                 state.Machine.Sm_ChangeState((state.Machine as InstrumentStateMachine).IsmConnect, true);
             }

@@ -524,7 +524,7 @@ namespace Brimerel.E1.TrayApplication
         {
             // Update UI
             string body = isNewDevice ? ((InstrumentConnection)sender).InstrumentInfo.Name + "\nGo to apps.thermofisher.example for instructions how to add this pipette to your cloud account." : ((InstrumentConnection)sender).InstrumentInfo.Name;
-            ShowNotification(Resources.NewInstrumentArrived, body, 7000);
+            ShowNotification(string.Format(Resources.NewInstrumentArrived, ((InstrumentConnection)sender).InstrumentInfo.Name), body, 7000);
             UpdateNotifyIconText();
         }
 
@@ -537,7 +537,7 @@ namespace Brimerel.E1.TrayApplication
             string name = ((InstrumentConnection)sender).InstrumentInfo.Name;
 
             // Update UI
-            ShowNotification(Resources.LostInstrument, name, 4000);
+            ShowNotification(string.Format(Resources.LostInstrument, name), name, 4000);
             UpdateNotifyIconText();
         }
         void Connection_DeviceReconnectingFailure(object sender, EventArgs e)
