@@ -1,0 +1,39 @@
+#!/bin/bash
+# Starts the tray program on this machine with its stand-ins (PLAN.md "A run here"): builds, starts Xvfb and
+# trayer when no display answers, starts stubs/cloud when present, makes a run folder with the tray build and an
+# exe.config set to CUST with the cloud URLs on this machine, and starts the tray program there (MONO_IOMAP=all,
+# the pty library of stubs/pipette preloaded). Arguments go to the tray program (e.g. TRACE).
+# Environment: RUN_DIR (run folder, default /tmp/brimerel-run), DISPLAY (default :99).
+set -e
+root=$(cd "$(dirname "$0")/.." && pwd)
+run=${RUN_DIR:-/tmp/brimerel-run}
+export DISPLAY=${DISPLAY:-:99}
+
+dotnet build "$root/BrimerelE1.slnx" -nologo -v q >/dev/null
+build=$root/003_BrimerelE1TrayApplication/src/bin/Debug
+
+if ! xdotool getdisplaygeometry >/dev/null 2>&1; then
+    Xvfb "$DISPLAY" -screen 0 1024x768x24 >/dev/null 2>&1 &
+    echo "Xvfb on $DISPLAY: pid $!"
+    for i in $(seq 50); do xdotool getdisplaygeometry >/dev/null 2>&1 && break; sleep 0.1; done
+    trayer --edge top --align left >/dev/null 2>&1 &
+    echo "trayer: pid $!"
+fi
+
+device_connect_url="Define your custom URL here. (TfcAwsAccount has to be CUST)"
+broker_url=$device_connect_url
+if [ -x "$root/stubs/cloud/start.sh" ]; then
+    . "$root/stubs/cloud/start.sh"
+fi
+
+mkdir -p "$run"
+cp -r "$build"/. "$run"/
+config=$run/BrimerelE1TrayApplication.exe.config
+set_value() { sed -i "/<setting name=\"$1\"/{n;s#<value>.*</value>#<value>$2</value>#}" "$config"; }
+set_value TfcAwsAccount CUST
+set_value DeviceConnectCustomUrl "$device_connect_url"
+set_value MqttBrokerCustomUrl "$broker_url"
+
+shim=$(find "$root" -path '*/bin/*' -name ptyshim.so -print -quit)
+cd "$run"
+exec env MONO_IOMAP=all ${shim:+LD_PRELOAD=$shim} mono BrimerelE1TrayApplication.exe "$@"
