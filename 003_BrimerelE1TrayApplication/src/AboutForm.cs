@@ -17,8 +17,13 @@ namespace Brimerel.E1.TrayApplication
             MinimizeBox = false;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(260, 60);
-            Controls.Add(new Label { Text = Util.GetAppName(), AutoSize = true, Location = new Point(20, 22) });
+            ClientSize = new Size(260, 90);
+            Controls.Add(new Label { Text = Util.GetAppName(), AutoSize = true, Location = new Point(20, 20) });
+            var okButton = new Button { Text = "OK", Location = new Point(93, 55) };
+            okButton.Click += (sender, e) => Close();
+            Controls.Add(okButton);
+            AcceptButton = okButton;
+            CancelButton = okButton;
         }
     }
 }

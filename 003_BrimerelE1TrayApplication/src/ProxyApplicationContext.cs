@@ -25,9 +25,16 @@ namespace Brimerel.E1.TrayApplication
 
         private bool _trace;
 
+        /// <summary>
+        /// The UI thread's context; the restart path runs on a worker thread and hides the icon
+        /// through it.
+        /// </summary>
+        private SynchronizationContext _uiContext;
+
         public ProxyApplicationContext(bool trace)
         {
             InitializeContext();
+            _uiContext = SynchronizationContext.Current;
             _trace = trace;
             // The manager is held in a static field so GetProxyManager can reach the single
             // instance from anywhere.
@@ -144,7 +151,7 @@ namespace Brimerel.E1.TrayApplication
                     // Gives RestartScheduled handlers 4 s before shutdown starts.
                     Thread.Sleep(4000);
 
-                    this._notifyIcon.Visible = false;
+                    _uiContext.Send(state => this._notifyIcon.Visible = false, null);
                     _proxyManager.Exit();
 
                     // Waits at most 12000 × 100 ms = 20 minutes for all instruments to close

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Brimerel.E1.SingleInstanceMgmt;
 
@@ -24,7 +25,10 @@ namespace Brimerel.E1.TrayApplication.Restart
             }
             SingleInstance.Stop();
 
-            Process.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, TrayExe), RestartArguments(args));
+            // The tray program starts this exe as "<folder>\tskrstrt.exe": its folder is taken with
+            // either separator read as one.
+            string folder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location.Replace('\\', Path.DirectorySeparatorChar));
+            Process.Start(Path.Combine(folder, TrayExe), RestartArguments(args));
         }
 
         /// <summary>
