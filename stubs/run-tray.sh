@@ -33,6 +33,9 @@ set_value() { sed -i "/<setting name=\"$1\"/{n;s#<value>.*</value>#<value>$2</va
 set_value TfcAwsAccount CUST
 set_value DeviceConnectCustomUrl "$device_connect_url"
 set_value MqttBrokerCustomUrl "$broker_url"
+# Mono saves no change to a user setting whose default the exe.config holds, so Region's default is left to
+# the Settings class here.
+sed -i '/<userSettings>/,/<\/userSettings>/d' "$config"
 
 shim=$(find "$root" -path '*/bin/*' -name ptyshim.so -print -quit)
 cd "$run"
