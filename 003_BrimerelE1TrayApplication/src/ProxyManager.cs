@@ -26,6 +26,11 @@ namespace Brimerel.E1.TrayApplication
         /// </summary>
         private object _instrumentListLock = new object();
 
+        /// <summary>
+        /// The UI thread's context, the one the manager is made on; balloons are shown through it.
+        /// </summary>
+        private SynchronizationContext _uiContext = SynchronizationContext.Current;
+
         #endregion
 
         #region Constructor
@@ -576,8 +581,8 @@ namespace Brimerel.E1.TrayApplication
                 _notifyIcon.BalloonTipText = body;
             }
 
-            // Show the tip
-            _notifyIcon.ShowBalloonTip(time);
+            // Show the tip, on the UI thread: callers run on worker threads
+            _uiContext.Post(state => _notifyIcon.ShowBalloonTip(time), null);
         }
 
         /// <summary>
