@@ -26,6 +26,11 @@ namespace Brimerel.E1.TrayApplication
         /// </summary>
         private object _instrumentListLock = new object();
 
+        /// <summary>
+        /// The UI thread's context, the one the manager is made on; balloons are shown through it.
+        /// </summary>
+        private SynchronizationContext _uiContext = SynchronizationContext.Current;
+
         #endregion
 
         #region Constructor
@@ -524,7 +529,7 @@ namespace Brimerel.E1.TrayApplication
         {
             // Update UI
             string body = isNewDevice ? ((InstrumentConnection)sender).InstrumentInfo.Name + "\nGo to apps.thermofisher.example for instructions how to add this pipette to your cloud account." : ((InstrumentConnection)sender).InstrumentInfo.Name;
-            ShowNotification(Resources.NewInstrumentArrived, body, 7000);
+            ShowNotification(string.Format(Resources.NewInstrumentArrived, ((InstrumentConnection)sender).InstrumentInfo.Name), body, 7000);
             UpdateNotifyIconText();
         }
 
@@ -537,7 +542,7 @@ namespace Brimerel.E1.TrayApplication
             string name = ((InstrumentConnection)sender).InstrumentInfo.Name;
 
             // Update UI
-            ShowNotification(Resources.LostInstrument, name, 4000);
+            ShowNotification(string.Format(Resources.LostInstrument, name), name, 4000);
             UpdateNotifyIconText();
         }
         void Connection_DeviceReconnectingFailure(object sender, EventArgs e)
@@ -576,8 +581,8 @@ namespace Brimerel.E1.TrayApplication
                 _notifyIcon.BalloonTipText = body;
             }
 
-            // Show the tip
-            _notifyIcon.ShowBalloonTip(time);
+            // Show the tip, on the UI thread: callers run on worker threads
+            _uiContext.Post(state => _notifyIcon.ShowBalloonTip(time), null);
         }
 
         /// <summary>
