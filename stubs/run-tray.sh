@@ -42,6 +42,5 @@ set_value MqttBrokerCustomUrl "$cloud_url/broker-endpoint"
 # the Settings class here.
 sed -i '/<userSettings>/,/<\/userSettings>/d' "$config"
 
-shim=$(find "$root" -path '*/bin/*' -name ptyshim.so -print -quit)
 cd "$run"
-exec env MONO_IOMAP=all ${shim:+LD_PRELOAD=$shim} mono BrimerelE1TrayApplication.exe "$@"
+exec env MONO_IOMAP=all LD_PRELOAD="$run/ptyshim.so" mono BrimerelE1TrayApplication.exe "$@"
