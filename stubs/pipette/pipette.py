@@ -225,6 +225,8 @@ def main():
             break
         except FileExistsError:
             continue
+    else:
+        sys.exit("pipette: no free port name")
     made.append(name)
     with open(name + ".pnp", "w") as f:
         f.write("Name=USB Serial Device (%s)\nPNPDeviceID=USB\\VID_0ABE&PID_009A\\%s\n" % (name, serial))
