@@ -1,37 +1,67 @@
 #!/usr/bin/python3
 """Stand-in for one pipette (the device the Nimbus library talks to), plugged into this machine.
 
-USB:  pipette.py [COM<n>]   owns a pseudo-terminal, links it as ./COM<n> (default: the first free
-      number from 3) and writes ./COM<n>.pnp with the Name and PNPDeviceID Windows would show.
+USB:        pipette.py [COM<n>]
+    owns a pseudo-terminal, links it as ./COM<n> (default: the first free number from 3) and writes
+    ./COM<n>.pnp with the Name and PNPDeviceID Windows' device manager would show.
+Bluetooth:  pipette.py --bluetooth <ADDRESS> [COM<n>]
+    listens on a loopback TCP port written to ./<ADDRESS>.rfcomm, writes ./COM<n>.pnp with a BTHENUM
+    id and the paired name in Mono's registry (HKLM ...\\BTHPORT\\Parameters\\Devices\\<address>).
+PegApp:     pipette.py --stdio     (used by stubs/PegApp) the shell over stdin/stdout.
 It keeps a small file store in memory and answers the pipette's shell (SB01FE detection and login,
-rtc, version, bootver, current meas, fsys save/load/del/delcal/delprog, sound load, reboot).
-Lines on stdin steer it: "mute <text>" leaves commands containing <text> unanswered, "unmute"
-ends that, "quit" unplugs it. It removes its files on exit (also on SIGTERM/SIGINT).
-The pty needs ptyshim.so preloaded into the program that opens COM<n> (Mono's SerialPort).
+rtc, version, bootver, current meas, fsys save/load/del/delcal/delprog, sound load, flashboot,
+reboot), the service boot of its boot ROM (after a reboot with the PC at 115200 baud) and the
+bootloader's binary image loads. Lines on stdin steer it: "mute <text>" leaves commands containing
+<text> unanswered, "unmute" ends that, "quit" unplugs it. It removes its files on exit (also on
+SIGTERM/SIGINT). The pty needs ptyshim.so preloaded into the program that opens COM<n>.
 """
-import os, pty, re, select, signal, sys, termios, threading, time, tty
+import base64, os, pty, re, select, signal, socket, sys, termios, threading, time, tty
 
 CRLF = b"\r\n"
+MODEL = "E1-ClipTip"   # the model string the tray keeps paired Bluetooth names by
+REGISTRY = "/etc/mono/registry/LocalMachine/system/currentcontrolset/services/bthport/parameters/devices/"
 
 
 class Link:
-    """Byte stream to the PC over one file descriptor, with a read buffer."""
+    """Byte stream to the PC, with a read buffer. On a pty, the PC closing the port shows as the
+    line speed dropping to 0 (ptyshim.so does that, as an adapter drops DTR); on TCP as EOF."""
 
-    def __init__(self, fd):
-        self.fd = fd
+    def __init__(self, rfd, wfd, accept=None, pty_master=False):
+        self.rfd, self.wfd, self.accept, self.pty = rfd, wfd, accept, pty_master
         self.buf = bytearray()
+        self.up = True
+        self.hangup = lambda: None
+
+    def baud(self):
+        return termios.tcgetattr(self.rfd)[5] if self.pty else None
 
     def fill(self, timeout=None):
-        if not select.select([self.fd], [], [], timeout)[0]:
-            return False
+        end = None if timeout is None else time.time() + timeout
+        while not select.select([self.rfd], [], [], 0.2)[0]:
+            if self.pty and (self.baud() != termios.B0) != self.up:
+                self.up = not self.up
+                if not self.up:
+                    self.hangup()
+            if end is not None and time.time() > end:
+                return False
         try:
-            data = os.read(self.fd, 65536)
+            data = os.read(self.rfd, 65536)
         except OSError:
             data = b""
         if not data:
-            time.sleep(0.05)
+            if self.accept:
+                self.hangup()
+                os.close(self.rfd)
+                self.rfd = self.wfd = self.accept()
+            else:
+                time.sleep(0.05)
         self.buf += data
         return True
+
+    def peek(self):
+        while not self.buf:
+            self.fill()
+        return self.buf[0]
 
     def read(self, n, timeout=None):
         while len(self.buf) < n:
@@ -49,8 +79,11 @@ class Link:
         return line.translate(None, b"\r\x11\x13").decode("latin-1")
 
     def write(self, data):
-        while data:
-            data = data[os.write(self.fd, data):]
+        try:
+            while data:
+                data = data[os.write(self.wfd, data):]
+        except OSError:
+            pass   # the PC went away
 
     def drain(self):
         self.buf.clear()
@@ -62,15 +95,33 @@ def checksum(body):
     return 0xFF ^ (sum(body) & 0xFF)
 
 
+def read_records(read):
+    """Binary S-records (B3 cnt addr4 data ck ... B7 cnt [addr4] ck) -> ([(address, data)], jump, ok)."""
+    areas, ok = [], True
+    while True:
+        head = read(2)
+        body = head and read(head[1])
+        if not body:
+            return areas, None, False
+        ok = ok and checksum(head[1:] + body[:-1]) == body[-1]
+        if head[0] == 0xB7:
+            return areas, int.from_bytes(body[:-1], "big") if head[1] == 5 else 0, ok
+        if head[0] != 0xB3:
+            return areas, None, False
+        areas.append((int.from_bytes(body[:4], "big"), body[4:-1]))
+
+
 class Pipette:
     def __init__(self, link, serial):
         self.link = link
+        link.hangup = self.hangup
         self.serial = serial
         self.files = {}          # device path -> bytes
         self.mode = "application"
         self.logged_in = False
         self.rtc = None
         self.bootver = 3
+        self.loaded = []         # images loaded to RAM since the service boot
         self.muted = []
 
     def send(self, text):
@@ -79,15 +130,26 @@ class Pipette:
 
     def run(self):
         while True:
+            if self.mode == "bootloader" and self.link.peek() in (0xB3, 0xB7):
+                self.load_image()
+                continue
             line = self.link.readline()
             log("<< " + line)
             if line.strip() and not any(m in line for m in self.muted):
                 self.command(line)
 
+    def hangup(self):
+        """The PC closed the port: the shell session ends."""
+        if self.logged_in:
+            self.logged_in = False
+            self.send("e1shell: logout")
+
     def command(self, line):
         words = line.split()
         cmd, args = " ".join(words[:2]), words[2:]
-        if line == "SB01FE":
+        if self.mode == "bootloader":
+            self.send("Bootloader ready" if line == "SB01FE" else "Bootloader: unknown command " + line)
+        elif line == "SB01FE":
             self.send("Device in application mode")
         elif words[0] == "SB01FE":
             self.logged_in = words[1:] != ["logout"]
@@ -117,10 +179,14 @@ class Pipette:
         elif cmd == "sound load" and len(args) == 2:
             found = args[0].isdigit() and norm(args[1]) in self.files
             self.send("sound %s: %s %s" % (args[0], args[1], "Loaded" if found else "Failed"))
+        elif line == "flashboot":
+            self.flashboot()
         elif line in ("reboot", "reset"):
             self.reboot()
         elif cmd == "fsys save" and len(args) == 2 and args[1].isdigit():
             self.save(norm(args[0]), int(args[1]))
+        elif cmd == "fsys save" and len(args) == 3 and args[1].isdigit():
+            self.take(norm(args[0]), int(args[1]), args[2])
         elif cmd == "fsys load" and len(args) == 1:
             self.load(norm(args[0]))
         else:
@@ -138,33 +204,82 @@ class Pipette:
         return bool(gone)
 
     def reboot(self):
-        """Restarts: RAM files (ramfile/...) and the login are gone, input during boot is lost."""
+        """Restarts: RAM files (ramfile/...) and the login are gone, input during boot is lost.
+        The boot ROM enters service boot when the PC's line runs at 115200 baud."""
         self.logged_in = False
         self.files = {p: d for p, d in self.files.items() if not p.startswith("ramfile/")}
-        time.sleep(1.0)
+        time.sleep(0.3)
+        if self.link.baud() == termios.B115200:
+            return self.service_boot()
+        time.sleep(0.7)
         self.link.drain()
+        self.mode = "application"
+
+    def service_boot(self):
+        """Boot ROM: announces '5' until 'A', answers 'U3' with 'R', then takes start address and
+        size (4 bytes each, little-endian) and the image, and runs it as the bootloader."""
+        self.link.drain()
+        for _ in range(100):
+            self.link.write(b"5")
+            if self.link.read(1, 0.2) == b"A":
+                break
+        else:
+            return self.reboot()
+        self.link.write(b"5")
+        if self.link.read(2, 5) != b"U3":
+            return self.reboot()
+        self.link.write(b"R")
+        head = self.link.read(8, 5)
+        image = head and self.link.read(int.from_bytes(head[4:], "little"), 10)
+        if image is None:
+            return self.reboot()
+        log("service boot: image of %d bytes at 0x%X" % (len(image), int.from_bytes(head[:4], "little")))
+        self.loaded = [image]
+        self.mode = "bootloader"
+
+    def load_image(self):
+        """Bootloader: a binary S-record image into RAM. The first one after the RAM loader is the
+        external memory loader; the next is the firmware, which then runs."""
+        areas, jump, ok = read_records(lambda n: self.link.read(n, 5))
+        ok = ok and jump is not None and bool(areas)
+        if ok:
+            self.loaded.append(areas)
+        self.send("Image %d load %s" % (len(self.loaded) - 1, "ok" if ok else "error"))
+        if ok and len(self.loaded) > 2:
+            time.sleep(0.5)
+            self.mode = "application"
+
+    def flashboot(self):
+        """Programs the boot loaders kept in BOOT/ (binary S-record files) into the boot sectors."""
+        boot = [d for p, d in self.files.items() if p.startswith("BOOT/")]
+        if not boot or not all(read_records(Reader(d).read)[2] for d in boot):
+            return self.send("Bootinfo error")
+        self.bootver += 1
+        self.send("Bootinfo flashed.")
 
     def save(self, path, size):
-        """fsys save: RTR, then binary S-records (B3 data, B7 end) holding the file from address 0."""
+        """fsys save: RTR, then binary S-records holding the file from address 0."""
         self.send("fsys: save: RTR " + path)
+        areas, jump, ok = read_records(lambda n: self.link.read(n, 10))
         data = bytearray()
-        ok = True
-        while True:
-            head = self.link.read(2, 10)
-            if head is None:
-                return self.send("fsys: save: error timeout " + path)
-            body = self.link.read(head[1], 10)
-            if body is None:
-                return self.send("fsys: save: error timeout " + path)
-            ok = ok and checksum(head[1:] + body[:-1]) == body[-1]
-            if head[0] == 0xB7:
-                break
-            if head[0] != 0xB3 or int.from_bytes(body[:4], "big") != len(data):
-                ok = False
-            data += body[4:-1]
+        for addr, chunk in areas:
+            ok = ok and addr == len(data)
+            data += chunk
         if not ok or len(data) != size:
             return self.send("fsys: save: error %s %d of %d bytes" % (path, len(data), size))
         self.files[path] = bytes(data)
+        self.send("fsys: save: file %s %d saved" % (path, size))
+
+    def take(self, folder, size, local):
+        """PegApp's fsys save: the PC program reads the local file itself."""
+        try:
+            data = open(local.replace("\\", "/"), "rb").read()
+        except OSError:
+            data = None
+        path = norm(folder + "/" + os.path.basename(local.replace("\\", "/")))
+        if data is None or len(data) != size:
+            return self.send("fsys: save: error " + path)
+        self.files[path] = data
         self.send("fsys: save: file %s %d saved" % (path, size))
 
     def load(self, path):
@@ -179,6 +294,16 @@ class Pipette:
             lines.append("S3" + (rec + bytes([checksum(rec)])).hex().upper())
         lines.append("S70500000000FA")
         self.link.write(("\r\n".join(lines) + "\r\n").encode())
+
+
+class Reader:
+    def __init__(self, data):
+        self.data, self.pos = data, 0
+
+    def read(self, n):
+        chunk = self.data[self.pos:self.pos + n]
+        self.pos += n
+        return chunk if len(chunk) == n else None
 
 
 def log(text):
@@ -206,35 +331,66 @@ def control(pipette, quit):
 
 
 def main():
+    args = sys.argv[1:]
+    serial = "PS%06d" % (os.getpid() % 1000000)
+    if args == ["--stdio"]:
+        return Pipette(Link(0, 1), serial).run()
+    address = args[args.index("--bluetooth") + 1].upper() if "--bluetooth" in args else None
+    names = [a for a in args if a.startswith("COM")] or ["COM%d" % n for n in range(3, 256)]
     made = []
 
     def quit(*_):
         for f in made:
-            if os.path.lexists(f):
+            if os.path.isdir(f):
+                os.remove(f + "/values.xml")
+                os.rmdir(f)
+            elif os.path.lexists(f):
                 os.remove(f)
         os._exit(0)
 
     signal.signal(signal.SIGTERM, quit)
     signal.signal(signal.SIGINT, quit)
-    master, slave = pty.openpty()   # the slave stays open here, so the master never hangs up
-    tty.setraw(slave)
-    serial = "PS%06d" % (os.getpid() % 1000000)
-    for name in sys.argv[1:] or ["COM%d" % n for n in range(3, 256)]:
+    if address:
+        server = socket.socket()
+        server.bind(("127.0.0.1", 0))
+        server.listen(1)
+        link = Link(-1, -1, accept=lambda: server.accept()[0].detach())
+        target = "%d" % server.getsockname()[1]
+        pnp = "Standard Serial over Bluetooth link (%s)", \
+              "BTHENUM\\{00001101-0000-1000-8000-00805F9B34FB}_LOCALMFG&0002\\7&1D80ECD3&0&" + address + "_C00000000"
+    else:
+        master, slave = pty.openpty()   # the slave stays open here, so the master never hangs up
+        tty.setraw(slave)
+        link = Link(master, master, pty_master=True)
+        target = os.ttyname(slave)
+        pnp = "USB Serial Device (%s)", "USB\\VID_0ABE&PID_009A\\" + serial
+    for name in names:
         try:
-            os.symlink(os.ttyname(slave), name)
+            os.symlink(target, name) if not address else os.close(os.open(name + ".pnp", os.O_CREAT | os.O_EXCL))
             break
         except FileExistsError:
             continue
     else:
         sys.exit("pipette: no free port name")
-    made.append(name)
+    made += [name + ".pnp"] if address else [name, name + ".pnp"]
     with open(name + ".pnp", "w") as f:
-        f.write("Name=USB Serial Device (%s)\nPNPDeviceID=USB\\VID_0ABE&PID_009A\\%s\n" % (name, serial))
-    made.append(name + ".pnp")
-    pipette = Pipette(Link(master), serial)
+        f.write("Name=%s\nPNPDeviceID=%s\n" % (pnp[0] % name, pnp[1]))
+    if address:
+        with open(address + ".rfcomm", "w") as f:
+            f.write(target)
+        made.append(address + ".rfcomm")
+        key = REGISTRY + address.lower()
+        os.makedirs(key, exist_ok=True)
+        made.append(key)
+        name_bytes = base64.b64encode(("%s %s\0" % (MODEL, serial)).encode()).decode()
+        with open(key + "/values.xml", "w") as f:
+            f.write('<values>\n<value name="Name"\ntype="bytearray">%s</value>\n</values>' % name_bytes)
+    pipette = Pipette(link, serial)
     threading.Thread(target=control, args=(pipette, quit), daemon=True).start()
     print("ready " + name, flush=True)
     try:
+        if address:
+            link.rfd = link.wfd = link.accept()
         pipette.run()
     finally:
         quit()

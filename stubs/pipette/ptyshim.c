@@ -1,12 +1,18 @@
-/* Stand-in for a USB serial adapter's modem lines (LD_PRELOAD library).
+/* Stand-in for a USB serial adapter's modem lines (LD_PRELOAD library for the program that opens
+ * a stand-in pipette's pty, e.g. Mono's SerialPort).
  * A pseudo-terminal refuses the modem-line ioctls (TIOCMGET/TIOCMSET/TIOCMBIS/TIOCMBIC), so Mono's
  * SerialPort cannot open one. Where the real call fails with ENOTTY or EINVAL, this answers as an
- * adapter would: the lines are held and every change succeeds. All other ioctls pass through. */
+ * adapter would: the lines are held and every change succeeds. All other ioctls pass through.
+ * Closing a pty slave drops the line as an adapter drops DTR on close: the speed goes to 0, which
+ * the pipette (owning the master) sees with tcgetattr. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdarg.h>
 #include <sys/ioctl.h>
+#include <sys/stat.h>
+#include <sys/sysmacros.h>
+#include <termios.h>
 
 static int lines = TIOCM_DTR | TIOCM_RTS | TIOCM_CTS | TIOCM_DSR | TIOCM_CD;
 
@@ -30,5 +36,29 @@ int ioctl(int fd, unsigned long request, ...)
         case TIOCMBIC: lines &= ~*(int *)arg; return 0;
         }
     }
+    return rc;
+}
+
+int close(int fd)
+{
+    static int (*real_close)(int);
+    struct stat st;
+    struct termios t;
+    if (!real_close)
+        real_close = (int (*)(int))dlsym(RTLD_NEXT, "close");
+    if (fstat(fd, &st) != 0 || !S_ISCHR(st.st_mode) || major(st.st_rdev) < 136 || major(st.st_rdev) > 143)
+        return real_close(fd);
+    /* A pty slave: drop the line after the descriptor is gone, so a read blocked on it ends when
+     * the pipette answers. */
+    int line = dup(fd);
+    int rc = real_close(fd);
+    if (line >= 0 && tcgetattr(line, &t) == 0)
+    {
+        cfsetospeed(&t, B0);
+        cfsetispeed(&t, B0);
+        tcsetattr(line, TCSANOW, &t);
+    }
+    if (line >= 0)
+        real_close(line);
     return rc;
 }
