@@ -1,17 +1,26 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Nimbus;
 
 namespace NimbusExample
 {
     /// <summary>
-    /// Opens a pipette on the serial port given as argument (e.g. COM5) and runs the Nimbus jobs,
-    /// printing each result. Files are made and fetched in the current folder.
+    /// Runs the Nimbus jobs against a pipette and prints each result: the serial jobs, firmware and
+    /// boot loader flashing, the service boot and Srec on the serial port given as first argument
+    /// (e.g. COM5), the same jobs through BootloaderConnection, the Bluetooth jobs when a Bluetooth
+    /// address is given as second argument, and the PegApp jobs through .\PegApp.exe. The files it
+    /// sends (binaries and S-record images) are made here in the current folder. "-v" also prints
+    /// the text the connections report.
     /// </summary>
     internal static class Program
     {
+        private static bool _verbose;
+
         /// <summary>The caller's own parser: keeps the firmware version the pipette reports.</summary>
         private class FirmwareParser : Parser
         {
@@ -30,34 +39,85 @@ namespace NimbusExample
             }
         }
 
-        private static void Show(string job, object result)
+        /// <summary>Keeps the pipette's line that confirms a saved file.</summary>
+        private class SavedParser : Parser
         {
-            Console.WriteLine("{0,-45} {1}", job, result);
+            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+            public string Line;
+
+            public SavedParser() : base("^fsys: save: ")
+            {
+            }
+
+            public override bool ParseCommand(string contents)
+            {
+                Line = contents;
+                Done.Set();
+                return true;
+            }
         }
 
-        private static int Main(string[] args)
+        private static void Show(string job, object result)
         {
-            if (args.Length < 1)
+            Console.WriteLine("{0,-52} {1}", job, result);
+        }
+
+        private static void Text(string text)
+        {
+            if (_verbose)
             {
-                Console.WriteLine("usage: NimbusExample.exe COM<n>");
-                return 2;
+                Console.Write("  | " + text + (text.EndsWith("\n") ? "" : Environment.NewLine));
             }
-            bool verbose = args.Contains("-v");
-            var parsers = new ParserContainer();
-            var firmware = new FirmwareParser();
-            parsers.AddParser(firmware);
-            SerialConnection connection = SerialConnection.GetConnection(args[0],
-                text => { if (verbose) Console.Write("  | " + text); }, null, parsers, "secret");
+        }
 
-            Show("Open", connection.Open());
-            Show("OperationMode", connection.OperationMode);
-            Show("WriteLine(\"version\")", connection.WriteLine("version"));
-            Show("  own parser: firmware", firmware.Done.Wait(3000) ? firmware.Firmware : "(no reply)");
+        /// <summary>Asks the pipette for its firmware version through the caller's own parser.</summary>
+        private static string Firmware(DeviceConnection connection)
+        {
+            var parser = new FirmwareParser();
+            connection.Parsers.AddParser(parser);
+            connection.WriteLine("version");
+            string firmware = parser.Done.Wait(3000) ? parser.Firmware : "(no reply)";
+            connection.Parsers.RemoveParser(parser);
+            return firmware;
+        }
 
-            var data = new byte[70000];
-            new Random(1).NextBytes(data);
+        /// <summary>S-record text (S1, S2 or S3 data records, 16 bytes each, and the matching end record).</summary>
+        private static string Mot(int type, uint address, byte[] data, uint jump)
+        {
+            var text = new StringBuilder();
+            int addressBytes = type + 1;
+            for (int offset = 0; offset < data.Length; offset += 16)
+            {
+                byte[] chunk = data.Skip(offset).Take(16).ToArray();
+                text.AppendLine(Record("S" + type, addressBytes, address + (uint)offset, chunk));
+            }
+            text.AppendLine(Record("S" + (10 - type), addressBytes, jump, new byte[0]));
+            return text.ToString();
+        }
+
+        private static string Record(string type, int addressBytes, uint address, byte[] data)
+        {
+            var bytes = new List<byte> { (byte)(addressBytes + data.Length + 1) };
+            for (int i = addressBytes - 1; i >= 0; i--)
+            {
+                bytes.Add((byte)(address >> (8 * i)));
+            }
+            bytes.AddRange(data);
+            bytes.Add((byte)~bytes.Sum(b => b));
+            return type + string.Concat(bytes.Select(b => b.ToString("X2")));
+        }
+
+        private static byte[] Random(int length, int seed)
+        {
+            var data = new byte[length];
+            new Random(seed).NextBytes(data);
+            return data;
+        }
+
+        private static void FileJobs(DeviceConnection connection)
+        {
             Directory.CreateDirectory("dl");
-            foreach (byte[] content in new[] { data, new byte[0] })
+            foreach (byte[] content in new[] { Random(70000, 1), new byte[0] })
             {
                 string name = "example" + content.Length + ".bin";
                 File.WriteAllBytes(name, content);
@@ -68,9 +128,23 @@ namespace NimbusExample
                 File.Delete("dl/" + name);
             }
             Directory.Delete("dl");
-
             Show("Delete(ex/example0.bin) stored", connection.Delete("ex/example0.bin"));
             Show("Delete(ex/example0.bin) again", connection.Delete("ex/example0.bin"));
+        }
+
+        private static void SerialJobs(string port)
+        {
+            Console.WriteLine("== SerialConnection on " + port);
+            var parsers = new ParserContainer();
+            var firmware = new FirmwareParser();
+            parsers.AddParser(firmware);
+            SerialConnection connection = SerialConnection.GetConnection(port, Text, null, parsers, "secret");
+            Show("Open", connection.Open());
+            Show("OperationMode", connection.OperationMode);
+            Show("WriteLine(\"version\")", connection.WriteLine("version"));
+            Show("  own parser: firmware", firmware.Done.Wait(3000) ? firmware.Firmware : "(no reply)");
+            parsers.RemoveParser(firmware);
+            FileJobs(connection);
             Show("DeleteCalibrations", connection.DeleteCalibrations());
             Show("DeletePrograms", connection.DeletePrograms());
             Show("GetBootloaderVersion", connection.GetBootloaderVersion());
@@ -82,8 +156,146 @@ namespace NimbusExample
             Show("LoadSound(1)", connection.LoadSound(1));
             Show("Reboot", connection.Reboot());
             Show("OperationMode", connection.OperationMode);
+
+            FirmwareJobs(connection);
+            ServiceBootJobs(connection);
             connection.Dispose();
             Show("Dispose, IsPortOpen", connection.IsPortOpen());
+        }
+
+        private static void FirmwareJobs(DeviceConnection connection)
+        {
+            Show("FlashFirmware(irom, erom, false)", connection.FlashFirmware(Random(3000, 2), Random(2000, 3), false));
+            Show("  firmware now", Firmware(connection));
+            Show("FlashFirmware(irom, erom, true) (factory)", connection.FlashFirmware(Random(3000, 4), Random(2000, 5), true));
+            File.WriteAllBytes("iram.bin", Random(1000, 6));
+            File.WriteAllBytes("eram.bin", Random(1000, 7));
+            Show("FlashFirmware([iram.bin, eram.bin], 2.1.0.7, false)",
+                connection.FlashFirmware(new List<string> { "iram.bin", "eram.bin" }, new NimbusVersion("2.1.0.7", "HwSimu"), false));
+            Show("  firmware now", Firmware(connection));
+
+            int bootver = connection is SerialConnection serial ? serial.GetBootloaderVersion() : ((BootloaderConnection)connection).GetBootloaderVersion();
+            byte[] stage1 = Encoding.ASCII.GetBytes(Mot(3, 0x08000000, Random(300, 8), 0x08000000));
+            byte[] stage2 = Encoding.ASCII.GetBytes(Mot(2, 0x010000, Random(200, 9), 0x010000));
+            Show("FlashBootloaders(stage1, stage2)", connection.FlashBootloaders(stage1, stage2));
+            File.WriteAllBytes("boot1.mot", stage1);
+            Show("FlashBootloaders([boot1.mot])", connection.FlashBootloaders(new List<string> { "boot1.mot" }));
+            File.Delete("boot1.mot");
+            int after = connection is SerialConnection s ? s.GetBootloaderVersion() : ((BootloaderConnection)connection).GetBootloaderVersion();
+            Show("  boot loader version before / after", bootver + " / " + after);
+        }
+
+        private static void ServiceBootJobs(DeviceConnection connection)
+        {
+            File.WriteAllText("iramloader.mot", Mot(1, 0x1000, Random(777, 10), 0x1000));
+            File.WriteAllText("eramloader.mot", Mot(3, 0x20000000, Random(500, 11), 0x20000000));
+            File.WriteAllText("irom.mot", Mot(3, 0x08000000, Random(4000, 12), 0x08000000));
+            File.WriteAllText("erom.mot", Mot(2, 0x600000, Random(1500, 13), 0x08000000));
+            Show("SendBootloaderToTarget(iramloader.mot)", connection.SendBootloaderToTarget("iramloader.mot"));
+            Show("  OperationMode", connection.OperationMode);
+            Show("SendFirmwareImageToTarget([eramloader.mot])", connection.SendFirmwareImageToTarget(new List<string> { "eramloader.mot" }, 460800));
+            Show("  OperationMode", connection.OperationMode);
+            Show("SendFirmwareImageToTarget([irom.mot, erom.mot])", connection.SendFirmwareImageToTarget(new List<string> { "irom.mot", "erom.mot" }, 460800));
+            Show("  OperationMode", connection.OperationMode);
+            bool booted = false;
+            Show("LoadFirmwareToRAM(iram, eram, irom, erom)", connection.LoadFirmwareToRAM(File.ReadAllBytes("iramloader.mot"),
+                File.ReadAllBytes("eramloader.mot"), File.ReadAllBytes("irom.mot"), File.ReadAllBytes("erom.mot"), () => booted = true));
+            Show("  boot notification, OperationMode", booted + ", " + connection.OperationMode);
+            foreach (string file in new[] { "iramloader.mot", "eramloader.mot", "irom.mot", "erom.mot" })
+            {
+                File.Delete(file);
+            }
+        }
+
+        private static void SrecJobs()
+        {
+            Console.WriteLine("== Srec and MemoryArea");
+            byte[] data = Random(100, 14);
+            foreach (int type in new[] { 1, 2, 3 })
+            {
+                File.WriteAllText("image.mot", Mot(type, 0, data, 0x40));
+                var srec = new Srec("image.mot");
+                srec.SaveRawDataToFile("image.bin");
+                Show("S" + type + "/S" + (10 - type) + ": StartAddress, ImageSize, IsContinuous, JumpAddress",
+                    srec.StartAddress + ", " + srec.ImageSize + ", " + srec.IsContinuous + ", 0x" + srec.JumpAddress.Value.ToString("X"));
+                Show("  BinaryData and SaveRawDataToFile give the data", srec.BinaryData.SequenceEqual(data) && File.ReadAllBytes("image.bin").SequenceEqual(data));
+            }
+            File.WriteAllText("image.mot", Mot(3, 0x100, data.Take(50).ToArray(), 0) + Mot(3, 0x200, data.Skip(50).ToArray(), 0x100));
+            var gap = new Srec("image.mot");
+            Show("with a gap: StartAddress, ImageSize, IsContinuous", "0x" + gap.StartAddress.ToString("X") + ", " + gap.ImageSize + ", " + gap.IsContinuous);
+            gap.SaveBinarySrecToFile("image.bmot");
+            byte[] binary = File.ReadAllBytes("image.bmot");
+            Show("SaveBinarySrecToFile: bytes, first record, end record", binary.Length + ", " + BitConverter.ToString(binary, 0, 6) + ", "
+                + BitConverter.ToString(binary, binary.Length - 7));
+            foreach (string file in new[] { "image.mot", "image.bin", "image.bmot" })
+            {
+                File.Delete(file);
+            }
+        }
+
+        private static void BootloaderJobs(string port)
+        {
+            Console.WriteLine("== BootloaderConnection on " + port);
+            BootloaderConnection connection = BootloaderConnection.GetConnection(port, Text, null, new ParserContainer(), "secret");
+            Show("GetConnection: OperationMode", connection.OperationMode);
+            Show("WriteLine(\"version\"), own parser: firmware", Firmware(connection));
+            FileJobs(connection);
+            Show("DeleteCalibrations", connection.DeleteCalibrations());
+            Show("DeletePrograms", connection.DeletePrograms());
+            Show("SetCurrentCalibration(120)", connection.SetCurrentCalibration(120));
+            Show("Reboot", connection.Reboot());
+            FirmwareJobs(connection);
+            ServiceBootJobs(connection);
+            var watch = Stopwatch.StartNew();
+            connection.Dispose();
+            Show("Dispose (ms), IsPortOpen", watch.ElapsedMilliseconds + ", " + connection.IsPortOpen());
+        }
+
+        private static void BluetoothJobs(string address)
+        {
+            Console.WriteLine("== BluetoothConnection to " + address);
+            BluetoothConnection connection = BluetoothConnection.GetBluetoothConnection("COM6", Text, null, new ParserContainer(), "secret", "", true, address);
+            Show("Open", connection.Open());
+            Show("WriteLine(\"version\"), own parser: firmware", Firmware(connection));
+            FileJobs(connection);
+            connection.Dispose();
+            BluetoothConnection nobody = BluetoothConnection.GetBluetoothConnection("COM9", Text, null, new ParserContainer(), "secret", "", true, "00AA00BB00CC");
+            Show("Open to 00AA00BB00CC (nobody serves it)", nobody.Open());
+            nobody.Dispose();
+        }
+
+        private static void PegAppJobs()
+        {
+            Console.WriteLine("== PegAppConnection");
+            var connection = new PegAppConnection(Text, null, new ParserContainer());
+            Show("new PegAppConnection: OperationMode", connection.OperationMode);
+            Show("WriteLine(\"version\"), own parser: firmware", Firmware(connection));
+            File.WriteAllText("PegTest.txt", "sent through PegApp");
+            var saved = new SavedParser();
+            connection.Parsers.AddParser(saved);
+            Show("FileToDevice(PegTest.txt, ramfile/dialog)", connection.FileToDevice("PegTest.txt", "ramfile/dialog"));
+            Show("  PegApp's pipette says", saved.Done.Wait(3000) ? saved.Line : "(nothing)");
+            connection.Dispose();
+            File.Delete("PegTest.txt");
+        }
+
+        private static int Main(string[] args)
+        {
+            _verbose = args.Contains("-v");
+            args = args.Where(a => a != "-v").ToArray();
+            if (args.Length < 1)
+            {
+                Console.WriteLine("usage: NimbusExample.exe COM<n> [<Bluetooth address>] [-v]");
+                return 2;
+            }
+            SerialJobs(args[0]);
+            SrecJobs();
+            BootloaderJobs(args[0]);
+            if (args.Length > 1)
+            {
+                BluetoothJobs(args[1]);
+            }
+            PegAppJobs();
             return 0;
         }
     }

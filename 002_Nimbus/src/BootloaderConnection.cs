@@ -199,9 +199,8 @@ namespace Nimbus
 
 
             Srec srec = new Srec();
-            // Only the part after the last backslash is used, so a path written with forward
-            // slashes is sent whole as the name.
-            String fileNameOnly = filename.Substring(filename.LastIndexOf("\\") + 1);
+            // Only the part after the last backslash or slash is used.
+            String fileNameOnly = filename.Substring(filename.LastIndexOfAny(new[] { '\\', '/' }) + 1);
             fileNameOnly = fileNameOnly.Replace(" ", "_");
             targetPath = targetPath.Replace(" ", "_");
             targetPath = targetPath.Trim();

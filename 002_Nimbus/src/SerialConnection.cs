@@ -311,9 +311,8 @@ namespace Nimbus
       }
 
       Srec srec = new Srec();
-      // The base name is cut at the last backslash only, so a path using forward slashes keeps its
-      // folders in the name.
-      string outputfilename = filename.Substring(filename.LastIndexOf("\\") + 1);
+      // The base name is cut at the last backslash or slash.
+      string outputfilename = filename.Substring(filename.LastIndexOfAny(new[] { '\\', '/' }) + 1);
       outputfilename = outputfilename.Replace(" ", "_");
       targetPath = targetPath.Replace(" ", "_");
 

@@ -334,7 +334,9 @@ def main():
     args = sys.argv[1:]
     serial = "PS%06d" % (os.getpid() % 1000000)
     if args == ["--stdio"]:
-        return Pipette(Link(0, 1), serial).run()
+        pipette = Pipette(Link(0, 1), serial)
+        pipette.logged_in = True   # PegApp plays the pipette on the PC itself: no login
+        return pipette.run()
     address = args[args.index("--bluetooth") + 1].upper() if "--bluetooth" in args else None
     names = [a for a in args if a.startswith("COM")] or ["COM%d" % n for n in range(3, 256)]
     made = []
