@@ -121,6 +121,7 @@ class Pipette:
         self.logged_in = False
         self.rtc = None
         self.bootver = 3
+        self.fw = "1.30.0.100"   # the running firmware; a reboot starts the one in FW0
         self.loaded = []         # images loaded to RAM since the service boot
         self.muted = []
 
@@ -161,7 +162,7 @@ class Pipette:
             pass
         elif line == "version":
             self.send("version: serial: " + self.serial)
-            self.send("version: fw: " + self.firmware())
+            self.send("version: fw: " + self.fw)
         elif line == "bootver":
             self.send("bootver: %d" % self.bootver)
         elif cmd == "current meas" and len(args) == 1:
@@ -192,10 +193,6 @@ class Pipette:
         else:
             self.send("e1shell: unknown command: " + line)
 
-    def firmware(self):
-        m = re.search(rb"<firmware>([^<]*)</firmware>", self.files.get("FW0/version.xml", b""))
-        return m.group(1).decode() if m else "1.30.0.100"
-
     def delete(self, path):
         path = norm(path)
         gone = [p for p in self.files if p == path or p.startswith(path + "/")]
@@ -214,6 +211,9 @@ class Pipette:
         time.sleep(0.7)
         self.link.drain()
         self.mode = "application"
+        m = re.search(rb"<firmware>([^<]*)</firmware>", self.files.get("FW0/version.xml", b""))
+        if m and "FW0/iram.bin" in self.files and "FW0/eram.bin" in self.files:
+            self.fw = m.group(1).decode()
 
     def service_boot(self):
         """Boot ROM: announces '5' until 'A', answers 'U3' with 'R', then takes start address and

@@ -6,18 +6,34 @@ using Xunit;
 namespace Tests.Nimbus
 {
     /// <summary>
-    /// Starts stubs/pipette in the test folder (the test host's current folder, where Mono opens
-    /// "COM&lt;n&gt;") and unplugs it at the end. The test host must have ptyshim.so preloaded
-    /// (tests/test.runsettings does that).
+    /// Starts two stubs/pipette stand-ins in the test folder (the test host's current folder, where
+    /// Mono opens "COM&lt;n&gt;" and the InTheHand stand-in finds "&lt;ADDRESS&gt;.rfcomm"): one on
+    /// USB, one in Bluetooth mode. They are unplugged at the end. The test host must have
+    /// ptyshim.so preloaded (tests/obj/test.runsettings does that).
     /// </summary>
     public sealed class PipetteFixture : IDisposable
     {
-        private readonly Process _process;
+        private readonly Process _usb;
+        private readonly Process _bluetooth;
 
         public PipetteFixture()
         {
-            string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../stubs/pipette/pipette.py"));
-            var info = new ProcessStartInfo("/usr/bin/python3", "\"" + script + "\"")
+            _usb = Start(out string port);
+            Port = port;
+            Address = "00AB" + Process.GetCurrentProcess().Id.ToString("X8");
+            _bluetooth = Start(out _, "--bluetooth " + Address);
+        }
+
+        /// <summary>"COM&lt;n&gt;", the port the USB stand-in is linked as.</summary>
+        public string Port { get; }
+
+        /// <summary>The Bluetooth address the Bluetooth stand-in serves.</summary>
+        public string Address { get; }
+
+        private static Process Start(out string port, string arguments = "")
+        {
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pipette.py");
+            var info = new ProcessStartInfo("/usr/bin/python3", "\"" + script + "\" " + arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
@@ -25,27 +41,33 @@ namespace Tests.Nimbus
                 WorkingDirectory = Environment.CurrentDirectory,
             };
             info.EnvironmentVariables.Remove("LD_PRELOAD");
-            _process = Process.Start(info);
-            Port = _process.StandardOutput.ReadLine().Split(' ')[1];
+            Process process = Process.Start(info);
+            port = process.StandardOutput.ReadLine().Split(' ')[1];
+            return process;
         }
 
-        /// <summary>"COM&lt;n&gt;", the port the stand-in pipette is linked as.</summary>
-        public string Port { get; }
-
-        /// <summary>Sends a control line to the stand-in ("mute &lt;text&gt;", "unmute").</summary>
+        /// <summary>Sends a control line to the USB stand-in ("mute &lt;text&gt;", "unmute").</summary>
         public void Control(string line)
         {
-            _process.StandardInput.WriteLine(line);
-            _process.StandardInput.Flush();
+            Control(_usb, line);
+        }
+
+        private static void Control(Process process, string line)
+        {
+            process.StandardInput.WriteLine(line);
+            process.StandardInput.Flush();
             System.Threading.Thread.Sleep(200);
         }
 
         public void Dispose()
         {
-            Control("quit");
-            if (!_process.WaitForExit(5000))
+            foreach (Process process in new[] { _usb, _bluetooth })
             {
-                _process.Kill();
+                Control(process, "quit");
+                if (!process.WaitForExit(5000))
+                {
+                    process.Kill();
+                }
             }
         }
     }

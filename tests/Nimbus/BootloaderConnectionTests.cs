@@ -1,0 +1,55 @@
+using System.Diagnostics;
+using System.Text;
+using Nimbus;
+using Xunit;
+using static Tests.Nimbus.NimbusKit;
+
+namespace Tests.Nimbus
+{
+    /// <summary>BootloaderConnection against stubs/pipette on a pty.</summary>
+    [Collection("pipette")]
+    public class BootloaderConnectionTests
+    {
+        private readonly PipetteFixture _pipette;
+
+        public BootloaderConnectionTests(PipetteFixture pipette)
+        {
+            _pipette = pipette;
+        }
+
+        private BootloaderConnection Open()
+        {
+            BootloaderConnection connection = BootloaderConnection.GetConnection(_pipette.Port, t => { }, null, new ParserContainer(), "secret");
+            Assert.Equal(DeviceConnection.operationModeId.applicationMode, connection.OperationMode);
+            return connection;
+        }
+
+        [Fact]
+        public void GetConnectionThenFilesAndDelete()
+        {
+            byte[] data = Bytes(70000, 20);
+            using (BootloaderConnection connection = Open())
+            {
+                Assert.NotNull(Firmware(connection));
+                Assert.Equal(data, RoundTrip(connection, "boot70000.bin", data));
+                Assert.True(connection.Delete("up/boot70000.bin"));
+                Assert.False(connection.Delete("up/boot70000.bin"));
+            }
+        }
+
+        [Fact]
+        public void LoadFirmwareToRamThenDisposeReturns()
+        {
+            BootloaderConnection connection = Open();
+            Assert.True(connection.LoadFirmwareToRAM(Encoding.ASCII.GetBytes(Mot(1, 0x1000, Bytes(300, 21), 0x1000)),
+                Encoding.ASCII.GetBytes(Mot(3, 0x20000000, Bytes(200, 22), 0x20000000)),
+                Encoding.ASCII.GetBytes(Mot(3, 0x08000000, Bytes(1000, 23), 0x08000000)),
+                Encoding.ASCII.GetBytes(Mot(2, 0x600000, Bytes(400, 24), 0x08000000)), null));
+            Assert.Equal(DeviceConnection.operationModeId.applicationMode, connection.OperationMode);
+            var watch = Stopwatch.StartNew();
+            connection.Dispose();
+            Assert.True(watch.ElapsedMilliseconds < 2000);
+            Assert.False(connection.IsPortOpen());
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using System.Threading;
+using Nimbus;
+using Xunit;
+using static Tests.Nimbus.NimbusKit;
+
+namespace Tests.Nimbus
+{
+    /// <summary>PegAppConnection with stubs/PegApp, started by the connection as .\PegApp.exe.</summary>
+    [Collection("pipette")]
+    public class PegAppConnectionTests
+    {
+        private class SavedParser : Parser
+        {
+            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+            public string Line;
+
+            public SavedParser() : base("^fsys: save: ")
+            {
+            }
+
+            public override bool ParseCommand(string contents)
+            {
+                Line = contents;
+                Done.Set();
+                return true;
+            }
+        }
+
+        [Fact]
+        public void WriteLineAndFileToDeviceThroughPegApp()
+        {
+            var saved = new SavedParser();
+            var parsers = new ParserContainer();
+            parsers.AddParser(saved);
+            using (var connection = new PegAppConnection(t => { }, null, parsers))
+            {
+                Assert.Equal(DeviceConnection.operationModeId.applicationMode, connection.OperationMode);
+                Assert.NotNull(Firmware(connection));
+                Assert.True(connection.FileToDevice(Temp("peg.txt", new byte[] { 65, 66, 67 }), "ramfile/dialog"));
+                Assert.True(saved.Done.Wait(3000));
+                Assert.Equal("fsys: save: file ramfile/dialog/peg.txt 3 saved", saved.Line);
+            }
+        }
+    }
+}
