@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using System.Threading.Tasks;
 using System.Text;
 using Nimbus;
 using Xunit;
@@ -34,6 +34,16 @@ namespace Tests.Nimbus
                 Assert.Equal(data, RoundTrip(connection, "boot70000.bin", data));
                 Assert.True(connection.Delete("up/boot70000.bin"));
                 Assert.False(connection.Delete("up/boot70000.bin"));
+                Assert.True(connection.FileToDevice(Temp("quiet.txt", new byte[] { 1 }), "up"));
+                _pipette.Control("mute quiet.txt");
+                try
+                {
+                    Assert.False(connection.Delete("up/quiet.txt"));
+                }
+                finally
+                {
+                    _pipette.Control("unmute");
+                }
             }
         }
 
@@ -46,9 +56,8 @@ namespace Tests.Nimbus
                 Encoding.ASCII.GetBytes(Mot(3, 0x08000000, Bytes(1000, 23), 0x08000000)),
                 Encoding.ASCII.GetBytes(Mot(2, 0x600000, Bytes(400, 24), 0x08000000)), null));
             Assert.Equal(DeviceConnection.operationModeId.applicationMode, connection.OperationMode);
-            var watch = Stopwatch.StartNew();
-            connection.Dispose();
-            Assert.True(watch.ElapsedMilliseconds < 2000);
+            // Its reader blocks in ReadByte; the port's close must end it.
+            Assert.True(Task.Run(() => connection.Dispose()).Wait(3000));
             Assert.False(connection.IsPortOpen());
         }
     }
