@@ -53,6 +53,8 @@ class Link:
                 self.hangup()
                 os.close(self.rfd)
                 self.rfd = self.wfd = self.accept()
+            elif not self.pty:
+                sys.exit(0)   # stdin closed: PegApp has gone
             else:
                 time.sleep(0.05)
         self.buf += data
@@ -137,7 +139,10 @@ class Pipette:
             line = self.link.readline()
             log("<< " + line)
             if line.strip() and not any(m in line for m in self.muted):
-                self.command(line)
+                try:
+                    self.command(line)
+                except ValueError:
+                    self.send("e1shell: bad arguments: " + line)
 
     def hangup(self):
         """The PC closed the port: the shell session ends."""
