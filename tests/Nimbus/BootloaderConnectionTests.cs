@@ -1,4 +1,4 @@
-using System.Threading.Tasks;
+using System.Threading;
 using System.Text;
 using Nimbus;
 using Xunit;
@@ -57,7 +57,9 @@ namespace Tests.Nimbus
                 Encoding.ASCII.GetBytes(Mot(2, 0x600000, Bytes(400, 24), 0x08000000)), null));
             Assert.Equal(DeviceConnection.operationModeId.applicationMode, connection.OperationMode);
             // Its reader blocks in ReadByte; the port's close must end it.
-            Assert.True(Task.Run(() => connection.Dispose()).Wait(3000));
+            var dispose = new Thread(connection.Dispose) { IsBackground = true };
+            dispose.Start();
+            Assert.True(dispose.Join(3000));
             Assert.False(connection.IsPortOpen());
         }
     }
