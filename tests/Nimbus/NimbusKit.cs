@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Nimbus;
+using NimbusExample;
 using Xunit;
 
 namespace Tests.Nimbus
@@ -11,24 +12,6 @@ namespace Tests.Nimbus
     /// <summary>What the Nimbus tests share: the caller's own parser, local files and S-record text.</summary>
     internal static class NimbusKit
     {
-        /// <summary>The caller's own parser: keeps the firmware version the pipette reports.</summary>
-        internal class FirmwareParser : Parser
-        {
-            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
-            public string Firmware;
-
-            public FirmwareParser() : base("^version: fw:")
-            {
-            }
-
-            public override bool ParseCommand(string contents)
-            {
-                Firmware = contents.Substring("version: fw:".Length).Trim();
-                Done.Set();
-                return true;
-            }
-        }
-
         /// <summary>The local folder as Windows writes it (MONO_IOMAP maps it).</summary>
         public static readonly string Folder = Path.GetTempPath().Replace('/', '\\');
 

@@ -1,5 +1,6 @@
 using System.Threading;
 using Nimbus;
+using NimbusExample;
 using Xunit;
 using static Tests.Nimbus.NimbusKit;
 
@@ -9,23 +10,6 @@ namespace Tests.Nimbus
     [Collection("pipette")]
     public class PegAppConnectionTests
     {
-        private class SavedParser : Parser
-        {
-            public readonly ManualResetEventSlim Done = new ManualResetEventSlim();
-            public string Line;
-
-            public SavedParser() : base("^fsys: save: ")
-            {
-            }
-
-            public override bool ParseCommand(string contents)
-            {
-                Line = contents;
-                Done.Set();
-                return true;
-            }
-        }
-
         [Fact]
         public void WriteLineAndFileToDeviceThroughPegApp()
         {

@@ -1,5 +1,6 @@
 using System.IO;
 using Nimbus;
+using NimbusExample;
 using Xunit;
 using static Tests.Nimbus.NimbusKit;
 
