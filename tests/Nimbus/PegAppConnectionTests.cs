@@ -1,4 +1,3 @@
-using System.Threading;
 using Nimbus;
 using NimbusExample;
 using Xunit;
