@@ -11,14 +11,22 @@ PegApp:     pipette.py --stdio     (used by stubs/PegApp) the shell over stdin/s
 It keeps a small file store in memory and answers the pipette's shell (SB01FE detection and login,
 rtc, version, bootver, current meas, fsys save/load/del/delcal/delprog, sound load, flashboot,
 reboot), the service boot of its boot ROM (after a reboot with the PC at 115200 baud) and the
-bootloader's binary image loads. Lines on stdin steer it: "mute <text>" leaves commands containing
-<text> unanswered, "unmute" ends that, "quit" unplugs it. It removes its files on exit (also on
-SIGTERM/SIGINT). The pty needs ptyshim.so preloaded into the program that opens COM<n>.
+bootloader's binary image loads, and what the tray program asks: tfc ping/metadata/programs/unlink/
+delprog, fsys cleardialog, dialogs written to ramfile/dialog (answered "dialog:<id> open"), programs
+written to ramfile/program and deleted through ramfile/delprog (then the events startwindow, deleted,
+unlinked). Its metadata comes from its state and stored files (/deviceid.xml, /serial.xml,
+user<n>/userpid.xml). Lines on stdin steer it: "mute <text>" leaves commands containing <text>
+unanswered, "unmute" ends that, "event <text>" sends "tfc: event: <text>" (e.g. "event signin",
+"event error: 12:"), "answer ok|cancel|close|busy" answers the open dialog, "quit" unplugs it.
+On stdout it tells "ready COM<n>", "logout" (SB01FE logout) and "dialog <id> <title>: <note>" per
+dialog shown. It removes its files on exit (also on SIGTERM/SIGINT). The pty needs ptyshim.so
+preloaded into the program that opens COM<n>.
 """
-import base64, os, pty, re, select, signal, socket, sys, termios, threading, time, tty
+import base64, os, pty, re, select, signal, socket, sys, termios, threading, time, tty, zlib
 
 CRLF = b"\r\n"
 MODEL = "E1-ClipTip"   # the model string the tray keeps paired Bluetooth names by
+SLOTS = 3              # user slots; slot n keeps its files under user<n>/
 REGISTRY = "/etc/mono/registry/LocalMachine/system/currentcontrolset/services/bthport/parameters/devices/"
 
 
@@ -126,10 +134,15 @@ class Pipette:
         self.fw = "1.30.0.100"   # the running firmware; a reboot starts the one in FW0
         self.loaded = []         # images loaded to RAM since the service boot
         self.muted = []
+        self.cpuid = " ".join("%08X" % zlib.crc32((serial + str(i)).encode()) for i in range(3))
+        self.curruser = 1
+        self.dialog = None       # (id, xml) of the dialog on screen
+        self.lock = threading.Lock()
 
     def send(self, text):
         log(">> " + text)
-        self.link.write(text.encode("latin-1") + CRLF)
+        with self.lock:
+            self.link.write(text.encode("latin-1") + CRLF)
 
     def run(self):
         while True:
@@ -159,6 +172,8 @@ class Pipette:
             self.send("Device in application mode")
         elif words[0] == "SB01FE":
             self.logged_in = words[1:] != ["logout"]
+            if not self.logged_in:
+                print("logout", flush=True)
         elif not self.logged_in:
             self.send("e1shell: login required")
         elif cmd == "rtc set" and len(args) == 6:
@@ -182,6 +197,23 @@ class Pipette:
         elif cmd == "fsys delprog":
             self.delete("PROG")
             self.send("fsys: delprog: deleted")
+        elif cmd == "tfc ping" and len(args) == 1:
+            self.send("tfc: pong")
+        elif line == "tfc metadata":
+            self.metadata()
+        elif line == "tfc programs":
+            self.send("tfc: programs: begin")
+            for path, name, typ, quick in self.programs():
+                self.send('tfc: programs: %s: %s %s: "%s"' % (path, "q:" if quick else "-", typ, name))
+            self.send("tfc: programs: end")
+        elif cmd == "tfc unlink" and len(args) == 1:
+            self.delete("user%s/userpid.xml" % args[0])
+            self.delete("user%s/user.pfx" % args[0])
+            self.send("tfc: event: unlinked")
+        elif cmd == "tfc delprog":
+            self.delete_program(line.split('"')[1] if line.count('"') == 2 else "")
+        elif cmd == "fsys cleardialog":
+            self.dialog = None
         elif cmd == "sound load" and len(args) == 2:
             found = args[0].isdigit() and norm(args[1]) in self.files
             self.send("sound %s: %s %s" % (args[0], args[1], "Loaded" if found else "Failed"))
@@ -274,6 +306,57 @@ class Pipette:
             return self.send("fsys: save: error %s %d of %d bytes" % (path, len(data), size))
         self.files[path] = bytes(data)
         self.send("fsys: save: file %s %d saved" % (path, size))
+        self.received(path, bytes(data).decode("utf-8", "replace"))
+
+    def received(self, path, text):
+        """Files the tray writes to RAM are acted on: a dialog is shown, a program is stored in
+        PROG/, a delprog file deletes the program it names."""
+        if path.startswith("ramfile/dialog/"):
+            self.dialog = (field(text, "dialog") or "-1", text)
+            print("dialog %s %s: %s" % (self.dialog[0], field(text, "title"), field(text, "note")), flush=True)
+            self.send("dialog:%s open" % self.dialog[0])
+        elif path.startswith("ramfile/program/"):
+            n = 1 + max([int(p[5:-3]) for p in self.files if re.fullmatch(r"PROG/\d+\.e1", p)] or [0])
+            self.files["PROG/%d.e1" % n] = self.files.pop(path)
+            self.send("tfc: event: startwindow")
+        elif path.startswith("ramfile/delprog/"):
+            self.delete_program(field(text, "name") or "")
+
+    def delete_program(self, name):
+        gone = [p for p, n, _, _ in self.programs() if n == name]
+        for p in gone:
+            del self.files[p]
+        if gone:
+            self.send("tfc: event: deleted")
+        else:
+            self.send("tfc: event: error: 4:")   # TFC_ERROR_REMOTE_PROGRAM_MISSING_PROGRAM
+
+    def programs(self):
+        """(path, name, type, quick use) of each program in PROG/; a program file is XML with
+        <name value=..>, optionally <type value=..> and <quickuse value="1">."""
+        for p in sorted(self.files):
+            if p.startswith("PROG/"):
+                text = self.files[p].decode("utf-8", "replace")
+                yield (p, latin(field(text, "name") or os.path.basename(p)), field(text, "type") or "pipetting",
+                       field(text, "quickuse") == "1")
+
+    def metadata(self):
+        """The tfc metadata block, from the state and the stored files."""
+        def stored(path, tag):
+            return field(self.files.get(path, b"").decode("utf-8", "replace"), tag)
+        m = re.search(r"<deviceId>([^<]+)</deviceId>", self.files.get("deviceid.xml", b"").decode("latin-1"))
+        lines = ["begin", "serialNumber: " + self.cpuid,
+                 "secSerialNumber: " + (stored("serial.xml", "serial") or self.serial),
+                 "fwVersion: " + self.fw, "hwVersion: 2", "deviceId: " + (m.group(1) if m else "null"),
+                 "currmodel: 1", "curruser: %d" % self.curruser, "curruserpath: user%d" % self.curruser,
+                 "productCode: 4672110"]
+        for n in range(1, SLOTS + 1):
+            pid = re.search(r"<principalId>([^<]+)</principalId>",
+                            self.files.get("user%d/userpid.xml" % n, b"").decode("latin-1"))
+            lines += ["slot: %d" % n, 'pname: "%s"' % latin("%s %s" % (MODEL, self.serial)),
+                      'user: "%s"' % latin("User %d" % n), "principalId: " + (pid.group(1) if pid else "null")]
+        for line in lines + ["end"]:
+            self.send("tfc: metadata: " + line)
 
     def take(self, folder, size, local):
         """PegApp's fsys save: the PC program reads the local file itself."""
@@ -317,6 +400,17 @@ def log(text):
             f.write("%.3f %s\n" % (time.time() % 1000, text))
 
 
+def field(xml, tag):
+    """The value="..." of the first <tag> element, None without one."""
+    m = re.search(r"<%s\s+value\s*=\s*\"([^\"]*)\"" % tag, xml)
+    return m and m.group(1)
+
+
+def latin(text):
+    """UTF-8 bytes as one character each, as the pipette prints names."""
+    return text.encode("utf-8").decode("latin-1")
+
+
 def norm(path):
     return "/".join(p for p in path.replace("\\", "/").split("/") if p)
 
@@ -328,6 +422,12 @@ def control(pipette, quit):
             pipette.muted.append(rest)
         elif word == "unmute":
             pipette.muted.clear()
+        elif word == "event":
+            pipette.send("tfc: event: " + rest)
+        elif word == "answer" and pipette.dialog:
+            pipette.send("dialog:%s %s" % (pipette.dialog[0], rest))
+            if rest in ("ok", "cancel", "close"):
+                pipette.dialog = None
         elif word == "quit":
             break
     else:
