@@ -199,7 +199,11 @@ namespace Brimerel.E1.TrayApplication
             // Settings and About are current.
             this._notifyIcon.ContextMenuStrip.Items.Clear();
             this._notifyIcon.ContextMenuStrip.Renderer = new MenuItemRenderer();
-            this._notifyIcon.ContextMenuStrip.Items.Add(_proxyManager.ToolStripMenuItemInstruments("&Pipettes"));
+            var pipettes = _proxyManager.ToolStripMenuItemInstruments("&Pipettes");
+            // The instrument cards are drawn by the renderer of the drop-down they sit in; Mono's
+            // drop-down does not take its owner's renderer, so it is given it.
+            pipettes.DropDown.Renderer = this._notifyIcon.ContextMenuStrip.Renderer;
+            this._notifyIcon.ContextMenuStrip.Items.Add(pipettes);
             this._notifyIcon.ContextMenuStrip.Items.Add(new ToolStripSeparator());
             this._notifyIcon.ContextMenuStrip.Items.Add(_proxyManager.ToolStripMenuItemWithHandler("&Settings", ShowSettingsItem_Click));
             // Settings and About are disabled while their window is open, so only one of each can

@@ -71,9 +71,16 @@ namespace InTheHand.Net.Sockets
 
         public bool Connected => _tcp != null && _tcp.Connected;
 
-        /// <summary>Connects to the port published in "&lt;ADDRESS&gt;.rfcomm"; SocketException when nobody serves it.</summary>
+        /// <summary>
+        /// Connects to the port published in "&lt;ADDRESS&gt;.rfcomm"; SocketException when nobody serves it, or
+        /// (InvalidArgument, as a failing radio stack gives) while a file "radio.failed" is in the current folder.
+        /// </summary>
         public void Connect(BluetoothEndPoint remoteEP)
         {
+            if (File.Exists("radio.failed"))
+            {
+                throw new SocketException((int)SocketError.InvalidArgument);
+            }
             string file = remoteEP.Address + ".rfcomm";
             if (!File.Exists(file))
             {

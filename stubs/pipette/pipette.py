@@ -7,6 +7,9 @@ USB:        pipette.py [COM<n>]
 Bluetooth:  pipette.py --bluetooth <ADDRESS> [COM<n>]
     listens on a loopback TCP port written to ./<ADDRESS>.rfcomm, writes ./COM<n>.pnp with a BTHENUM
     id and the paired name in Mono's registry (HKLM ...\\BTHPORT\\Parameters\\Devices\\<address>).
+    "off" on stdin switches it off (the paired port stays, .rfcomm goes), "on" back on.
+--serial <S> sets its serial number (default PS<pid>): two stand-ins with one serial play one
+pipette on two links.
 PegApp:     pipette.py --stdio     (used by stubs/PegApp) the shell over stdin/stdout.
 It keeps a small file store in memory and answers the pipette's shell (SB01FE detection and login,
 rtc, version, bootver, current meas, fsys save/load/del/delcal/delprog, sound load, flashboot,
@@ -428,6 +431,15 @@ def control(pipette, quit):
             pipette.send("dialog:%s %s" % (pipette.dialog[0], rest))
             if rest in ("ok", "cancel", "close"):
                 pipette.dialog = None
+        elif word in ("off", "on") and pipette.rfcomm:
+            # Bluetooth: a pipette switched off keeps its paired port, but nobody answers on it
+            if word == "on":
+                with open(pipette.rfcomm[0], "w") as f:
+                    f.write(pipette.rfcomm[1])
+            elif os.path.exists(pipette.rfcomm[0]):
+                os.remove(pipette.rfcomm[0])
+                if pipette.link.rfd >= 0:
+                    socket.socket(fileno=os.dup(pipette.link.rfd)).shutdown(socket.SHUT_RDWR)
         elif word == "quit":
             break
     else:
@@ -437,7 +449,7 @@ def control(pipette, quit):
 
 def main():
     args = sys.argv[1:]
-    serial = "PS%06d" % (os.getpid() % 1000000)
+    serial = args[args.index("--serial") + 1] if "--serial" in args else "PS%06d" % (os.getpid() % 1000000)
     if args == ["--stdio"]:
         pipette = Pipette(Link(0, 1), serial)
         pipette.logged_in = True   # PegApp plays the pipette on the PC itself: no login
@@ -493,6 +505,7 @@ def main():
         with open(key + "/values.xml", "w") as f:
             f.write('<values>\n<value name="Name"\ntype="bytearray">%s</value>\n</values>' % name_bytes)
     pipette = Pipette(link, serial)
+    pipette.rfcomm = address and (address + ".rfcomm", target)
     threading.Thread(target=control, args=(pipette, quit), daemon=True).start()
     print("ready " + name, flush=True)
     try:
