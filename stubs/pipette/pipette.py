@@ -484,11 +484,15 @@ def main():
         target = os.ttyname(slave)
         pnp = "USB Serial Device (%s)", "USB\\VID_0ABE&PID_009A\\" + serial
     for name in names:
-        try:
-            os.symlink(target, name) if not address else os.close(os.open(name + ".pnp", os.O_CREAT | os.O_EXCL))
-            break
+        try:   # a port name is taken by its .pnp (a Bluetooth port has no link)
+            os.close(os.open(name + ".pnp", os.O_CREAT | os.O_EXCL))
         except FileExistsError:
             continue
+        try:
+            os.symlink(target, name) if not address else None
+            break
+        except FileExistsError:
+            os.remove(name + ".pnp")
     else:
         sys.exit("pipette: no free port name")
     made += [name + ".pnp"] if address else [name, name + ".pnp"]
