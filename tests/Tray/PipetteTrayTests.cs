@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Tests.Tray
@@ -254,6 +255,63 @@ namespace Tests.Tray
                 int reopened = run.Trace("PS000301 open " + port, run.Trace(port + " +Closing"));
                 run.Control(pipette, "unmute");
                 run.Trace("PS000301 entry IsmProxyUninitialized", run.Trace(port + " +tfc: pong", reopened));
+            }
+        }
+
+        [Fact]
+        public void ABluetoothPipetteIsConnectedAndAPairedDeviceOfAnotherNameIsIgnored()
+        {
+            string address = "00AC" + Process.GetCurrentProcess().Id.ToString("X8");
+            string paired = @"SYSTEM\CurrentControlSet\Services\BTHPORT\Parameters\Devices\00ad" + address.Substring(4);
+            using (var run = new TrayRun(_display))
+            {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(paired))
+                {
+                    key.SetValue("Name", Encoding.ASCII.GetBytes("Headset\0"));
+                }
+                File.WriteAllText(Path.Combine(run.Dir, "COM20.pnp"), "Name=Standard Serial over Bluetooth link (COM20)\n"
+                    + @"PNPDeviceID=BTHENUM\{00001101-0000-1000-8000-00805F9B34FB}_LOCALMFG&0002\7&1D80ECD3&0&00AD" + address.Substring(4) + "_C00000000\n");
+                try
+                {
+                    run.Pipette("--serial PS000401 --bluetooth " + address);
+                    run.StartTray();
+                    run.Trace("PS000401 entry IsmProxyUninitialized");
+                    Thread.Sleep(2000);
+                    Assert.Single(run.Lines(run.Tray), l => l.EndsWith(" entry IsmDetected"));
+                }
+                finally
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(paired);
+                }
+            }
+        }
+
+        [Fact]
+        public void ABluetoothOpenThatFailsIsRetriedUntilThePipetteAnswers()
+        {
+            using (var run = new TrayRun(_display))
+            {
+                Process pipette = run.Pipette("--serial PS000501 --bluetooth 00AE" + Process.GetCurrentProcess().Id.ToString("X8"));
+                string port = run.Port(pipette);
+                run.Control(pipette, "off");
+                run.StartTray();
+                run.Trace(port + " +Closing", run.Trace(port + " +Closing"));
+                run.Control(pipette, "on");
+                run.Trace("PS000501 entry IsmProxyUninitialized");
+            }
+        }
+
+        [Fact]
+        public void TheBluetoothLinkIsDisconnectedWhenTheSamePipetteReadsItsMetadataOverUsb()
+        {
+            using (var run = new TrayRun(_display))
+            {
+                Process bluetooth = run.Pipette("--serial PS000601 --bluetooth 00AF" + Process.GetCurrentProcess().Id.ToString("X8"));
+                run.StartTray();
+                run.Trace("PS000601 entry IsmProxyUninitialized");
+                Process usb = run.Pipette("--serial PS000601");
+                int metadata = run.Trace("PS000601 exit  IsmProxyGetMetadata", run.Trace("open " + run.Port(usb)));
+                run.Trace(run.Port(bluetooth) + " +Closing", metadata);
             }
         }
 
