@@ -142,7 +142,10 @@ namespace Brimerel.E1.TrayApplication
 
         private void SystemFailureWithConnection(object sender, RestartScheduledEventArgs e)
         {
-            lock (exitLock)
+            // The lock is never released: whoever takes it ends the process. A further request (the
+            // Bluetooth back-off raises one per failed open) returns at once instead of waiting for
+            // it; under Mono, Environment.Exit hangs while other threads wait for the lock.
+            if (Monitor.TryEnter(exitLock))
             {
                 try
                 {

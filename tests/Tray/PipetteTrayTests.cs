@@ -183,17 +183,33 @@ namespace Tests.Tray
             }
         }
 
+        /// <summary>
+        /// Unplugs the pipettes and ends the tray program, and any restart helper and tray program it started
+        /// (all of them carry its temp folder in their environment).
+        /// </summary>
         public void Dispose()
         {
-            foreach (Process process in _processes.Where(p => !p.HasExited))
+            foreach (Process process in _processes.Where(p => p != Tray && !p.HasExited))
             {
-                if (process != Tray)
-                {
-                    Control(process, "quit");
-                }
-                if (!process.WaitForExit(process == Tray ? 0 : 5000))
+                Control(process, "quit");
+                if (!process.WaitForExit(5000))
                 {
                     process.Kill();
+                }
+            }
+            string tmp = "\0TMPDIR=" + Path.Combine(Dir, "tmp") + "\0";
+            foreach (string proc in Directory.GetDirectories("/proc").Where(d => Path.GetFileName(d).All(char.IsDigit)))
+            {
+                try
+                {
+                    if (("\0" + File.ReadAllText(proc + "/environ")).Contains(tmp))
+                    {
+                        Process.GetProcessById(int.Parse(Path.GetFileName(proc))).Kill();
+                    }
+                }
+                catch (Exception)
+                {
+                    // gone meanwhile
                 }
             }
             Directory.Delete(Dir, true);
@@ -298,6 +314,18 @@ namespace Tests.Tray
                 run.Trace(port + " +Closing", run.Trace(port + " +Closing"));
                 run.Control(pipette, "on");
                 run.Trace("PS000501 entry IsmProxyUninitialized");
+            }
+        }
+
+        [Fact]
+        public void RepeatedBluetoothRadioFailuresRestartTheProgram()
+        {
+            using (var run = new TrayRun(_display))
+            {
+                File.WriteAllText(Path.Combine(run.Dir, "radio.failed"), "");
+                run.Pipette("--serial PS000502 --bluetooth 00AE" + (Process.GetCurrentProcess().Id + 1).ToString("X8"));
+                run.StartTray();
+                run.Trace("Note! Application was restarted by tskrstrt.exe", 0, 90);
             }
         }
 
