@@ -242,13 +242,13 @@ class Pipette:
 
     def reboot(self):
         """Restarts: RAM files (ramfile/...) and the login are gone, input during boot is lost.
-        The boot ROM enters service boot when the PC's line runs at 115200 baud."""
+        The boot ROM enters service boot when the PC's line runs at 115200 baud during the boot (1 s)."""
         self.logged_in = False
         self.files = {p: d for p, d in self.files.items() if not p.startswith("ramfile/")}
-        time.sleep(0.3)
-        if self.link.baud() == termios.B115200:
-            return self.service_boot()
-        time.sleep(0.7)
+        for _ in range(20):
+            time.sleep(0.05)
+            if self.link.baud() == termios.B115200:
+                return self.service_boot()
         self.link.drain()
         self.mode = "application"
         m = re.search(rb"<firmware>([^<]*)</firmware>", self.files.get("FW0/version.xml", b""))
