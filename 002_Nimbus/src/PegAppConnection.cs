@@ -216,9 +216,16 @@ namespace Nimbus
 
             foreach (Process process in processList)
             {
-                if (process.ProcessName.Contains("PegApp"))
+                try
                 {
-                    return process;
+                    if (process.ProcessName.Contains("PegApp"))
+                    {
+                        return process;
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    // The process ended after the list was taken.
                 }
             }
             return null;

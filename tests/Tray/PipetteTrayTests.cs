@@ -216,6 +216,11 @@ namespace Tests.Tray
         }
     }
 
+    /// <summary>
+    /// In the Nimbus tests' collection, so the tray programs started here do not load the machine while those
+    /// time the stand-in's boot.
+    /// </summary>
+    [Collection("pipette")]
     public class PipetteTrayTests : IClassFixture<TrayDisplayFixture>
     {
         private readonly string _display;
