@@ -5,13 +5,15 @@
 MQTT broker (TLS on localhost, client certificates signed by that CA required) and serves over HTTP on localhost:
   POST /device-connect   register a device: mints a certificate + key signed by the CA and a device id
   GET  /broker-endpoint  the broker's host and port
-  GET  /files/<name>     program files and firmware packages placed in <dir>/files
+  GET  /files/<name>     program files and firmware packages placed in <dir>/files (403 for others, as a
+                         presigned URL to a missing object)
   PUT  /upload/<asset>   receiver of the secure upload URLs (stored in <dir>/uploads)
 Over MQTT it answers linking code requests, secure upload URL requests and device shadow get/update, and records
 everything a device publishes. The tester drives it with the other sub-commands (they call the running server;
 give them the same --http-port):
-  cloud.py link <deviceId> <code>                 link a new user with the code shown on the pipette
-  cloud.py command <deviceId> <KEY> [name=value]  send a remote command (a value files/<name> becomes its URL)
+  cloud.py link <deviceId> <code> [--principal P]  link a new user (or user P again) with the code shown on the pipette
+  cloud.py command <deviceId> <KEY> [name=value]  send a remote command (a value files/<name> becomes its URL;
+                                                  --execution-id sends one again)
   cloud.py published [<deviceId>]                 list what devices published
 Topics follow Brimerel.E1.CloudWrapper.MqttTopicTemplates.
 """
@@ -127,20 +129,20 @@ class Cloud:
                              {'secureUploadUrl': self.url('upload/' + asset), 'assetId': asset})
 
     # --- tester actions ---
-    def link(self, dev, code):
+    def link(self, dev, code, principal=None):
         device = self.devices.get(dev)
         if not device or device.get('linkCode') != code:
             return 400, {'error': 'no linking code %s pending for %s' % (code, dev)}
-        principal = str(uuid.uuid4())
+        principal = principal or str(uuid.uuid4())
         cert, key = mint(self.dir, 'user-' + principal)
         device['linkCode'] = None
         self.publish('tfc/%s/%s/linkuser/%s' % (device['type'], dev, code),
                      {'principalId': principal, 'certificateMetadata': {'privateKey': key, 'certificate': cert}})
         return 200, {'principalId': principal}
 
-    def command(self, dev, key, params):
+    def command(self, dev, key, params, execution_id=None):
         params = {k: self.url(v) if v.startswith('files/') else v for k, v in params.items()}
-        cmd = {'key': key, 'executionId': uuid.uuid4().hex, 'parameters': params}
+        cmd = {'key': key, 'executionId': execution_id or uuid.uuid4().hex, 'parameters': params}
         with self.lock:
             self.shadows.setdefault(dev, {'desired': {}, 'reported': {}})['desired']['command'] = cmd
         self.publish('$aws/things/%s/shadow/update/delta' % dev, {'state': {'command': cmd}})
@@ -154,6 +156,8 @@ class Cloud:
             valid = False
         if not valid:
             return 401, {'message': None, 'error': 'authorization token does not match the device'}
+        if any(d.get('serialNumber') == body['serialNumber'] for d in self.devices.values()):
+            return 409, {'message': None, 'error': 'device %s is already registered' % body['serialNumber']}
         dev = '%s-%s' % (body['type'], uuid.uuid4().hex[:12])
         cert, key = mint(self.dir, dev)
         self.devices[dev] = {'type': body['type'], 'model': body['model'], 'serialNumber': body['serialNumber'],
@@ -180,7 +184,7 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(200, {'host': 'localhost', 'port': c.mqtt_port})
         if self.path.startswith('/files/'):
             path = os.path.join(c.dir, 'files', os.path.basename(self.path))
-            return self.reply(200, data=open(path, 'rb').read()) if os.path.isfile(path) else self.reply(404, {})
+            return self.reply(200, data=open(path, 'rb').read()) if os.path.isfile(path) else self.reply(403, {})
         if self.path.startswith('/admin/published'):
             dev = self.path.partition('=')[2]
             return self.reply(200, [p for p in c.published if not dev or p[1] == dev])
@@ -207,9 +211,9 @@ class Handler(BaseHTTPRequestHandler):
         if self.path == '/device-connect':
             return self.reply(*c.register(body, self.headers.get('Authorization', ''), self.headers.get('X-Region')))
         if self.path == '/admin/link':
-            return self.reply(*c.link(body['deviceId'], body['code']))
+            return self.reply(*c.link(body['deviceId'], body['code'], body.get('principalId')))
         if self.path == '/admin/command':
-            return self.reply(*c.command(body['deviceId'], body['key'], body['parameters']))
+            return self.reply(*c.command(body['deviceId'], body['key'], body['parameters'], body.get('executionId')))
         self.reply(404, {})
 
     def log_message(self, fmt, *args):
@@ -240,19 +244,22 @@ def main():
     s = sub.add_parser('link', parents=[common])
     s.add_argument('device')
     s.add_argument('code')
+    s.add_argument('--principal')
     s = sub.add_parser('command', parents=[common])
     s.add_argument('device')
     s.add_argument('key')
+    s.add_argument('--execution-id')
     s.add_argument('params', nargs='*', help='name=value')
     s = sub.add_parser('published', parents=[common])
     s.add_argument('device', nargs='?', default='')
     a = ap.parse_args()
     url = 'http://localhost:%d' % a.http_port
     if a.cmd == 'link':
-        print(admin(url, '/admin/link', {'deviceId': a.device, 'code': a.code}))
+        print(admin(url, '/admin/link', {'deviceId': a.device, 'code': a.code, 'principalId': a.principal}))
     elif a.cmd == 'command':
         params = dict(p.split('=', 1) for p in a.params)
-        print(json.dumps(admin(url, '/admin/command', {'deviceId': a.device, 'key': a.key, 'parameters': params})))
+        print(json.dumps(admin(url, '/admin/command', {'deviceId': a.device, 'key': a.key, 'parameters': params,
+                                                       'executionId': a.execution_id})))
     elif a.cmd == 'published':
         for p in admin(url, '/admin/published?device=' + a.device):
             print(' '.join(p))

@@ -316,8 +316,8 @@ class Pipette:
             print("dialog %s %s: %s" % (self.dialog[0], field(text, "title"), field(text, "note")), flush=True)
             self.send("dialog:%s open" % self.dialog[0])
         elif path.startswith("ramfile/program/"):
-            n = 1 + max([int(p[5:-3]) for p in self.files if re.fullmatch(r"PROG/\d+\.e1", p)] or [0])
-            self.files["PROG/%d.e1" % n] = self.files.pop(path)
+            n = 1 + max([int(p[5:-4]) for p in self.files if re.fullmatch(r"PROG/\d+\.prg", p)] or [0])
+            self.files["PROG/%d.prg" % n] = self.files.pop(path)
             self.send("tfc: event: startwindow")
         elif path.startswith("ramfile/delprog/"):
             self.delete_program(field(text, "name") or "")
@@ -435,9 +435,83 @@ def control(pipette, quit):
     quit()
 
 
+# --- A pipette kept across unplugging, and the firmware a reboot starts (the tray's cloud jobs) ---
+
+class Flash(dict):
+    """The pipette's files kept in a folder (--store DIR), so a pipette unplugged and plugged in
+    again keeps them, and the tester sees what the PC wrote. RAM files (ramfile/...) are not kept."""
+
+    def __init__(self, folder):
+        super().__init__()
+        self.folder = folder
+        for top, _, names in os.walk(folder):
+            for n in names:
+                path = os.path.join(top, n)
+                dict.__setitem__(self, os.path.relpath(path, folder), open(path, "rb").read())
+
+    def __setitem__(self, path, data):
+        dict.__setitem__(self, path, data)
+        if not path.startswith("ramfile/"):
+            os.makedirs(os.path.dirname(os.path.join(self.folder, path)), exist_ok=True)
+            with open(os.path.join(self.folder, path), "wb") as f:
+                f.write(data)
+
+    def __delitem__(self, path):
+        dict.__delitem__(self, path)
+        if os.path.isfile(os.path.join(self.folder, path)):
+            os.remove(os.path.join(self.folder, path))
+
+    def pop(self, path):
+        data = self[path]
+        del self[path]
+        return data
+
+
+class KeptPipette(Pipette):
+    """Options: --serial <serial> (the factory serial, which its CPU id follows), --store <DIR>
+    (Flash; its curruser.xml <curruser value="n"/> names the signed-in user slot), --fw <version>
+    (the running firmware). On USB a reboot drops it off the bus for 2 s,
+    as a real one re-enumerates. A reboot starts FW0 only when its images are not empty; after
+    an update (release.xml, written last) it reports the version as the update package names it:
+    <release>.<firmware>.<model>.<model version>."""
+
+    def __init__(self, link, serial, args, port):
+        super().__init__(link, serial)
+        self.port = port
+        if option(args, "--store"):
+            self.files = Flash(option(args, "--store"))
+            self.curruser = int(field(self.files.get("curruser.xml", b"").decode(), "curruser") or 1)
+        self.fw = option(args, "--fw") or self.fw
+
+    def reboot(self):
+        files, fw = self.files, self.fw
+        if self.port and self.link.baud() != termios.B115200:
+            os.rename(self.port + ".pnp", self.port + ".pnp.off")
+            threading.Timer(2, os.rename, (self.port + ".pnp.off", self.port + ".pnp")).start()
+        super().reboot()
+        if isinstance(files, Flash):
+            for p in [p for p in files if p.startswith("ramfile/")]:
+                dict.__delitem__(files, p)
+            self.files = files
+        if self.mode != "application":
+            return
+        if not (self.files.get("FW0/iram.bin") and self.files.get("FW0/eram.bin")):
+            self.fw = fw
+        elif "release.xml" in self.files:
+            text = lambda path: self.files.get(path, b"").decode("latin-1")
+            m = re.search(r"<firmware>(\d)\.(\d+)", text("FW0/version.xml"))
+            self.fw = "%s.%s.%03d.%03d" % (field(text("release.xml"), "version"),
+                                           m.group(1) + m.group(2).rjust(2, "0") if m else "000", 1,
+                                           int(field(text("model1/model.xml"), "version") or 0))
+
+
+def option(args, name):
+    return args[args.index(name) + 1] if name in args[:-1] else None
+
+
 def main():
     args = sys.argv[1:]
-    serial = "PS%06d" % (os.getpid() % 1000000)
+    serial = option(args, "--serial") or "PS%06d" % (os.getpid() % 1000000)
     if args == ["--stdio"]:
         pipette = Pipette(Link(0, 1), serial)
         pipette.logged_in = True   # PegApp plays the pipette on the PC itself: no login
@@ -492,7 +566,7 @@ def main():
         name_bytes = base64.b64encode(("%s %s\0" % (MODEL, serial)).encode()).decode()
         with open(key + "/values.xml", "w") as f:
             f.write('<values>\n<value name="Name"\ntype="bytearray">%s</value>\n</values>' % name_bytes)
-    pipette = Pipette(link, serial)
+    pipette = KeptPipette(link, serial, args, None if address else name)
     threading.Thread(target=control, args=(pipette, quit), daemon=True).start()
     print("ready " + name, flush=True)
     try:

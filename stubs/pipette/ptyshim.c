@@ -40,6 +40,8 @@ int ioctl(int fd, unsigned long request, ...)
     return rc;
 }
 
+static volatile int closes[1024]; /* closes per descriptor number, for read() below */
+
 int close(int fd)
 {
     static int (*real_close)(int);
@@ -47,6 +49,8 @@ int close(int fd)
     struct termios t;
     if (!real_close)
         real_close = (int (*)(int))dlsym(RTLD_NEXT, "close");
+    if (fd >= 0 && fd < 1024)
+        closes[fd]++;
     if (fstat(fd, &st) != 0 || !S_ISCHR(st.st_mode) || major(st.st_rdev) < 136 || major(st.st_rdev) > 143)
         return real_close(fd);
     /* A pty slave: drop the line after the descriptor is gone, so a read blocked on it ends when
@@ -62,4 +66,24 @@ int close(int fd)
     if (line >= 0)
         real_close(line);
     return rc;
+}
+
+/* A pty slave whose pipette has gone (unplugged) reads end-of-file at once, which a serial port never
+ * does: a reader that reads again straight away would spin (and starve a thread pool). Such a read
+ * waits instead until the program closes the descriptor, and then fails as a removed port does. */
+ssize_t read(int fd, void *buf, size_t count)
+{
+    static ssize_t (*real_read)(int, void *, size_t);
+    struct stat st;
+    if (!real_read)
+        real_read = (ssize_t (*)(int, void *, size_t))dlsym(RTLD_NEXT, "read");
+    ssize_t rc = real_read(fd, buf, count);
+    if (rc != 0 || count == 0 || fd < 0 || fd >= 1024 || fstat(fd, &st) != 0 || !S_ISCHR(st.st_mode)
+        || major(st.st_rdev) < 136 || major(st.st_rdev) > 143)
+        return rc;
+    int seen = closes[fd];
+    while (closes[fd] == seen)
+        usleep(100000);
+    errno = EIO;
+    return -1;
 }

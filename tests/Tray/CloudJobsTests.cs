@@ -1,0 +1,287 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using Brimerel.E1.TrayApplication;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests.Tray
+{
+    [CollectionDefinition("tray run")]
+    public class TrayRunCollection : ICollectionFixture<TrayRunFixture>
+    {
+    }
+
+    /// <summary>
+    /// The tray program's cloud jobs, run against stubs/cloud with stand-in pipettes: registration, cloud connection,
+    /// linking and the remote commands.
+    /// </summary>
+    [Collection("tray run")]
+    public class CloudJobsTests
+    {
+        private static int _count;
+        private readonly TrayRunFixture _run;
+
+        public CloudJobsTests(TrayRunFixture run)
+        {
+            _run = run;
+        }
+
+        private static string Error(ProxyError error)
+        {
+            return "PR-" + ((int)error).ToString("d3");
+        }
+
+        private static string NewSerial()
+        {
+            return "PT" + (Process.GetCurrentProcess().Id % 1000).ToString("d3") + Interlocked.Increment(ref _count).ToString("d3");
+        }
+
+        private string NewStore()
+        {
+            return Directory.CreateDirectory(Path.Combine(_run.RunDir, "store-" + Guid.NewGuid().ToString("N"))).FullName;
+        }
+
+        private static string DeviceId(string store)
+        {
+            string xml = File.ReadAllText(Path.Combine(store, "deviceid.xml"));
+            return xml.Substring(10, xml.IndexOf("</") - 10);
+        }
+
+        /// <summary>Once the tray waits for a sign-in from the pipette named <paramref name="name"/> (a state entered
+        /// after trace line <paramref name="from"/>), signs in on it and returns the first new dialog shown whose text
+        /// starts with one of <paramref name="dialogs"/>. (A second sign-in while the tray registers would find its
+        /// worker busy: the pipette's reader waits for it, and the registration's file transfer for the reader.)</summary>
+        private string SignIn(Pipette pipette, string name, int from, params string[] dialogs)
+        {
+            _run.Wait(() => _run.TraceHas(name + " entry IsmProxyUninitialized", from) || _run.TraceHas(name + " entry IsmProxyUnlinked", from),
+                60, name + " waits for no sign-in");
+            int shown = pipette.Dialogs.Count;
+            pipette.Control("event signin");
+            string dialog = null;
+            _run.Wait(() => (dialog = pipette.Dialogs.Skip(shown).FirstOrDefault(d => dialogs.Any(d.StartsWith))) != null, 60,
+                "no dialog after sign-in: " + string.Join(" / ", pipette.Dialogs));
+            return dialog;
+        }
+
+        private string WaitDialog(Pipette pipette, string start, int skip = 0, int seconds = 30)
+        {
+            string dialog = null;
+            _run.Wait(() => (dialog = pipette.Dialogs.Skip(skip).FirstOrDefault(d => d.StartsWith(start))) != null, seconds, "no dialog " + start);
+            return dialog;
+        }
+
+        /// <summary>Waits until the pipette takes live commands: the shadow cleared right after a shadow get that
+        /// found no queued command. The tray subscribes to live commands right after that publish; the broker
+        /// shows no sign of the subscription, so a moment is left for it.</summary>
+        private void WaitOnline(LinkedPipette pipette, int skip)
+        {
+            _run.Wait(() =>
+            {
+                var topics = _run.Published(pipette.DeviceId).Skip(skip).Select(p => p.Item2)
+                    .Where(t => t.Contains("/shadow/") || t.Contains("/command/")).ToList();
+                return topics.Count >= 2 && topics[topics.Count - 1].EndsWith("/shadow/update") && topics[topics.Count - 2].EndsWith("/shadow/get");
+            }, 60, "not online");
+            Thread.Sleep(1000);
+        }
+
+        /// <summary>Signs in on a pipette that waits for it and links a new user with the code shown.</summary>
+        private void Relink(LinkedPipette pipette, int from)
+        {
+            string code = SignIn(pipette.Pipette, pipette.Name, from, "100 ").Split('|').Last();
+            pipette.DeviceId = DeviceId(pipette.Store);
+            int skip = _run.Published(pipette.DeviceId).Count;
+            pipette.PrincipalId = _run.Link(pipette.DeviceId, code);
+            WaitOnline(pipette, skip);
+        }
+
+        /// <summary>The linked pipette the command tests share (registered and linked on first use).</summary>
+        private LinkedPipette Shared
+        {
+            get
+            {
+                if (_run.Shared == null)
+                {
+                    var shared = new LinkedPipette { Serial = NewSerial(), Store = NewStore() };
+                    shared.Name = shared.Serial;
+                    int from = _run.TraceCount;
+                    shared.Pipette = _run.Plug($"--serial {shared.Serial} --store {shared.Store}");
+                    _run.Shared = shared;
+                    Relink(shared, from);
+                }
+                return _run.Shared;
+            }
+        }
+
+        /// <summary>Unplugs the pipette (the cloud sees it offline), runs <paramref name="whileAway"/> and plugs it in
+        /// again with <paramref name="arguments"/>; returns the count of its publishes before it came back.</summary>
+        private int Replug(LinkedPipette pipette, string arguments = "", Action whileAway = null, bool waitOnline = true)
+        {
+            int skip = _run.Published(pipette.DeviceId).Count;
+            _run.Unplug(pipette.Pipette);
+            _run.WaitPublished(pipette.DeviceId, "/status", skip, 30, s => s.Contains("\"0"));
+            whileAway?.Invoke();
+            skip = _run.Published(pipette.DeviceId).Count;
+            pipette.Pipette = _run.Plug($"--serial {pipette.Serial} --store {pipette.Store} {arguments}");
+            if (waitOnline)
+            {
+                WaitOnline(pipette, skip);
+            }
+            return skip;
+        }
+
+        [Fact]
+        public void SignInRegistersThePipetteWritesItsCertificateAndConnectsAndARefusedRegistrationShowsCouldNotConnect()
+        {
+            string serial = NewSerial();
+            string store = NewStore();
+            Pipette first = _run.Plug($"--serial {serial} --store {store}");
+            SignIn(first, serial, 0, "100 Brimerel Fisher Cloud: Linking code:|");
+            _run.Unplug(first);
+            string deviceId = DeviceId(store);
+            var published = _run.Published(deviceId);
+            string cpuId = (string)JObject.Parse(published.First(p => p.Item2.EndsWith("/metadata")).Item3)["metadata"]["serialNumber"];
+            var certificate = new X509Certificate2(File.ReadAllBytes(Path.Combine(store, "device.pfx")), cpuId);
+            Assert.True(certificate.HasPrivateKey);
+            Assert.Equal("CN=" + deviceId, certificate.Subject);
+            Assert.Equal("$aws/things/" + deviceId + "/shadow/update", published[0].Item2);
+            Assert.Contains("\"fwVersion\":\"1.30.0.100\"", published[0].Item3);
+            Assert.Contains(published, p => p.Item2 == "tfc/e1/" + deviceId + "/linkcode/get");
+
+            // The same pipette with its files gone (deviceid.xml, device.pfx): the cloud refuses it a second time.
+            string emptyStore = NewStore();
+            int from = _run.TraceCount;
+            using (Pipette pipette = _run.Plug($"--serial {serial} --store {emptyStore}"))
+            {
+                Assert.Equal("102 Brimerel Fisher Cloud: Could not connect to Brimerel Fisher Cloud.", SignIn(pipette, serial, from, "100 ", "102 "));
+                _run.Unplug(pipette);
+            }
+            Assert.False(File.Exists(Path.Combine(emptyStore, "device.pfx")));
+        }
+
+        [Fact]
+        public void RegisteredPipetteConnectsWithItsCertificatePublishesVersionMetadataAndStatusAndGoesOfflineWhenUnplugged()
+        {
+            LinkedPipette pipette = Shared;
+            int skip = Replug(pipette);
+            var published = _run.Published(pipette.DeviceId);
+            // Unplugged: offline, over USB, user 1.
+            Assert.Equal("{\"status\":\"011\"}", published.Take(skip).Last(p => p.Item2.EndsWith("/status")).Item3);
+            var topics = published.Skip(skip).Select(p => p.Item2.Substring(p.Item2.LastIndexOf('/') + 1)).ToList();
+            Assert.Equal(new[] { "update", "metadata", "status" }, topics.Take(3));
+            Assert.Contains("\"fwVersion\":\"1.30.0.100\"", published[skip].Item3);
+            Assert.Contains("\"principalId\":\"" + pipette.PrincipalId + "\"", published[skip + 1].Item3);
+            Assert.Equal("{\"status\":\"111\"}", published[skip + 2].Item3);
+            Assert.Contains("<< fsys load device.pfx", File.ReadAllText(pipette.Pipette.Log));
+        }
+
+        [Fact]
+        public void LinkingWritesTheUserCertificateAndAcksCancelAcksAnErrorAndAPrincipalOnAnotherSlotAsksToUnlinkIt()
+        {
+            var pipette = new LinkedPipette { Serial = NewSerial(), Store = NewStore() };
+            pipette.Name = pipette.Serial;
+            int from = _run.TraceCount;
+            pipette.Pipette = _run.Plug($"--serial {pipette.Serial} --store {pipette.Store}");
+            try
+            {
+                string code = SignIn(pipette.Pipette, pipette.Name, from, "100 ").Split('|').Last();
+                pipette.DeviceId = DeviceId(pipette.Store);
+                from = _run.TraceCount;
+                pipette.Pipette.Control("answer cancel");
+                Assert.StartsWith("{\"status\":\"ERROR\",\"failureReason\":\"" + Error(ProxyError.CancelledByTheUser) + ": ",
+                    _run.WaitPublished(pipette.DeviceId, "/linkuser/" + code + "/ack"));
+
+                Relink(pipette, from);
+                string userPid = File.ReadAllText(Path.Combine(pipette.Store, "user1", "userpid.xml"));
+                Assert.Equal("<principalId>" + pipette.PrincipalId + "</principalId>", userPid);
+                var user = new X509Certificate2(File.ReadAllBytes(Path.Combine(pipette.Store, "user1", "user.pfx")),
+                    (string)JObject.Parse(_run.WaitPublished(pipette.DeviceId, "/metadata"))["metadata"]["serialNumber"]);
+                Assert.Equal("CN=user-" + pipette.PrincipalId, user.Subject);
+                Assert.Contains(_run.Published(pipette.DeviceId), p => p.Item2.EndsWith("/ack") && p.Item3 == "{\"status\":\"SUCCESS\"}");
+
+                // User 2 signs in on the same pipette and links the same cloud user again.
+                from = _run.TraceCount;
+                Replug(pipette, "", () => File.WriteAllText(Path.Combine(pipette.Store, "curruser.xml"), "<curruser value=\"2\"/>"), false);
+                code = SignIn(pipette.Pipette, pipette.Name, from, "100 ").Split('|').Last();
+                int shown = pipette.Pipette.Dialogs.Count;
+                _run.Link(pipette.DeviceId, code, pipette.PrincipalId);
+                Assert.EndsWith("Please unlink &quot;User 1&quot; before retrying.", WaitDialog(pipette.Pipette, "114 ", shown));
+                Assert.StartsWith("{\"status\":\"ERROR\",\"failureReason\":\"" + Error(ProxyError.PrincipalIdInUse) + ": ",
+                    _run.WaitPublished(pipette.DeviceId, "/linkuser/" + code + "/ack"));
+                Assert.False(File.Exists(Path.Combine(pipette.Store, "user2", "userpid.xml")));
+            }
+            finally
+            {
+                _run.Unplug(pipette.Pipette);
+            }
+        }
+
+        [Fact]
+        public void ProgramIsDownloadedToThePipetteListedUploadedBackAndDeleted()
+        {
+            LinkedPipette pipette = Shared;
+            byte[] program = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?>\n<program><name value=\"Serial dilution\"/><type value=\"pipetting\"/></program>\n");
+            File.WriteAllBytes(Path.Combine(_run.Cloud.Folder, "files", "dilution.e1"), program);
+            int skip = _run.Published(pipette.DeviceId).Count;
+            int shown = pipette.Pipette.Dialogs.Count;
+
+            string id = _run.Command(pipette.DeviceId, "FILE_TRANSFER_TO_E1", new { name = "Serial dilution", secureUrl = "files/dilution.e1" });
+            Assert.Equal("{\"status\":\"SUCCESS\"}", _run.WaitResult(pipette.DeviceId, id, skip).ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal(new[] { "Downloading|Serial dilution", "Downloading|Serial dilution|completed" },
+                pipette.Pipette.Dialogs.Skip(shown).Select(d => d.Substring(d.IndexOf(": ") + 2)));
+            string stored = Directory.GetFiles(Path.Combine(pipette.Store, "PROG")).Single(f => File.ReadAllBytes(f).SequenceEqual(program));
+            string path = "PROG/" + Path.GetFileName(stored);
+
+            id = _run.Command(pipette.DeviceId, "GET_FILE_LIST_FROM_E1");
+            JObject list = _run.WaitResult(pipette.DeviceId, id, skip);
+            Assert.Equal("SUCCESS", (string)list["status"]);
+            Assert.Contains(list["result"]["programs"], p => (string)p["name"] == "Serial dilution" && (string)p["filePath"] == path);
+
+            id = _run.Command(pipette.DeviceId, "FILE_TRANSFER_TO_CLOUD", new { name = "Serial dilution", type = "pipetting", quickUse = "false" });
+            JObject upload = _run.WaitResult(pipette.DeviceId, id, skip);
+            Assert.Equal("SUCCESS", (string)upload["status"]);
+            string asset = (string)upload["result"]["assetId"];
+            Assert.Equal(program, File.ReadAllBytes(Path.Combine(_run.Cloud.Folder, "uploads", asset + "_Serial dilution.e1")));
+            Assert.Contains(_run.Published(pipette.DeviceId), p => p.Item2 == $"tfc/e1/{pipette.DeviceId}/file/uploadcompleted/{pipette.PrincipalId}/{asset}");
+
+            // Firmware newer than 1.28.x.188: the name goes in a delprog file.
+            id = _run.Command(pipette.DeviceId, "DELETE_FILE_ON_E1", new { name = "Serial dilution" });
+            Assert.Equal("SUCCESS", (string)_run.WaitResult(pipette.DeviceId, id, skip)["status"]);
+            Assert.False(File.Exists(stored));
+            Assert.Contains("<< fsys save ramfile/delprog/delprog.xml", File.ReadAllText(pipette.Pipette.Log));
+        }
+
+        [Fact]
+        public void ForbiddenDownloadAndUnknownProgramGiveTheirErrorAcks()
+        {
+            LinkedPipette pipette = Shared;
+            int skip = _run.Published(pipette.DeviceId).Count;
+            string id = _run.Command(pipette.DeviceId, "FILE_TRANSFER_TO_E1", new { name = "Gone", secureUrl = "files/gone.e1" });
+            Assert.Equal(Error(ProxyError.DownloadForbiddenErrorProgramTransfer), (string)_run.WaitResult(pipette.DeviceId, id, skip)["failureReason"]);
+            id = _run.Command(pipette.DeviceId, "FILE_TRANSFER_TO_CLOUD", new { name = "Nowhere", type = "pipetting", quickUse = "false" });
+            Assert.Equal(Error(ProxyError.ProgramNotFound), (string)_run.WaitResult(pipette.DeviceId, id, skip)["failureReason"]);
+        }
+
+        [Fact]
+        public void UnknownCommandIsRefusedItsRepeatGetsTheStoredResultAndSyncRequestRepublishesMetadata()
+        {
+            LinkedPipette pipette = Shared;
+            int skip = _run.Published(pipette.DeviceId).Count;
+            string id = _run.Command(pipette.DeviceId, "CALIBRATE");
+            Assert.Equal(Error(ProxyError.UnsupportedRemoteCommand), (string)_run.WaitResult(pipette.DeviceId, id, skip)["failureReason"]);
+
+            int again = _run.Published(pipette.DeviceId).Count;
+            _run.Command(pipette.DeviceId, "GET_FILE_LIST_FROM_E1", null, id);
+            Assert.Equal(Error(ProxyError.UnsupportedRemoteCommand), (string)_run.WaitResult(pipette.DeviceId, id, again)["failureReason"]);
+
+            int sync = _run.Published(pipette.DeviceId).Count;
+            pipette.Pipette.Control("event syncreq: metadata");
+            Assert.Contains("\"principalId\":\"" + pipette.PrincipalId + "\"", _run.WaitPublished(pipette.DeviceId, "/metadata", sync, 10));
+        }
+    }
+}
