@@ -2393,7 +2393,7 @@ namespace Brimerel.E1.TrayApplication
           PublishUpdateMetadata();
         }
       }
-      else if (e.EventName.Contains("tfc: programs:"))
+      else if (e.EventName.Contains("tfc: programs:") || e.EventName == string.Empty) // a pipette without programs sends an empty list
       {
         ParseProgramsList(e.EventName);
         StateMachineEvents?.Invoke(this, new InstrumentStateMachineEvents.E1ProgramsListEventArgs());

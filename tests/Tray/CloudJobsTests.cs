@@ -37,6 +37,11 @@ namespace Tests.Tray
             return "PR-" + ((int)error).ToString("d3");
         }
 
+        private void Succeeded(JObject result)
+        {
+            Assert.True((string)result["status"] == "SUCCESS", result.ToString() + "\n" + _run.Trace);
+        }
+
         private static string NewSerial()
         {
             return "PT" + (Process.GetCurrentProcess().Id % 1000).ToString("d3") + Interlocked.Increment(ref _count).ToString("d3");
@@ -90,11 +95,20 @@ namespace Tests.Tray
             Thread.Sleep(1000);
         }
 
+        /// <summary>The tray subscribes to the user linked with the code only once the pipette reported the code's dialog
+        /// open (it polls for that every 100 ms); a user typing the code takes longer than the moment left here.</summary>
+        private void WaitLinkUserSubscribed(int from)
+        {
+            _run.Wait(() => _run.TraceHas("dialog:100 open", from), 30, "linking code dialog not open");
+            Thread.Sleep(1000);
+        }
+
         /// <summary>Signs in on a pipette that waits for it and links a new user with the code shown.</summary>
         private void Relink(LinkedPipette pipette, int from)
         {
             string code = SignIn(pipette.Pipette, pipette.Name, from, "100 ").Split('|').Last();
             pipette.DeviceId = DeviceId(pipette.Store);
+            WaitLinkUserSubscribed(from);
             int skip = _run.Published(pipette.DeviceId).Count;
             pipette.PrincipalId = _run.Link(pipette.DeviceId, code);
             WaitOnline(pipette, skip);
@@ -126,6 +140,8 @@ namespace Tests.Tray
             _run.Unplug(pipette.Pipette);
             _run.WaitPublished(pipette.DeviceId, "/status", skip, 30, s => s.Contains("\"0"));
             whileAway?.Invoke();
+            string serialXml = Path.Combine(pipette.Store, "serial.xml");
+            pipette.Name = File.Exists(serialXml) ? File.ReadAllText(serialXml).Split('"')[1] : pipette.Serial;
             skip = _run.Published(pipette.DeviceId).Count;
             pipette.Pipette = _run.Plug($"--serial {pipette.Serial} --store {pipette.Store} {arguments}");
             if (waitOnline)
@@ -209,6 +225,7 @@ namespace Tests.Tray
                 Replug(pipette, "", () => File.WriteAllText(Path.Combine(pipette.Store, "curruser.xml"), "<curruser value=\"2\"/>"), false);
                 code = SignIn(pipette.Pipette, pipette.Name, from, "100 ").Split('|').Last();
                 int shown = pipette.Pipette.Dialogs.Count;
+                WaitLinkUserSubscribed(from);
                 _run.Link(pipette.DeviceId, code, pipette.PrincipalId);
                 Assert.EndsWith("Please unlink &quot;User 1&quot; before retrying.", WaitDialog(pipette.Pipette, "114 ", shown));
                 Assert.StartsWith("{\"status\":\"ERROR\",\"failureReason\":\"" + Error(ProxyError.PrincipalIdInUse) + ": ",
@@ -251,7 +268,7 @@ namespace Tests.Tray
 
             // Firmware newer than 1.28.x.188: the name goes in a delprog file.
             id = _run.Command(pipette.DeviceId, "DELETE_FILE_ON_E1", new { name = "Serial dilution" });
-            Assert.Equal("SUCCESS", (string)_run.WaitResult(pipette.DeviceId, id, skip)["status"]);
+            Succeeded(_run.WaitResult(pipette.DeviceId, id, skip));
             Assert.False(File.Exists(stored));
             Assert.Contains("<< fsys save ramfile/delprog/delprog.xml", File.ReadAllText(pipette.Pipette.Log));
         }
@@ -282,6 +299,91 @@ namespace Tests.Tray
             int sync = _run.Published(pipette.DeviceId).Count;
             pipette.Pipette.Control("event syncreq: metadata");
             Assert.Contains("\"principalId\":\"" + pipette.PrincipalId + "\"", _run.WaitPublished(pipette.DeviceId, "/metadata", sync, 10));
+        }
+    
+
+        [Fact]
+        public void CommandsQueuedWhileThePipetteWasAwayAreRefusedAsOldExceptSerialNumberAndUnlinkThenLiveCommandsAreTaken()
+        {
+            LinkedPipette pipette = Shared;
+            string id = null;
+            int skip = Replug(pipette, "", () => id = _run.Command(pipette.DeviceId, "DELETE_FILE_ON_E1", new { name = "Any" }));
+            Assert.Equal(Error(ProxyError.OldRemoteCommand), (string)_run.WaitResult(pipette.DeviceId, id, skip)["failureReason"]);
+
+            string away = Path.Combine(pipette.Store, "user3", "userpid.xml");
+            skip = Replug(pipette, "", () =>
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(away));
+                File.WriteAllText(away, "<principalId>p-away</principalId>");
+                id = _run.Command(pipette.DeviceId, "unlinkUser", new { principalId = "p-away" });
+            });
+            Succeeded(_run.WaitResult(pipette.DeviceId, id, skip));
+            Assert.False(File.Exists(away));
+
+            skip = Replug(pipette, "", () => id = _run.Command(pipette.DeviceId, "E1_UPDATE_SERIAL_NUM", new { serialNumber = "AB12345" }));
+            Succeeded(_run.WaitResult(pipette.DeviceId, id, skip));
+            Assert.Equal("<serial value=\"AB12345\" />", File.ReadAllText(Path.Combine(pipette.Store, "serial.xml")));
+
+            id = _run.Command(pipette.DeviceId, "GET_FILE_LIST_FROM_E1");
+            Succeeded(_run.WaitResult(pipette.DeviceId, id, skip));
+        }
+
+        [Fact]
+        public void UnlinkingAnotherUserKeepsThePipetteLinkedSerialNumberIsUpdatedOrRefusedAndUnlinkingItsUserUnlinksIt()
+        {
+            LinkedPipette pipette = Shared;
+            string other = Path.Combine(pipette.Store, "user2", "userpid.xml");
+            Replug(pipette, "", () =>
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(other));
+                File.WriteAllText(other, "<principalId>p-other</principalId>");
+            });
+            int skip = _run.Published(pipette.DeviceId).Count;
+            int shown = pipette.Pipette.Dialogs.Count;
+            string id = _run.Command(pipette.DeviceId, "unlinkUser", new { principalId = "p-other" });
+            Succeeded(_run.WaitResult(pipette.DeviceId, id, skip));
+            Assert.Equal("109 Brimerel Fisher Cloud: &quot;User 2&quot; unlinked from the cloud.", pipette.Pipette.Dialogs[shown]);
+            Assert.False(File.Exists(other));
+
+            // Still linked: the next commands run.
+            skip = _run.Published(pipette.DeviceId).Count;
+            id = _run.Command(pipette.DeviceId, "E1_UPDATE_SERIAL_NUM", new { serialNumber = "CD54321" });
+            Succeeded(_run.WaitResult(pipette.DeviceId, id, skip));
+            Assert.Equal("<serial value=\"CD54321\" />", File.ReadAllText(Path.Combine(pipette.Store, "serial.xml")));
+            Assert.Contains("\"secSerialNumber\":\"CD54321\"", _run.WaitPublished(pipette.DeviceId, "/metadata", skip));
+            id = _run.Command(pipette.DeviceId, "E1_UPDATE_SERIAL_NUM", new { serialNumber = "cd54321" });
+            Assert.Equal(Error(ProxyError.InvalidSerialNumber), (string)_run.WaitResult(pipette.DeviceId, id, skip)["failureReason"]);
+            Assert.Equal("<serial value=\"CD54321\" />", File.ReadAllText(Path.Combine(pipette.Store, "serial.xml")));
+
+            int from = _run.TraceCount;
+            skip = _run.Published(pipette.DeviceId).Count;
+            id = _run.Command(pipette.DeviceId, "unlinkUser", new { principalId = pipette.PrincipalId });
+            Succeeded(_run.WaitResult(pipette.DeviceId, id, skip));
+            Assert.Equal("{\"status\":\"011\"}", _run.WaitPublished(pipette.DeviceId, "/status", skip));
+            Assert.False(File.Exists(Path.Combine(pipette.Store, "user1", "userpid.xml")));
+            Relink(pipette, from);
+        }
+
+        [Fact]
+        public void OldFirmwareDeletesAProgramByCommand()
+        {
+            LinkedPipette pipette = Shared;
+            Replug(pipette, "--fw 1.28.0.188.001.005");
+            try
+            {
+                File.WriteAllText(Path.Combine(_run.Cloud.Folder, "files", "old.e1"), "<program><name value=\"Old one\"/></program>");
+                int skip = _run.Published(pipette.DeviceId).Count;
+                string id = _run.Command(pipette.DeviceId, "FILE_TRANSFER_TO_E1", new { name = "Old one", secureUrl = "files/old.e1" });
+                Succeeded(_run.WaitResult(pipette.DeviceId, id, skip));
+                id = _run.Command(pipette.DeviceId, "DELETE_FILE_ON_E1", new { name = "Old one" });
+                Succeeded(_run.WaitResult(pipette.DeviceId, id, skip));
+                Assert.Contains("<< tfc delprog \"Old one\"", File.ReadAllText(pipette.Pipette.Log));
+                Assert.Empty(Directory.GetFiles(Path.Combine(pipette.Store, "PROG")).Where(f => File.ReadAllText(f).Contains("Old one")));
+            }
+            finally
+            {
+                Replug(pipette);
+            }
         }
     }
 }
