@@ -142,7 +142,10 @@ namespace Brimerel.E1.TrayApplication
 
         private void SystemFailureWithConnection(object sender, RestartScheduledEventArgs e)
         {
-            lock (exitLock)
+            // The lock is never released: whoever takes it ends the process. A further request (the
+            // Bluetooth back-off raises one per failed open) returns at once instead of waiting for
+            // it; under Mono, Environment.Exit hangs while other threads wait for the lock.
+            if (Monitor.TryEnter(exitLock))
             {
                 try
                 {
@@ -199,7 +202,11 @@ namespace Brimerel.E1.TrayApplication
             // Settings and About are current.
             this._notifyIcon.ContextMenuStrip.Items.Clear();
             this._notifyIcon.ContextMenuStrip.Renderer = new MenuItemRenderer();
-            this._notifyIcon.ContextMenuStrip.Items.Add(_proxyManager.ToolStripMenuItemInstruments("&Pipettes"));
+            var pipettes = _proxyManager.ToolStripMenuItemInstruments("&Pipettes");
+            // The instrument cards are drawn by the renderer of the drop-down they sit in; Mono's
+            // drop-down does not take its owner's renderer, so it is given it.
+            pipettes.DropDown.Renderer = this._notifyIcon.ContextMenuStrip.Renderer;
+            this._notifyIcon.ContextMenuStrip.Items.Add(pipettes);
             this._notifyIcon.ContextMenuStrip.Items.Add(new ToolStripSeparator());
             this._notifyIcon.ContextMenuStrip.Items.Add(_proxyManager.ToolStripMenuItemWithHandler("&Settings", ShowSettingsItem_Click));
             // Settings and About are disabled while their window is open, so only one of each can

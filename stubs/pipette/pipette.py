@@ -7,6 +7,9 @@ USB:        pipette.py [COM<n>]
 Bluetooth:  pipette.py --bluetooth <ADDRESS> [COM<n>]
     listens on a loopback TCP port written to ./<ADDRESS>.rfcomm, writes ./COM<n>.pnp with a BTHENUM
     id and the paired name in Mono's registry (HKLM ...\\BTHPORT\\Parameters\\Devices\\<address>).
+    "off" on stdin switches it off (the paired port stays, .rfcomm goes), "on" back on.
+--serial <S> sets its serial number (default PS<pid>): two stand-ins with one serial play one
+pipette on two links.
 PegApp:     pipette.py --stdio     (used by stubs/PegApp) the shell over stdin/stdout.
 It keeps a small file store in memory and answers the pipette's shell (SB01FE detection and login,
 rtc, version, bootver, current meas, fsys save/load/del/delcal/delprog, sound load, flashboot,
@@ -239,13 +242,13 @@ class Pipette:
 
     def reboot(self):
         """Restarts: RAM files (ramfile/...) and the login are gone, input during boot is lost.
-        The boot ROM enters service boot when the PC's line runs at 115200 baud."""
+        The boot ROM enters service boot when the PC's line runs at 115200 baud during the boot (1 s)."""
         self.logged_in = False
         self.files = {p: d for p, d in self.files.items() if not p.startswith("ramfile/")}
-        time.sleep(0.3)
-        if self.link.baud() == termios.B115200:
-            return self.service_boot()
-        time.sleep(0.7)
+        for _ in range(20):
+            time.sleep(0.05)
+            if self.link.baud() == termios.B115200:
+                return self.service_boot()
         self.link.drain()
         self.mode = "application"
         m = re.search(rb"<firmware>([^<]*)</firmware>", self.files.get("FW0/version.xml", b""))
@@ -428,6 +431,15 @@ def control(pipette, quit):
             pipette.send("dialog:%s %s" % (pipette.dialog[0], rest))
             if rest in ("ok", "cancel", "close"):
                 pipette.dialog = None
+        elif word in ("off", "on") and pipette.rfcomm:
+            # Bluetooth: a pipette switched off keeps its paired port, but nobody answers on it
+            if word == "on":
+                with open(pipette.rfcomm[0], "w") as f:
+                    f.write(pipette.rfcomm[1])
+            elif os.path.exists(pipette.rfcomm[0]):
+                os.remove(pipette.rfcomm[0])
+                if pipette.link.rfd >= 0:
+                    socket.socket(fileno=os.dup(pipette.link.rfd)).shutdown(socket.SHUT_RDWR)
         elif word == "quit":
             break
     else:
@@ -468,9 +480,8 @@ class Flash(dict):
 
 
 class KeptPipette(Pipette):
-    """Options: --serial <serial> (the factory serial, which its CPU id follows), --store <DIR>
-    (Flash; its curruser.xml <curruser value="n"/> names the signed-in user slot), --fw <version>
-    (the running firmware). On USB a reboot drops it off the bus for 2 s,
+    """Options: --store <DIR> (Flash; its curruser.xml <curruser value="n"/> names the signed-in
+    user slot), --fw <version> (the running firmware). On USB a reboot drops it off the bus for 2 s,
     as a real one re-enumerates. A reboot starts FW0 only when its images are not empty; after
     an update (release.xml, written last) it reports the version as the update package names it:
     <release>.<firmware>.<model>.<model version>."""
@@ -511,7 +522,7 @@ def option(args, name):
 
 def main():
     args = sys.argv[1:]
-    serial = option(args, "--serial") or "PS%06d" % (os.getpid() % 1000000)
+    serial = args[args.index("--serial") + 1] if "--serial" in args else "PS%06d" % (os.getpid() % 1000000)
     if args == ["--stdio"]:
         pipette = Pipette(Link(0, 1), serial)
         pipette.logged_in = True   # PegApp plays the pipette on the PC itself: no login
@@ -546,11 +557,15 @@ def main():
         target = os.ttyname(slave)
         pnp = "USB Serial Device (%s)", "USB\\VID_0ABE&PID_009A\\" + serial
     for name in names:
-        try:
-            os.symlink(target, name) if not address else os.close(os.open(name + ".pnp", os.O_CREAT | os.O_EXCL))
-            break
+        try:   # a port name is taken by its .pnp (a Bluetooth port has no link)
+            os.close(os.open(name + ".pnp", os.O_CREAT | os.O_EXCL))
         except FileExistsError:
             continue
+        try:
+            os.symlink(target, name) if not address else None
+            break
+        except FileExistsError:
+            os.remove(name + ".pnp")
     else:
         sys.exit("pipette: no free port name")
     made += [name + ".pnp"] if address else [name, name + ".pnp"]
@@ -567,6 +582,7 @@ def main():
         with open(key + "/values.xml", "w") as f:
             f.write('<values>\n<value name="Name"\ntype="bytearray">%s</value>\n</values>' % name_bytes)
     pipette = KeptPipette(link, serial, args, None if address else name)
+    pipette.rfcomm = address and (address + ".rfcomm", target)
     threading.Thread(target=control, args=(pipette, quit), daemon=True).start()
     print("ready " + name, flush=True)
     try:
