@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Brimerel.E1.TrayApplication;
+using E1SWUpdater;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -379,6 +380,75 @@ namespace Tests.Tray
                 Succeeded(_run.WaitResult(pipette.DeviceId, id, skip));
                 Assert.Contains("<< tfc delprog \"Old one\"", File.ReadAllText(pipette.Pipette.Log));
                 Assert.Empty(Directory.GetFiles(Path.Combine(pipette.Store, "PROG")).Where(f => File.ReadAllText(f).Contains("Old one")));
+            }
+            finally
+            {
+                Replug(pipette);
+            }
+        }
+    
+        /// <summary>An update package as the maker builds one, with E1Updater's own EncryptFile and AddFileToZip: part
+        /// &lt;id&gt;.e1c per file, encrypted where E1Updater.Files says so. Release 1.31.&lt;programmer&gt;, firmware 1.05,
+        /// model 1 version 7; <paramref name="iram"/> is the size of FW0/iram.bin.</summary>
+        private string Package(string name, int programmer, int iram)
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(_run.RunDir, "package-" + Guid.NewGuid().ToString("N"))).FullName;
+            string package = Path.Combine(_run.Cloud.Folder, "files", name);
+            for (int id = 0; id < (int)E1Updater.FileIds.COUNT_OF; id++)
+            {
+                string plain = Path.Combine(dir, id + ".txt");
+                string part = Path.Combine(dir, id + ".e1c");
+                var fileId = (E1Updater.FileIds)id;
+                File.WriteAllText(plain, fileId == E1Updater.FileIds.RELEASE ? $"<release>\n\t<version value=\"1.31.{programmer}\" />\n</release>\n"
+                    : fileId == E1Updater.FileIds.FW0VERSION ? "<version>\n<firmware>1.05.0</firmware>\n</version>\n"
+                    : fileId == E1Updater.FileIds.MODEL1 ? "<model>\n<version value=\"7\" />\n</model>\n"
+                    : fileId == E1Updater.FileIds.FW0IRAM ? new string('i', iram) : "<" + fileId + "/>\n");
+                if (E1Updater.Files[id].Encrypt)
+                {
+                    E1Updater.EncryptFile(plain, part, E1Updater.AVain);
+                }
+                else
+                {
+                    File.Copy(plain, part);
+                }
+                E1Updater.AddFileToZip(package, part);
+            }
+            return "files/" + name;
+        }
+
+        [Fact]
+        public void FirmwareUpdateWritesThePackageRebootsAndVerifiesTheVersionFailsWhenTheNewOneDoesNotBootAndIsRefusedOverBluetooth()
+        {
+            LinkedPipette pipette = Shared;
+            // Its FW0/iram.bin empty, the pipette boots its old firmware again.
+            int skip = _run.Published(pipette.DeviceId).Count;
+            int shown = pipette.Pipette.Dialogs.Count;
+            string id = _run.Command(pipette.DeviceId, "UPDATE_DEVICE_FIRMWARE", new { version = "1.31.3.105.001.007", downloadUrl = Package("mf-3.bin", 3, 0) });
+            Assert.Equal(Error(ProxyError.VerificationError), (string)_run.WaitResult(pipette.DeviceId, id, skip, 180)["failureReason"]);
+            Assert.Equal("113 Brimerel Fisher Cloud: Failed to update E1-ClipTip to version|1.31.3.105.001.007", pipette.Pipette.Dialogs.Last());
+
+            skip = _run.Published(pipette.DeviceId).Count;
+            shown = pipette.Pipette.Dialogs.Count;
+            id = _run.Command(pipette.DeviceId, "UPDATE_DEVICE_FIRMWARE", new { version = "1.31.2.105.001.007", downloadUrl = Package("mf-2.bin", 2, 5000) });
+            Succeeded(_run.WaitResult(pipette.DeviceId, id, skip, 180));
+            var dialogs = pipette.Pipette.Dialogs.Skip(shown).Select(d => d.Substring(d.IndexOf(": ") + 2)).ToList();
+            Assert.Equal("Updating to|1.31.2.105.001.007||Progress:|Waiting for a turn...", dialogs[0]);
+            Assert.Contains("Updating to|1.31.2.105.001.007||Progress:|5/44", dialogs);
+            Assert.Equal("Rebooting...", dialogs[dialogs.Count - 2]);
+            Assert.Equal("E1-ClipTip successfully updated to version|1.31.2.105.001.007", dialogs.Last());
+            var saved = File.ReadAllLines(pipette.Pipette.Log).Where(l => l.Contains("<< fsys save ") || l.EndsWith("<< reboot"))
+                .Select(l => l.Substring(l.IndexOf("<< ") + 3)).Where(l => !l.Contains("ramfile/dialog")).ToList();
+            Assert.StartsWith("fsys save /release.xml ", saved[saved.IndexOf("reboot") - 1]);
+            Assert.Contains(saved, l => l.Contains("FW0/iram.bin 5000"));
+            Assert.Contains("\"fwVersion\":\"1.31.2.105.001.007\"", _run.WaitPublished(pipette.DeviceId, "/shadow/update", skip, 10, p => p.Contains("fwVersion")));
+
+            // Over Bluetooth an update is refused.
+            Replug(pipette, "--bluetooth 00AB" + (Process.GetCurrentProcess().Id % 100000000).ToString("X8"));
+            try
+            {
+                skip = _run.Published(pipette.DeviceId).Count;
+                id = _run.Command(pipette.DeviceId, "UPDATE_DEVICE_FIRMWARE", new { version = "1.31.2.105.001.007", downloadUrl = "files/mf-2.bin" });
+                Assert.Equal(Error(ProxyError.BluetoothNotAllowed), (string)_run.WaitResult(pipette.DeviceId, id, skip)["failureReason"]);
             }
             finally
             {

@@ -170,9 +170,8 @@ namespace Tests.Tray
             {
                 if (DateTime.UtcNow > end)
                 {
-                    Process.Start("kill", "-QUIT " + _tray.Id).WaitForExit(); Thread.Sleep(3000); // DEBUG
                     string[] trace = Trace.Split('\n');
-                    Assert.True(false, what + "\n" + string.Join("\n", trace.Skip(trace.Length - 400)));
+                    Assert.True(false, what + "\n" + string.Join("\n", trace.Skip(trace.Length - 80)));
                 }
                 Thread.Sleep(250);
             }

@@ -248,7 +248,8 @@ namespace E1SWUpdater
         {
             using (Package zip = System.IO.Packaging.Package.Open(zipFilename, FileMode.OpenOrCreate))
             {
-                string destFilename = ".\\" + Path.GetFileName(fileToAdd);
+                // The bare name: the part is /<name> either way, also where ".\<name>" would stay in the part name
+                string destFilename = Path.GetFileName(fileToAdd);
                 Uri uri = PackUriHelper.CreatePartUri(new Uri(destFilename, UriKind.Relative));
                 if (zip.PartExists(uri))
                 {
