@@ -8,6 +8,7 @@
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
+#include <poll.h>
 #include <stdarg.h>
 #include <sys/ioctl.h>
 #include <sys/stat.h>
@@ -77,9 +78,10 @@ ssize_t read(int fd, void *buf, size_t count)
     struct stat st;
     if (!real_read)
         real_read = (ssize_t (*)(int, void *, size_t))dlsym(RTLD_NEXT, "read");
+    struct pollfd hangup = { fd, POLLIN, 0 };
     ssize_t rc = real_read(fd, buf, count);
     if (rc != 0 || count == 0 || fd < 0 || fd >= 1024 || fstat(fd, &st) != 0 || !S_ISCHR(st.st_mode)
-        || major(st.st_rdev) < 136 || major(st.st_rdev) > 143)
+        || major(st.st_rdev) < 136 || major(st.st_rdev) > 143 || poll(&hangup, 1, 0) != 1 || !(hangup.revents & POLLHUP))
         return rc;
     int seen = closes[fd];
     while (closes[fd] == seen)
