@@ -8,6 +8,7 @@
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
+#include <fcntl.h>
 #include <poll.h>
 #include <stdarg.h>
 #include <sys/ioctl.h>
@@ -55,9 +56,14 @@ int close(int fd)
     if (fstat(fd, &st) != 0 || !S_ISCHR(st.st_mode) || major(st.st_rdev) < 136 || major(st.st_rdev) > 143)
         return real_close(fd);
     /* A pty slave: drop the line after the descriptor is gone, so a read blocked on it ends when
-     * the pipette answers. */
+     * the pipette answers. The number stays taken (by /dev/null): Mono's Close does not wake a read
+     * waiting in poll() on another thread, and were the number given to the next open, that stale
+     * read would take the new connection's bytes. */
     int line = dup(fd);
-    int rc = real_close(fd);
+    int null = open("/dev/null", O_RDWR);
+    int rc = null >= 0 && dup2(null, fd) == fd ? 0 : real_close(fd);
+    if (null >= 0)
+        real_close(null);
     if (line >= 0 && tcgetattr(line, &t) == 0)
     {
         cfsetospeed(&t, B0);
