@@ -4,6 +4,7 @@
 `cloud.py serve [--http-port 8090] [--mqtt-port 8883] [--dir cloud-data]` makes its own CA in --dir (trusted for Mono with `cert-sync --user`), starts mosquitto as the
 MQTT broker (TLS on localhost, client certificates signed by that CA required) and serves over HTTP on localhost:
   POST /device-connect   register a device: mints a certificate + key signed by the CA and a device id
+                         (a serial number already registered is refused)
   GET  /broker-endpoint  the broker's host and port
   GET  /files/<name>     program files and firmware packages placed in <dir>/files (403 for others, as a
                          presigned URL to a missing object)

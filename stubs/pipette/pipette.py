@@ -10,6 +10,8 @@ Bluetooth:  pipette.py --bluetooth <ADDRESS> [COM<n>]
     "off" on stdin switches it off (the paired port stays, .rfcomm goes), "on" back on.
 --serial <S> sets its serial number (default PS<pid>): two stand-ins with one serial play one
 pipette on two links.
+--store <DIR> keeps its files in DIR across runs (plugged in again with the same --serial it is the
+same pipette); --fw <version> sets its running firmware (see KeptPipette).
 PegApp:     pipette.py --stdio     (used by stubs/PegApp) the shell over stdin/stdout.
 It keeps a small file store in memory and answers the pipette's shell (SB01FE detection and login,
 rtc, version, bootver, current meas, fsys save/load/del/delcal/delprog, sound load, flashboot,
