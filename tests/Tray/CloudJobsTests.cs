@@ -61,17 +61,23 @@ namespace Tests.Tray
 
         /// <summary>Once the tray waits for a sign-in from the pipette named <paramref name="name"/> (a state entered
         /// after trace line <paramref name="from"/>), signs in on it and returns the first new dialog shown whose text
-        /// starts with one of <paramref name="dialogs"/>. (A second sign-in while the tray registers would find its
-        /// worker busy: the pipette's reader waits for it, and the registration's file transfer for the reader.)</summary>
+        /// starts with one of <paramref name="dialogs"/>; signs in again, as a user would, when the tray comes back to
+        /// waiting for it without one (its cloud connection took longer than it allows, as under load). Only one
+        /// sign-in at a time: a second one while the tray registers finds its worker busy, the pipette's reader waits
+        /// for it, and the registration's file transfer for the reader.</summary>
         private string SignIn(Pipette pipette, string name, int from, params string[] dialogs)
         {
-            _run.Wait(() => _run.TraceHas(name + " entry IsmProxyUninitialized", from) || _run.TraceHas(name + " entry IsmProxyUnlinked", from),
-                60, name + " waits for no sign-in");
+            Func<int> waiting = () => _run.TraceLines(name + " entry IsmProxyUninitialized", from) + _run.TraceLines(name + " entry IsmProxyUnlinked", from);
             int shown = pipette.Dialogs.Count;
-            pipette.Control("event signin");
             string dialog = null;
-            _run.Wait(() => (dialog = pipette.Dialogs.Skip(shown).FirstOrDefault(d => dialogs.Any(d.StartsWith))) != null, 60,
-                "no dialog after sign-in: " + string.Join(" / ", pipette.Dialogs));
+            for (int attempt = 0; attempt < 3 && dialog == null; attempt++)
+            {
+                _run.Wait(() => waiting() > attempt, 60, name + " waits for no sign-in");
+                pipette.Control("event signin");
+                _run.Wait(() => (dialog = pipette.Dialogs.Skip(shown).FirstOrDefault(d => dialogs.Any(d.StartsWith))) != null || waiting() > attempt + 1,
+                    60, "no dialog after sign-in: " + string.Join(" / ", pipette.Dialogs));
+            }
+            Assert.True(dialog != null, "no dialog after three sign-ins\n" + _run.Trace);
             return dialog;
         }
 

@@ -105,7 +105,13 @@ namespace Tests.Tray
 
         public bool TraceHas(string text, int from = 0)
         {
-            lock (_trace) { return _trace.Skip(from).Any(line => line != null && line.Contains(text)); }
+            return TraceLines(text, from) > 0;
+        }
+
+        /// <summary>How many trace lines from line <paramref name="from"/> on hold <paramref name="text"/>.</summary>
+        public int TraceLines(string text, int from)
+        {
+            lock (_trace) { return _trace.Skip(from).Count(line => line != null && line.Contains(text)); }
         }
 
         /// <summary>Plugs a stand-in pipette into the run folder (stubs/pipette arguments).</summary>
