@@ -25,6 +25,7 @@ namespace Tests.Tray
         private readonly Process _xvfb;
         private readonly Process _tray;
         private readonly List<string> _trace = new List<string>();
+        private readonly List<Pipette> _plugged = new List<Pipette>();
 
         public TrayRunFixture()
         {
@@ -117,7 +118,9 @@ namespace Tests.Tray
         /// <summary>Plugs a stand-in pipette into the run folder (stubs/pipette arguments).</summary>
         public Pipette Plug(string arguments = "")
         {
-            return new Pipette(Path.Combine(Root, "stubs", "pipette", "pipette.py"), RunDir, arguments);
+            var pipette = new Pipette(Path.Combine(Root, "stubs", "pipette", "pipette.py"), RunDir, arguments);
+            _plugged.Add(pipette);
+            return pipette;
         }
 
         /// <summary>Unplugs a pipette and waits until the tray program has let its port go, so a pipette plugged in
@@ -194,7 +197,7 @@ namespace Tests.Tray
 
         public void Dispose()
         {
-            Shared?.Pipette.Dispose();
+            _plugged.ForEach(p => p.Dispose());
             if (!_tray.HasExited)
             {
                 _tray.Kill();
