@@ -25,6 +25,7 @@ namespace Tests.Tray
         private readonly Process _xvfb;
         private readonly Process _tray;
         private readonly List<string> _trace = new List<string>();
+        private readonly List<Pipette> _plugged = new List<Pipette>();
 
         public TrayRunFixture()
         {
@@ -105,13 +106,21 @@ namespace Tests.Tray
 
         public bool TraceHas(string text, int from = 0)
         {
-            lock (_trace) { return _trace.Skip(from).Any(line => line != null && line.Contains(text)); }
+            return TraceLines(text, from) > 0;
+        }
+
+        /// <summary>How many trace lines from line <paramref name="from"/> on hold <paramref name="text"/>.</summary>
+        public int TraceLines(string text, int from)
+        {
+            lock (_trace) { return _trace.Skip(from).Count(line => line != null && line.Contains(text)); }
         }
 
         /// <summary>Plugs a stand-in pipette into the run folder (stubs/pipette arguments).</summary>
         public Pipette Plug(string arguments = "")
         {
-            return new Pipette(Path.Combine(Root, "stubs", "pipette", "pipette.py"), RunDir, arguments);
+            var pipette = new Pipette(Path.Combine(Root, "stubs", "pipette", "pipette.py"), RunDir, arguments);
+            _plugged.Add(pipette);
+            return pipette;
         }
 
         /// <summary>Unplugs a pipette and waits until the tray program has let its port go, so a pipette plugged in
@@ -188,7 +197,7 @@ namespace Tests.Tray
 
         public void Dispose()
         {
-            Shared?.Pipette.Dispose();
+            _plugged.ForEach(p => p.Dispose());
             if (!_tray.HasExited)
             {
                 _tray.Kill();
