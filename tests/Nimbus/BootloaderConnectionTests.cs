@@ -2,6 +2,7 @@ using System.Threading;
 using System.Text;
 using Nimbus;
 using Xunit;
+using static NimbusExample.SrecText;
 using static Tests.Nimbus.NimbusKit;
 
 namespace Tests.Nimbus

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Nimbus;
 using Xunit;
+using static NimbusExample.SrecText;
 using static Tests.Nimbus.NimbusKit;
 
 namespace Tests.Nimbus

@@ -1,7 +1,4 @@
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Text;
 using Nimbus;
 using NimbusExample;
 using Xunit;
@@ -54,29 +51,6 @@ namespace Tests.Nimbus
             var data = new byte[length];
             new System.Random(seed).NextBytes(data);
             return data;
-        }
-
-        /// <summary>S-record text: S1, S2 or S3 data records of 16 bytes and the matching S9, S8 or S7 end record.</summary>
-        public static string Mot(int type, uint address, byte[] data, uint jump)
-        {
-            var text = new StringBuilder();
-            for (int offset = 0; offset < data.Length; offset += 16)
-            {
-                text.AppendLine(Record("S" + type, type + 1, address + (uint)offset, data.Skip(offset).Take(16).ToArray()));
-            }
-            return text.AppendLine(Record("S" + (10 - type), type + 1, jump, new byte[0])).ToString();
-        }
-
-        private static string Record(string type, int addressBytes, uint address, byte[] data)
-        {
-            var bytes = new List<byte> { (byte)(addressBytes + data.Length + 1) };
-            for (int i = addressBytes - 1; i >= 0; i--)
-            {
-                bytes.Add((byte)(address >> (8 * i)));
-            }
-            bytes.AddRange(data);
-            bytes.Add((byte)~bytes.Sum(b => b));
-            return type + string.Concat(bytes.Select(b => b.ToString("X2")));
         }
     }
 }
