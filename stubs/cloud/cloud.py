@@ -32,11 +32,34 @@ def openssl(*args, cwd):
     subprocess.run(['openssl', *args], cwd=cwd, check=True, capture_output=True)
 
 
+def mono_can_use(key):
+    """Whether no private value of the RSA key is a byte shorter than the modulus (d) or half of it (the others).
+    Mono's TLS (btls) gets no key from such a PFX and fails the handshake; a few keys in a hundred are like that."""
+    der = subprocess.run(['openssl', 'rsa', '-in', key, '-outform', 'DER', '-traditional'], check=True,
+                         capture_output=True).stdout
+
+    def item(i):  # where the content of the DER item at i starts and ends
+        n, i = der[i + 1], i + 2
+        if n & 0x80:
+            n, i = int.from_bytes(der[i:i + (n & 0x7f)], 'big'), i + (n & 0x7f)
+        return i, i + n
+
+    i, values = item(0)[0], []
+    while i < len(der):
+        start, i = item(i)
+        values.append((int.from_bytes(der[start:i], 'big').bit_length() + 7) // 8)
+    n, _, d, *crt = values[1:]
+    return d == n and all(v == n // 2 for v in crt)
+
+
 def mint(d, name, ext=None):
     """A key and a certificate for CN=name signed by the CA; returns (cert PEM, key PEM)."""
     base = os.path.join('certs', name)
-    openssl('req', '-newkey', 'rsa:2048', '-nodes', '-subj', '/CN=' + name, '-keyout', base + '.key',
-            '-out', base + '.csr', cwd=d)
+    while True:
+        openssl('req', '-newkey', 'rsa:2048', '-nodes', '-subj', '/CN=' + name, '-keyout', base + '.key',
+                '-out', base + '.csr', cwd=d)
+        if mono_can_use(os.path.join(d, base + '.key')):
+            break
     extra = ['-extfile', ext] if ext else []
     openssl('x509', '-req', '-in', base + '.csr', '-CA', 'ca.crt', '-CAkey', 'ca.key', '-CAcreateserial',
             '-days', '825', '-out', base + '.crt', *extra, cwd=d)
