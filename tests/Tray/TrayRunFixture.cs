@@ -22,7 +22,7 @@ namespace Tests.Tray
     public sealed class TrayRunFixture : IDisposable
     {
         private static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly Process _xvfb;
+        private readonly XvfbFixture _xvfb = new XvfbFixture();
         private readonly Process _tray;
         private readonly List<string> _trace = new List<string>();
         private readonly List<Pipette> _plugged = new List<Pipette>();
@@ -58,16 +58,6 @@ namespace Tests.Tray
             doc.Descendants("userSettings").Remove();
             doc.Save(config);
 
-            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 800x600x24")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            });
-            _xvfb.ErrorDataReceived += (sender, e) => { };
-            _xvfb.BeginErrorReadLine();
-            string display = ":" + _xvfb.StandardOutput.ReadLine().Trim();
-
             var info = new ProcessStartInfo("mono", "BrimerelE1TrayApplication.exe TRACE")
             {
                 UseShellExecute = false,
@@ -77,7 +67,7 @@ namespace Tests.Tray
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(RunDir, "ptyshim.so");
             info.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(RunDir, "tmp")).FullName;
-            info.EnvironmentVariables["DISPLAY"] = display;
+            info.EnvironmentVariables["DISPLAY"] = _xvfb.Display;
             _tray = Process.Start(info);
             _tray.OutputDataReceived += (sender, e) => { lock (_trace) { _trace.Add(e.Data); } };
             _tray.BeginOutputReadLine();
@@ -203,8 +193,7 @@ namespace Tests.Tray
                 _tray.Kill();
             }
             _tray.WaitForExit();
-            _xvfb.Kill();
-            _xvfb.WaitForExit();
+            _xvfb.Dispose();
             Cloud.Dispose();
             Directory.Delete(RunDir, true);
         }

@@ -27,8 +27,11 @@ namespace Tests.Tray
             });
             _xvfb.ErrorDataReceived += (sender, e) => { };
             _xvfb.BeginErrorReadLine();
-            Environment.SetEnvironmentVariable("DISPLAY", ":" + _xvfb.StandardOutput.ReadLine().Trim());
+            Display = ":" + _xvfb.StandardOutput.ReadLine().Trim();
+            Environment.SetEnvironmentVariable("DISPLAY", Display);
         }
+
+        public string Display { get; }
 
         public void Dispose()
         {
