@@ -113,15 +113,15 @@ namespace NimbusExample
                 connection.FlashFirmware(new List<string> { "iram.bin", "eram.bin" }, new NimbusVersion("2.1.0.7", "HwSimu"), false));
             Show("  firmware now", Firmware(connection));
 
-            int bootver = connection is SerialConnection serial ? serial.GetBootloaderVersion() : ((BootloaderConnection)connection).GetBootloaderVersion();
+            Func<int> bootloaderVersion = () => connection is SerialConnection serial ? serial.GetBootloaderVersion() : ((BootloaderConnection)connection).GetBootloaderVersion();
+            int bootver = bootloaderVersion();
             byte[] stage1 = Encoding.ASCII.GetBytes(Mot(3, 0x08000000, Random(300, 8), 0x08000000));
             byte[] stage2 = Encoding.ASCII.GetBytes(Mot(2, 0x010000, Random(200, 9), 0x010000));
             Show("FlashBootloaders(stage1, stage2)", connection.FlashBootloaders(stage1, stage2));
             File.WriteAllBytes("boot1.mot", stage1);
             Show("FlashBootloaders([boot1.mot])", connection.FlashBootloaders(new List<string> { "boot1.mot" }));
             File.Delete("boot1.mot");
-            int after = connection is SerialConnection s ? s.GetBootloaderVersion() : ((BootloaderConnection)connection).GetBootloaderVersion();
-            Show("  boot loader version before / after", bootver + " / " + after);
+            Show("  boot loader version before / after", bootver + " / " + bootloaderVersion());
         }
 
         private static void ServiceBootJobs(DeviceConnection connection)
