@@ -23,10 +23,6 @@ namespace System.Management
                     _properties[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
                 }
             }
-            if (!_properties.ContainsKey("DeviceID") && _properties.ContainsKey("PNPDeviceID"))
-            {
-                _properties["DeviceID"] = _properties["PNPDeviceID"];
-            }
         }
 
         public object this[string propertyName] =>

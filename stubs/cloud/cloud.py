@@ -28,15 +28,14 @@ DEVICE_TOPICS = ['tfc/+/+/linkcode/get', 'tfc/+/+/linkuser/+/ack', 'tfc/+/+/stat
                  '$aws/things/+/shadow/update', '$aws/things/+/shadow/get']
 
 
-def openssl(*args, cwd):
-    subprocess.run(['openssl', *args], cwd=cwd, check=True, capture_output=True)
+def openssl(*args, cwd=None):
+    return subprocess.run(['openssl', *args], cwd=cwd, check=True, capture_output=True).stdout
 
 
 def mono_can_use(key):
     """Whether no private value of the RSA key is a byte shorter than the modulus (d) or half of it (the others).
     Mono's TLS (btls) gets no key from such a PFX and fails the handshake; a few keys in a hundred are like that."""
-    der = subprocess.run(['openssl', 'rsa', '-in', key, '-outform', 'DER', '-traditional'], check=True,
-                         capture_output=True).stdout
+    der = openssl('rsa', '-in', key, '-outform', 'DER', '-traditional')
 
     def item(i):  # where the content of the DER item at i starts and ends
         n, i = der[i + 1], i + 2

@@ -246,7 +246,7 @@ class Pipette:
         """Restarts: RAM files (ramfile/...) and the login are gone, input during boot is lost.
         The boot ROM enters service boot when the PC's line runs at 115200 baud during the boot (1 s)."""
         self.logged_in = False
-        self.files = {p: d for p, d in self.files.items() if not p.startswith("ramfile/")}
+        self.delete("ramfile")
         for _ in range(20):
             time.sleep(0.05)
             if self.link.baud() == termios.B115200:
@@ -365,11 +365,12 @@ class Pipette:
 
     def take(self, folder, size, local):
         """PegApp's fsys save: the PC program reads the local file itself."""
+        local = local.replace("\\", "/")
         try:
-            data = open(local.replace("\\", "/"), "rb").read()
+            data = open(local, "rb").read()
         except OSError:
             data = None
-        path = norm(folder + "/" + os.path.basename(local.replace("\\", "/")))
+        path = norm(folder + "/" + os.path.basename(local))
         if data is None or len(data) != size:
             return self.send("fsys: save: error " + path)
         self.files[path] = data
@@ -491,21 +492,18 @@ class KeptPipette(Pipette):
     def __init__(self, link, serial, args, port):
         super().__init__(link, serial)
         self.port = port
-        if option(args, "--store"):
-            self.files = Flash(option(args, "--store"))
+        store = option(args, "--store")
+        if store:
+            self.files = Flash(store)
             self.curruser = int(field(self.files.get("curruser.xml", b"").decode(), "curruser") or 1)
         self.fw = option(args, "--fw") or self.fw
 
     def reboot(self):
-        files, fw = self.files, self.fw
+        fw = self.fw
         if self.port and self.link.baud() != termios.B115200:
             os.rename(self.port + ".pnp", self.port + ".pnp.off")
             threading.Timer(2, os.rename, (self.port + ".pnp.off", self.port + ".pnp")).start()
         super().reboot()
-        if isinstance(files, Flash):
-            for p in [p for p in files if p.startswith("ramfile/")]:
-                dict.__delitem__(files, p)
-            self.files = files
         if self.mode != "application":
             return
         if not (self.files.get("FW0/iram.bin") and self.files.get("FW0/eram.bin")):
@@ -524,12 +522,12 @@ def option(args, name):
 
 def main():
     args = sys.argv[1:]
-    serial = args[args.index("--serial") + 1] if "--serial" in args else "PS%06d" % (os.getpid() % 1000000)
+    serial = option(args, "--serial") or "PS%06d" % (os.getpid() % 1000000)
     if args == ["--stdio"]:
         pipette = Pipette(Link(0, 1), serial)
         pipette.logged_in = True   # PegApp plays the pipette on the PC itself: no login
         return pipette.run()
-    address = args[args.index("--bluetooth") + 1].upper() if "--bluetooth" in args else None
+    address = (option(args, "--bluetooth") or "").upper() or None
     names = [a for a in args if a.startswith("COM")] or ["COM%d" % n for n in range(3, 256)]
     made = []
 

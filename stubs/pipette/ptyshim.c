@@ -44,16 +44,21 @@ int ioctl(int fd, unsigned long request, ...)
 
 static volatile int closes[1024]; /* closes per descriptor number, for read() below */
 
+static int is_pty_slave(int fd)
+{
+    struct stat st;
+    return fstat(fd, &st) == 0 && S_ISCHR(st.st_mode) && major(st.st_rdev) >= 136 && major(st.st_rdev) <= 143;
+}
+
 int close(int fd)
 {
     static int (*real_close)(int);
-    struct stat st;
     struct termios t;
     if (!real_close)
         real_close = (int (*)(int))dlsym(RTLD_NEXT, "close");
     if (fd >= 0 && fd < 1024)
         closes[fd]++;
-    if (fstat(fd, &st) != 0 || !S_ISCHR(st.st_mode) || major(st.st_rdev) < 136 || major(st.st_rdev) > 143)
+    if (!is_pty_slave(fd))
         return real_close(fd);
     /* A pty slave: drop the line after the descriptor is gone, so a read blocked on it ends when
      * the pipette answers. The number stays taken (by /dev/null): Mono's Close does not wake a read
@@ -81,13 +86,12 @@ int close(int fd)
 ssize_t read(int fd, void *buf, size_t count)
 {
     static ssize_t (*real_read)(int, void *, size_t);
-    struct stat st;
     if (!real_read)
         real_read = (ssize_t (*)(int, void *, size_t))dlsym(RTLD_NEXT, "read");
     struct pollfd hangup = { fd, POLLIN, 0 };
     ssize_t rc = real_read(fd, buf, count);
-    if (rc != 0 || count == 0 || fd < 0 || fd >= 1024 || fstat(fd, &st) != 0 || !S_ISCHR(st.st_mode)
-        || major(st.st_rdev) < 136 || major(st.st_rdev) > 143 || poll(&hangup, 1, 0) != 1 || !(hangup.revents & POLLHUP))
+    if (rc != 0 || count == 0 || fd < 0 || fd >= 1024 || !is_pty_slave(fd) || poll(&hangup, 1, 0) != 1
+        || !(hangup.revents & POLLHUP))
         return rc;
     int seen = closes[fd];
     while (closes[fd] == seen)
