@@ -25,6 +25,7 @@ namespace Tests.CloudWrapper
             {
                 root = Path.GetDirectoryName(root);
             }
+            Root = root;
             Folder = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
             HttpPort = FreePort();
             MqttPort = FreePort();
@@ -40,6 +41,9 @@ namespace Tests.CloudWrapper
                 throw new Exception("stubs/cloud did not start");
             }
         }
+
+        /// <summary>The checkout's root folder.</summary>
+        public string Root { get; }
 
         public string Folder { get; }
 

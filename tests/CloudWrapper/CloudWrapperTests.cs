@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading;
 using Brimerel.E1.CloudWrapper;
 using Xunit;
 

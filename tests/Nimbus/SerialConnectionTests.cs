@@ -18,18 +18,7 @@ namespace Tests.Nimbus
         }
 
         [Fact]
-        public void OpenDetectsApplicationModeAndLogsIn()
-        {
-            using (SerialConnection connection = OpenSerial(_pipette.Port))
-            {
-                Assert.Equal(DeviceConnection.operationModeId.applicationMode, connection.OperationMode);
-                // The shell answers only after the login.
-                Assert.NotNull(Firmware(connection));
-            }
-        }
-
-        [Fact]
-        public void WriteLineReplyGoesToTheCallersParser()
+        public void OpenDetectsApplicationModeLogsInAndWriteLineReplyGoesToTheCallersParser()
         {
             var parsers = new ParserContainer();
             var parser = new FirmwareParser();
@@ -38,6 +27,8 @@ namespace Tests.Nimbus
             using (connection)
             {
                 Assert.Equal(SerialConnection.ConnectionError.NO_ERROR, connection.Open());
+                Assert.Equal(DeviceConnection.operationModeId.applicationMode, connection.OperationMode);
+                // The shell answers only after the login.
                 Assert.True(connection.WriteLine("version"));
                 Assert.True(parser.Done.Wait(3000));
                 Assert.Matches(@"^\d+\.\d+\.\d+\.\d+$", parser.Firmware);

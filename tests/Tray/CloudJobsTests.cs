@@ -110,6 +110,15 @@ namespace Tests.Tray
             Thread.Sleep(1000);
         }
 
+        /// <summary>Plugs in a new pipette with a store of its own.</summary>
+        private LinkedPipette PlugNew()
+        {
+            var pipette = new LinkedPipette { Serial = NewSerial(), Store = NewStore() };
+            pipette.Name = pipette.Serial;
+            pipette.Pipette = _run.Plug($"--serial {pipette.Serial} --store {pipette.Store}");
+            return pipette;
+        }
+
         /// <summary>Signs in on a pipette that waits for it and links a new user with the code shown.</summary>
         private void Relink(LinkedPipette pipette, int from)
         {
@@ -128,10 +137,8 @@ namespace Tests.Tray
             {
                 if (_run.Shared == null)
                 {
-                    var shared = new LinkedPipette { Serial = NewSerial(), Store = NewStore() };
-                    shared.Name = shared.Serial;
                     int from = _run.TraceCount;
-                    shared.Pipette = _run.Plug($"--serial {shared.Serial} --store {shared.Store}");
+                    LinkedPipette shared = PlugNew();
                     _run.Shared = shared;
                     Relink(shared, from);
                 }
@@ -206,10 +213,8 @@ namespace Tests.Tray
         [Fact]
         public void LinkingWritesTheUserCertificateAndAcksCancelAcksAnErrorAndAPrincipalOnAnotherSlotAsksToUnlinkIt()
         {
-            var pipette = new LinkedPipette { Serial = NewSerial(), Store = NewStore() };
-            pipette.Name = pipette.Serial;
             int from = _run.TraceCount;
-            pipette.Pipette = _run.Plug($"--serial {pipette.Serial} --store {pipette.Store}");
+            LinkedPipette pipette = PlugNew();
             try
             {
                 string code = SignIn(pipette.Pipette, pipette.Name, from, "100 ").Split('|').Last();
@@ -449,7 +454,7 @@ namespace Tests.Tray
             Assert.Contains("\"fwVersion\":\"1.31.2.105.001.007\"", _run.WaitPublished(pipette.DeviceId, "/shadow/update", skip, 10, p => p.Contains("fwVersion")));
 
             // Over Bluetooth an update is refused.
-            Replug(pipette, "--bluetooth 00AB" + (Process.GetCurrentProcess().Id % 100000000).ToString("X8"));
+            Replug(pipette, "--bluetooth 00AB" + Process.GetCurrentProcess().Id.ToString("X8"));
             try
             {
                 skip = _run.Published(pipette.DeviceId).Count;

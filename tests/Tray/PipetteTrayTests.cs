@@ -17,13 +17,12 @@ namespace Tests.Tray
     /// </summary>
     public sealed class TrayDisplayFixture : IDisposable
     {
-        private readonly Process _xvfb;
+        private readonly XvfbFixture _xvfb = new XvfbFixture();
         private readonly Process _trayer;
 
         public TrayDisplayFixture()
         {
-            _xvfb = TrayRun.Start("Xvfb", "-displayfd 1 -screen 0 800x600x24", null, null);
-            Display = ":" + _xvfb.StandardOutput.ReadLine().Trim();
+            Display = _xvfb.Display;
             _trayer = TrayRun.Start("trayer", "--edge top --align left", null, Display);
         }
 
@@ -31,11 +30,9 @@ namespace Tests.Tray
 
         public void Dispose()
         {
-            foreach (Process process in new[] { _trayer, _xvfb })
-            {
-                process.Kill();
-                process.WaitForExit();
-            }
+            _trayer.Kill();
+            _trayer.WaitForExit();
+            _xvfb.Dispose();
         }
     }
 

@@ -30,14 +30,9 @@ namespace Tests.Tray
         public TrayRunFixture()
         {
             Cloud = new CloudFixture();
-            string root = BinDir;
-            while (!File.Exists(Path.Combine(root, "BrimerelE1.slnx")))
-            {
-                root = Path.GetDirectoryName(root);
-            }
-            Root = root;
+            Root = Cloud.Root;
             string configuration = Path.GetFileName(BinDir.TrimEnd('/'));
-            string build = Path.Combine(root, "003_BrimerelE1TrayApplication", "src", "bin", configuration);
+            string build = Path.Combine(Root, "003_BrimerelE1TrayApplication", "src", "bin", configuration);
             RunDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tray-run-" + Guid.NewGuid().ToString("N"))).FullName;
             foreach (string file in Directory.GetFiles(build))
             {

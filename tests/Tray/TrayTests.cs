@@ -28,7 +28,6 @@ namespace Tests.Tray
             _xvfb.ErrorDataReceived += (sender, e) => { };
             _xvfb.BeginErrorReadLine();
             Display = ":" + _xvfb.StandardOutput.ReadLine().Trim();
-            Environment.SetEnvironmentVariable("DISPLAY", Display);
         }
 
         public string Display { get; }
@@ -43,6 +42,11 @@ namespace Tests.Tray
     public class TrayTests : IClassFixture<XvfbFixture>
     {
         private static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
+
+        public TrayTests(XvfbFixture xvfb)
+        {
+            Environment.SetEnvironmentVariable("DISPLAY", xvfb.Display);
+        }
 
         /// <summary>Starts an exe of the build under Mono in an empty folder, its output read here.</summary>
         private static Process StartMono(string exe, string args)
