@@ -111,9 +111,13 @@ namespace Nimbus
                                           if (!isDisposed)
                                           {
                                             int actualLength = bltStream.EndRead(ar);
+                                            if (actualLength == 0)
+                                            {
+                                              // The device closed the link: reading ends here.
+                                              Disconnect();
+                                              return;
+                                            }
                                             DataReceivedEventArgs e = new DataReceivedEventArgs();
-                                            // A read of zero bytes still raises the event, with an
-                                            // empty array.
                                             e.received = new byte[actualLength];
                                             Buffer.BlockCopy(serialDataBuffer, 0, e.received, 0, actualLength);
 
@@ -127,7 +131,8 @@ namespace Nimbus
                                         {
                                         }
                                         // Restarts even after an exception, and only stops once
-                                        // isDisposed makes the next call skip BeginRead.
+                                        // isDisposed makes the next call skip BeginRead or the
+                                        // link is closed.
                                         kickoffRead();
                                       }, null);
                 }
@@ -223,13 +228,14 @@ namespace Nimbus
 
     /// <summary>
     /// Blocks the caller for at most 5 seconds; if the write has not finished by then the thread is
-    /// aborted and false is returned.
+    /// aborted and false is returned, as it is when the write throws.
     /// </summary>
     protected override bool StartWriteByteArrayThread(byte[] byteArray)
     {
       // The stream is passed with the data, so the writer uses the stream that exists when the
       // call is made.
-      Object[] argObj1 = { bltStream, byteArray };
+      ThreadResult result = new ThreadResult();
+      Object[] argObj1 = { bltStream, byteArray, result };
 
       Thread sendStr_t = new Thread(WriteByteArrayThread);
       sendStr_t.Start(argObj1);
@@ -239,7 +245,7 @@ namespace Nimbus
         sendStr_t.Abort();
         return false;
       }
-      return true;
+      return result.result == String.Empty;
     }
 
     void WriteByteArrayThread(object args)
@@ -258,8 +264,9 @@ namespace Nimbus
       catch (ThreadAbortException)
       {
       }
-      catch (Exception)
+      catch (Exception e)
       {
+        ((ThreadResult)((Array)args).GetValue(2)).result = e.Message;
       }
     }
 

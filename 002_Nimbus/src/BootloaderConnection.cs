@@ -571,6 +571,10 @@ namespace Nimbus
                     File.Delete(path2);
                 }
             }
+            else
+            {
+                File.Delete(path);
+            }
             return ok;
         }
 
@@ -590,8 +594,8 @@ namespace Nimbus
             foreach(String bootloader in bootloaderFiles)
             {
                 Srec srec = new Srec(bootloader);
-                string renamedFileName = bootloader.Replace(
-                                                    ".mot", ".bmot");
+                string renamedFileName = Path.ChangeExtension(
+                                                    bootloader, ".bmot");
                 // Each image is saved as a .bmot copy for the transfer and deleted once it has
                 // been sent. A copy is left in place when sending fails.
                 srec.SaveBinarySrecToFile(renamedFileName);
@@ -706,14 +710,15 @@ namespace Nimbus
                 TextOutputMethod(@"<= Boot_id");
                 Byte[] boot = {Convert.ToByte('A')}; 
 
+                // The same event is reused for each step, reset so that each wait takes the
+                // device's reply to what was sent.
+                start.Reset();
                 transferOk = Write(boot);
             }
 
             if (transferOk)
             {
                 TextOutputMethod(@"=> 'A'");
-                // The same event is reused for each step. It is never reset, so once it is set
-                // these later waits return at once.
                 transferOk = start.WaitOne(100);
             }
             this.Parsers.RemoveParser(bootModeCharacterWaiter);
@@ -724,6 +729,7 @@ namespace Nimbus
                 // After 'A' is echoed, sending 'U3' must be answered with 'R' within 100 ms, or
                 // the handshake counts as failed.
                 List<byte> expectedResult = new List<byte> { Convert.ToByte('R') };
+                start.Reset();
                 ByteStreamWaiter firmwareLoadByteWaiter = new ByteStreamWaiter(expectedResult, start);
                 this.Parsers.AddParser(firmwareLoadByteWaiter);
                 Byte[] boot = {Convert.ToByte('U'), Convert.ToByte('3')}; 
@@ -832,7 +838,7 @@ namespace Nimbus
                     while (byteCount > 0)
                     {
                         byte[] receivebytes = new byte[byteCount];
-                        port.Read(receivebytes, 0, byteCount);
+                        Array.Resize(ref receivebytes, port.Read(receivebytes, 0, byteCount));
                         dataInQueue.Enqueue(receivebytes);
                         byteCount = port.BytesToRead;
                     }

@@ -27,11 +27,11 @@ namespace Nimbus
 			if(character == waitedBytes[matchIndex])
 			{
 				matchIndex++;
-				// matchIndex is not reset after a full match, so the next byte indexes past the
-				// end of the list.
+				// After a full match the next byte starts a new match.
 				if (matchIndex == waitedBytes.Count)
 				{
 					trigger.Set();
+					matchIndex = 0;
 				}
 				return false;
 			}

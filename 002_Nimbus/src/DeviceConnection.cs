@@ -280,7 +280,7 @@ namespace Nimbus
     {
       if (TextOutputMethod != null)
       {
-        TextOutputMethod(byteArray + System.Environment.NewLine);
+        TextOutputMethod(BitConverter.ToString(byteArray) + System.Environment.NewLine);
       }
       return false;
     }

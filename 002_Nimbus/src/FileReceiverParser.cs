@@ -30,10 +30,11 @@ namespace Nimbus
 			else
 			{
 				srecParser.AppendSrecord(contents);
-				// A jump address marks the end record, so the transfer counts as complete.
+				// A jump address marks the end record, so the transfer is complete, and good when
+				// the addresses have no gap.
 				if(srecParser.JumpAddress!=null && srecParser.JumpAddress.HasValue)
 				{
-					this.ReceivingIsOk = true;
+					this.ReceivingIsOk = srecParser.IsContinuous;
 					this.trigger.Set();
 				}
 				// A gap in addresses ends the transfer as failed, even after the success check

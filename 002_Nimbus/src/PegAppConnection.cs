@@ -146,11 +146,12 @@ namespace Nimbus
         protected override void Dispose(Boolean disposing)
         {
             // Runs once. Nulling the pipes tells the reader thread to stop after its current Read.
+            // A pipe is null when the constructor failed before making it.
             if (!isDisposed)
             {
-                remotePipe.Dispose();
+                remotePipe?.Dispose();
                 remotePipe = null;
-                serialInPipe.Dispose();
+                serialInPipe?.Dispose();
                 serialInPipe = null;
             }
             isDisposed = true;
@@ -161,19 +162,19 @@ namespace Nimbus
         /// </summary>
         private void SerialInputThreadFunc()
         {
-            // A 255-byte buffer; longer frames are cut to 255 bytes on read.
+            // A 255-byte buffer, made larger for a longer frame.
             Byte[] tempArray = new Byte[255];
             while (true)
             {
                 try
                 {
-                    serialInPipe.Read(tempArray, 0, 4);
+                    int count = ReadFromPipe(tempArray, 4);
                     // Set to null by Dispose, which can run during a blocking Read.
                     if (serialInPipe == null)
                         break;
-                    int len = BitConverter.ToInt32(tempArray, 0);
+                    int len = count < 4 ? 0 : BitConverter.ToInt32(tempArray, 0);
 
-                    // Length zero is the helper's sign that it has closed.
+                    // Length zero, or the end of the pipe, is the helper's sign that it has closed.
                     if (len == 0)
                     {
                         TextOutputMethod("PegApp.exe closed" + Environment.NewLine);
@@ -181,12 +182,13 @@ namespace Nimbus
                         break;
                     }
 
-                    serialInPipe.Read(tempArray, 0, Math.Min(len, tempArray.Length));
+                    if (len > tempArray.Length)
+                        tempArray = new Byte[len];
+                    count = ReadFromPipe(tempArray, len);
                     if (serialInPipe == null)
                         break;
-                    // Loops to len, not to the bytes actually read, so more than 255 bytes indexes
-                    // past the buffer and throws into the catch below.
-                    for (int i = 0; i < len; ++i)
+                    // A frame cut short by the end of the pipe is parsed as far as it came.
+                    for (int i = 0; i < count; ++i)
                     {
                         // A byte refused by the parser ends the connection.
                         if (!ParseByte(tempArray[i]))
@@ -204,6 +206,21 @@ namespace Nimbus
                     break;
                 }
             }
+        }
+
+        /// <summary>
+        /// Reads count bytes from the helper into buffer; fewer only when the pipe has ended.
+        /// </summary>
+        private int ReadFromPipe(Byte[] buffer, int count)
+        {
+            int total = 0;
+            int read = 1;
+            while (total < count && read > 0)
+            {
+                read = serialInPipe.Read(buffer, total, count - total);
+                total += read;
+            }
+            return total;
         }
 
         /// <summary>

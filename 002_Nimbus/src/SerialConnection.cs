@@ -19,7 +19,7 @@ using System.Linq;
 namespace Nimbus
 {
   /// <summary>
-  /// Serial implementation of DeviceConnection. Writes run on short-lived threads with a 5 s join,
+  /// Serial implementation of DeviceConnection. Writes run on short-lived threads with a timed join,
   /// reads cycle through BeginRead callbacks into dataInQueue, and one parser thread drains that
   /// queue byte by byte.
   /// </summary>
@@ -371,7 +371,7 @@ namespace Nimbus
 
       while (sRecContent.Count > 0)
       {
-        // Each chunk is at most 0x40000 bytes (256 KiB), and each Write has its own 5 s limit. A
+        // Each chunk is at most 0x40000 bytes (256 KiB), and each Write has its own time limit. A
         // failed chunk returns without sending the end-of-block marker.
         int kilo = Math.Min(sRecContent.Count, 0x00040000);
         byte[] chunk = sRecContent.GetRange(0, kilo).ToArray();
@@ -451,13 +451,13 @@ namespace Nimbus
           // caller.
           doneEvent.WaitOne();
         }
-        else
+        else if (!doneEvent.WaitOne(timeout))
         {
-          doneEvent.WaitOne(timeout);
+          // A timed-out transfer fails and leaves the local file as it was.
+          this.Parsers.RemoveParser(receiverParser);
+          return false;
         }
 
-        // The wait result is not checked; a timed-out transfer still saves whatever srec holds and
-        // then returns ReceivingIsOk.
         if (!this.Parsers.RemoveParser(receiverParser))
         {
           return false;
@@ -620,8 +620,8 @@ namespace Nimbus
 
     public override bool Write(string s)
     {
-      // A write that does not finish within 5 s disconnects the whole connection, not only the
-      // failed call.
+      // A write that fails or does not finish within 5 s disconnects the whole connection, not
+      // only the failed call.
       if (!StartWriteStringThread(s))
       {
         // Write failed, close connection.
@@ -638,7 +638,8 @@ namespace Nimbus
     /// <param name="s">string to send</param>
     protected virtual bool StartWriteStringThread(string s)
     {
-      object[] threadArgs = { port, s };
+      ThreadResult result = new ThreadResult();
+      object[] threadArgs = { port, s, result };
       Thread writerThread = new Thread(this.WriteStringThread);
       writerThread.Start(threadArgs);
       // Thread.Abort works on .NET Framework 4.6.2; it is not supported on .NET Core and later, so
@@ -648,7 +649,8 @@ namespace Nimbus
         writerThread.Abort();
         return false;
       }
-      return true;
+      // A write that threw has failed.
+      return result.result == String.Empty;
     }
 
     /// <summary>
@@ -663,8 +665,8 @@ namespace Nimbus
         SerialPort port = (SerialPort)array.GetValue(0);
         string s = (string)array.GetValue(1);
 
-        // A writer that finishes after disposal skips the write, and exceptions from a closed port
-        // are swallowed, so Start reports success as long as the join is in time.
+        // A writer that finishes after disposal skips the write; an exception from the port is
+        // handed back as the result, so Start reports the write as failed.
         if (!isDisposed)
         {
           port.Write(s);
@@ -674,9 +676,10 @@ namespace Nimbus
       {
         // Nothing todo, thread is aborted
       }
-      catch (Exception)
+      catch (Exception e)
       {
-        // Port may be disposed, nothing todo.
+        // Port may be disposed or broken: the write failed.
+        ((ThreadResult)((Array)args).GetValue(2)).result = e.Message;
       }
     }
 
@@ -702,17 +705,25 @@ namespace Nimbus
     /// <param name="byteArray">byte array containing data to send</param>
     protected virtual bool StartWriteByteArrayThread(byte[] byteArray)
     {
-      object[] threadArgs = { port, byteArray };
+      ThreadResult result = new ThreadResult();
+      object[] threadArgs = { port, byteArray, result };
+      // 5 s plus the time the array takes at the port's rate, with 10 bits per byte: at 460800
+      // baud a 256 KiB chunk takes about 5.7 s. The port's own write timeout gets the same time.
+      double seconds = 5;
+      if (port != null)
+      {
+        seconds += byteArray.Length * 10.0 / port.BaudRate;
+        port.WriteTimeout = (int)(seconds * 1000);
+      }
       Thread writerThread = new Thread(this.WriteByteArrayThread);
       writerThread.Start(threadArgs);
-      // The 5 s limit also applies to large arrays. At 460800 baud, with 10 bits per byte, 256 KiB
-      // takes about 5.7 s, so a chunk that size can time out.
-      if (!writerThread.Join(TimeSpan.FromSeconds(5)))
+      if (!writerThread.Join(TimeSpan.FromSeconds(seconds)))
       {
         writerThread.Abort();
         return false;
       }
-      return true;
+      // A write that threw has failed.
+      return result.result == String.Empty;
     }
 
     /// <summary>
@@ -736,9 +747,10 @@ namespace Nimbus
       {
         // Nothing todo, thread is aborted
       }
-      catch (Exception)
+      catch (Exception e)
       {
-        // Port may be disposed, nothing todo.
+        // Port may be disposed or broken: the write failed.
+        ((ThreadResult)((Array)args).GetValue(2)).result = e.Message;
       }
     }
 
@@ -810,6 +822,10 @@ namespace Nimbus
           File.Delete(ERAMloaderTmp);
         }
       }
+      else
+      {
+        File.Delete(IRAMloaderTmp);
+      }
 
       return loadIsOk;
     }
@@ -830,9 +846,8 @@ namespace Nimbus
       foreach (string file in bootloaderFiles)
       {
         Srec bootimage = new Srec(file);
-        // The replace only works for ".mot" files; for any other name strippedfile equals file, so
-        // the source is overwritten and then deleted.
-        string strippedfile = file.Replace(".mot",".bmot");
+        // The binary copy goes beside the source under the extension .bmot.
+        string strippedfile = Path.ChangeExtension(file, ".bmot");
         bootimage.SaveBinarySrecToFile(strippedfile);
         if (!this.FileToDevice(strippedfile, "BOOT"))
         {
@@ -978,14 +993,14 @@ namespace Nimbus
       {
         TextOutputMethod("<= Boot_id");
         byte[] code = {0x41}; // 'A'
+        // Reset so that the next wait takes the boot ID sent in reply to 'A'.
+        doneEvent.Reset();
         retOk = this.Write(code);
       }
 
       if (retOk)
       {
         TextOutputMethod("=> 'A'");
-        // The event is not reset, so once it has been set by the first wait this wait returns true
-        // at once.
         retOk = doneEvent.WaitOne(100);
       }
 
@@ -995,8 +1010,8 @@ namespace Nimbus
       {
         TextOutputMethod("<= Boot_id");
         byte[] s3 = { 0x55, 0x33 }; // 'U3'
-        // The same already-set event is reused, so this 100 ms wait also succeeds without an 'R'
-        // arriving.
+        // The event is reused, reset so that only the 'R' sets it.
+        doneEvent.Reset();
         ByteStreamWaiter bytestreamwaiter = new ByteStreamWaiter(new List<byte>(new byte[] {0x52}), doneEvent);
         this.Parsers.AddParser(bytestreamwaiter);
         retOk = this.Write(s3);

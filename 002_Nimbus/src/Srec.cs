@@ -22,8 +22,8 @@ namespace Nimbus
         public Srec()
         {
             contents = new List<MemoryArea>();
-            // RowLength and JumpAddress forward to static members of MemoryArea, so these
-            // assignments reset settings shared by every Srec instance.
+            // RowLength and JumpAddress belong to this object; MemoryArea's static members get
+            // them only while records are built.
             RowLength = 40;
             JumpAddress = null;
         }
@@ -103,11 +103,11 @@ namespace Nimbus
         {
             get
             {
-                return MemoryArea.JumpAddress;
+                return jumpAddress;
             }
             set
             {
-                MemoryArea.JumpAddress = value;
+                jumpAddress = value;
             }
         }
 
@@ -122,14 +122,14 @@ namespace Nimbus
         {
             get
             {
-                return MemoryArea.RowLength;
+                return rowLength;
             }
             set
             {
                 // Values outside 12..514 are ignored silently and the previous row length stays in
                 // effect.
                 if (value >= 12 && value <= 514)
-                    MemoryArea.RowLength = value;
+                    rowLength = value;
             }
         }
 
@@ -141,6 +141,7 @@ namespace Nimbus
             get
             {
                 List<byte> ls = new List<byte>();
+                MemoryArea.RowLength = rowLength;
                 foreach (MemoryArea ma in contents)
                     foreach (List<byte> row in ma.ToSrecByteArrays())
                         ls.AddRange(row);
@@ -155,6 +156,7 @@ namespace Nimbus
         {
             get
             {
+                MemoryArea.JumpAddress = jumpAddress;
                 if (contents.Count > 0)
                     return MemoryArea.GetEndOfBlockRecord();
                 else
@@ -387,6 +389,8 @@ namespace Nimbus
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
+            MemoryArea.RowLength = rowLength;
+            MemoryArea.JumpAddress = jumpAddress;
             foreach (MemoryArea ma in contents)
                 sb.Append(ma.ToString());
             // A single end record closes the text, and only when there is data, which matches
@@ -403,6 +407,12 @@ namespace Nimbus
         /// Each contiguous memory area is referenced by address and holds its contents in a list.
         /// </summary>
         private List<MemoryArea> contents;
+
+        /// <summary>
+        /// The jump address and row length of this object.
+        /// </summary>
+        private uint? jumpAddress;
+        private int rowLength;
 
         #endregion
 

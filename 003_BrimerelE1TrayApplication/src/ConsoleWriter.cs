@@ -36,9 +36,9 @@ namespace Brimerel.E1.TrayApplication
         {
             if (_running)
             {
-                // DateTime.UtcNow is read twice, so the millisecond part can come from a later
-                // instant than the seconds.
-                blockingCollection.Add(DateTime.UtcNow.ToString(CultureInfo.InvariantCulture) + "." + DateTime.UtcNow.Millisecond.ToString("D3") + " : " + value);
+                // One reading of the clock gives both the seconds and the milliseconds.
+                DateTime now = DateTime.UtcNow;
+                blockingCollection.Add(now.ToString(CultureInfo.InvariantCulture) + "." + now.Millisecond.ToString("D3") + " : " + value);
             }
         }
     }

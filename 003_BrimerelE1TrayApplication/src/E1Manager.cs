@@ -133,19 +133,24 @@ namespace Brimerel.E1.TrayApplication
         /// first id handed out is 801.
         /// </summary>
         private static int runningDialogId = 800;
+        private static readonly object runningDialogIdLock = new object();
         /// <summary>
-        /// Each read advances the counter, so read it once per dialog.
+        /// Each read advances the counter, so read it once per dialog. Managers on several ports
+        /// take turns with it.
         /// </summary>
         private int RunningDialogId
         {
             get
             {
-                runningDialogId++;
-                if (runningDialogId > 899)
+                lock (runningDialogIdLock)
                 {
-                    runningDialogId = 800;
+                    runningDialogId++;
+                    if (runningDialogId > 899)
+                    {
+                        runningDialogId = 800;
+                    }
+                    return runningDialogId;
                 }
-                return runningDialogId;
             }
         }
 
@@ -265,9 +270,8 @@ namespace Brimerel.E1.TrayApplication
                 else
                 {
                     string deleteFile = GetDeleteFile();
-                    // The name is inserted without XML escaping, so a quote in the name changes
-                    // the markup.
-                    File.WriteAllText(deleteFile, "<name value=\"" + name + "\"/>");
+                    // The name is escaped for XML, so a quote or ampersand in it stays in the value.
+                    File.WriteAllText(deleteFile, "<name value=\"" + System.Security.SecurityElement.Escape(name) + "\"/>");
                     return WriteFileToPathAndDeleteFile(deleteFile, "ramfile/delprog");
                 }
             }
@@ -618,7 +622,10 @@ namespace Brimerel.E1.TrayApplication
                     // missing the parse fails or throws, and the value stays -1.
                     var valueStart = text.IndexOf(':') + 1;
                     text.IndexOf(' ');
-                    int.TryParse(text.Substring(valueStart, text.IndexOf(' ') - valueStart), out dialogValue);
+                    if (!int.TryParse(text.Substring(valueStart, text.IndexOf(' ') - valueStart), out dialogValue))
+                    {
+                        dialogValue = -1;
+                    }
                 }
                 catch (Exception) { }
 

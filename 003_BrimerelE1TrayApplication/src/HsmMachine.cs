@@ -122,8 +122,9 @@ namespace Brimerel.E1.TrayApplication
             }
             else
             {
-                // Nothing recorded yet, so enter normally through the initial pointers.
-                Sm_NewState(newState, external, doInitial: true);
+                // Nothing recorded yet, so descend from the state just entered through the initial
+                // pointers, without leaving and entering it again.
+                Sm_NewState(newState, external: false, doInitial: true);
             }
         }
 

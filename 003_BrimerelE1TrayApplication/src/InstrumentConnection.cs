@@ -164,6 +164,14 @@ namespace Brimerel.E1.TrayApplication
       {
         if (_token.IsCancellationRequested)
         {
+          // A cancelled connection takes no more events.
+          _e1Manager.TfcCommandReplyOrEventReceived -= _e1Manager_TfcCommandReplyOrEventReceived;
+          if (pm != null)
+          {
+            pm.DeviceDisconnected -= _proxyManager_DeviceDisconnected;
+            pm.DeviceReconnected -= _proxyManager_DeviceReconnected;
+            pm.DeviceLost -= _proxyManager_DeviceLost;
+          }
           _token.ThrowIfCancellationRequested();
         }
         Thread.Sleep(500);

@@ -136,49 +136,56 @@ namespace Brimerel.E1.TrayApplication
             {
                 _isPolling = true;
 
-                var foundDevices = new ConcurrentDictionary<string, InstrumentConnection>();
+                try
+                {
+                    var foundDevices = new ConcurrentDictionary<string, InstrumentConnection>();
 
-                // find PID idents available
-                Parallel.ForEach(_availableInstrumentsTypes.Keys, (pid) =>
-                {
-                    // try enumerating via wmi
-                    var discoveredInstruments = GetInstrumentInfo(pid);
-                    // TryAdd keeps the first connection seen for an Id, so a port reported twice
-                    // is counted once.
-                    discoveredInstruments.ForEach(s => foundDevices.TryAdd(s.Id, s));
-                });
+                    // find PID idents available
+                    Parallel.ForEach(_availableInstrumentsTypes.Keys, (pid) =>
+                    {
+                        // try enumerating via wmi
+                        var discoveredInstruments = GetInstrumentInfo(pid);
+                        // TryAdd keeps the first connection seen for an Id, so a port reported twice
+                        // is counted once.
+                        discoveredInstruments.ForEach(s => foundDevices.TryAdd(s.Id, s));
+                    });
 
-                // find new devices
-                var knownDevices = _foundInstruments.Select(i => i.Value.Id);
-                // Ids here are port names such as COM5, as returned by ParseData, and key both
-                // dictionaries.
-                var wmiIds = foundDevices.Keys;
-                var added = wmiIds.Except(knownDevices).ToList();
-                var removed = knownDevices.Except(wmiIds).ToList();
+                    // find new devices
+                    var knownDevices = _foundInstruments.Select(i => i.Value.Id);
+                    // Ids here are port names such as COM5, as returned by ParseData, and key both
+                    // dictionaries.
+                    var wmiIds = foundDevices.Keys;
+                    var added = wmiIds.Except(knownDevices).ToList();
+                    var removed = knownDevices.Except(wmiIds).ToList();
 
-                // Every known device still present counts as reconnected, so ReconnectedInstrument
-                // fires on every poll for each of them, not only after a loss.
-                var reconnected = knownDevices.Except(removed).ToList();
-                // Lost devices stay in _foundInstruments; only DeviceLostForGood removes them, so
-                // a device that returns on the same port is reported as reconnected rather than
-                // new.
-                removed.ToList().ForEach(id =>
+                    // Every known device still present counts as reconnected, so ReconnectedInstrument
+                    // fires on every poll for each of them, not only after a loss.
+                    var reconnected = knownDevices.Except(removed).ToList();
+                    // Lost devices stay in _foundInstruments; only DeviceLostForGood removes them, so
+                    // a device that returns on the same port is reported as reconnected rather than
+                    // new.
+                    removed.ToList().ForEach(id =>
+                    {
+                        var instrument = _foundInstruments[id];
+                        LostInstrument?.Invoke(this, instrument.Id);
+                    });
+                    added.ToList().ForEach(id =>
+                    {
+                        var intrument = foundDevices[id];
+                        _foundInstruments.Add(id, intrument);
+                        NewInstrument?.Invoke(this, intrument);
+                    });
+                    reconnected.ToList().ForEach(id =>
+                    {
+                        var instrument = _foundInstruments[id];
+                        ReconnectedInstrument?.Invoke(this, instrument.Id);
+                    });
+                }
+                finally
                 {
-                    var instrument = _foundInstruments[id];
-                    LostInstrument?.Invoke(this, instrument.Id);
-                });
-                added.ToList().ForEach(id =>
-                {
-                    var intrument = foundDevices[id];
-                    _foundInstruments.Add(id, intrument);
-                    NewInstrument?.Invoke(this, intrument);
-                });
-                reconnected.ToList().ForEach(id =>
-                {
-                    var instrument = _foundInstruments[id];
-                    ReconnectedInstrument?.Invoke(this, instrument.Id);
-                });
-                _isPolling = false;
+                    // Also after an exception, or no later poll would run.
+                    _isPolling = false;
+                }
             }
         }
 

@@ -245,13 +245,19 @@ namespace Brimerel.E1.TrayApplication
                                   $"Serial number: {sn}" + Environment.NewLine +
                                   $"Connection: {connection}" + Environment.NewLine +
                                   $"SW version: {fw}";
-                    e.Graphics.DrawString(message, e.TextFont,
-                        new SolidBrush(e.Item.ForeColor),
-                        new PointF(e.TextRectangle.X, e.TextRectangle.Y + 7));
-                    e.Graphics.DrawString(cloudFlag,
-                        a.ConnectedToCloud ? new Font(e.TextFont, FontStyle.Bold) : e.TextFont,
-                        a.ConnectedToCloud ? connectedBrush : new SolidBrush(e.TextColor),
-                        new PointF(e.TextRectangle.X, e.TextRectangle.Bottom - (2 * e.TextFont.Height) + 13));
+                    // The brushes and the font made for one drawing are released after it.
+                    using (var itemBrush = new SolidBrush(e.Item.ForeColor))
+                    using (var textBrush = new SolidBrush(e.TextColor))
+                    using (var boldFont = new Font(e.TextFont, FontStyle.Bold))
+                    {
+                        e.Graphics.DrawString(message, e.TextFont,
+                            itemBrush,
+                            new PointF(e.TextRectangle.X, e.TextRectangle.Y + 7));
+                        e.Graphics.DrawString(cloudFlag,
+                            a.ConnectedToCloud ? boldFont : e.TextFont,
+                            a.ConnectedToCloud ? connectedBrush : textBrush,
+                            new PointF(e.TextRectangle.X, e.TextRectangle.Bottom - (2 * e.TextFont.Height) + 13));
+                    }
                 }
                 else
                 {

@@ -345,6 +345,8 @@ namespace Brimerel.E1.TrayApplication
                     // Unhook events
                     connectionToRemove.DeviceConnectedToProxy -= Connection_DeviceConnectedToProxy;
                     connectionToRemove.DeviceDisconnectedFromProxy -= Connection_DeviceDisconnectedFromProxy;
+                    connectionToRemove.DeviceReconnectingFailure -= Connection_DeviceReconnectingFailure;
+                    connectionToRemove.MqttManagerInitializationFailed -= Connection_MqttManagerInitializationFailed;
 
                     try
                     {

@@ -23,18 +23,19 @@ namespace Brimerel.E1.TrayApplication
         private object infoLock = new object();
 
         /// <summary>
-        /// Branch order matters: a line holding "event: " is taken as an event even if it also
-        /// holds "pong", "metadata" or "programs".
+        /// Event, metadata and programs lines are told by their prefixes, so a name in them that
+        /// holds "pong", "metadata" or "event: " does not misroute them.
         /// </summary>
         public override bool ParseCommand(string contents)
         {
             // Check if it is an event
-            if (contents.StartsWith(_eventString) &&
-                contents.Contains("event: "))
+            if (contents.StartsWith(_eventString + " event: "))
             {
                 return ParseEvent(contents);
             }
             else if (contents.StartsWith(_eventString) &&
+                !contents.StartsWith(_eventString + " metadata: ") &&
+                !contents.StartsWith(_eventString + " programs: ") &&
                 contents.Contains("pong"))
             {
                 lock (infoLock)
@@ -43,8 +44,7 @@ namespace Brimerel.E1.TrayApplication
                 }
                 return true;
             }
-            else if (contents.StartsWith(_eventString) &&
-                contents.Contains("metadata"))
+            else if (contents.StartsWith(_eventString + " metadata: "))
             {
                 // Metadata arrives as several lines between a begin and an end marker; the
                 // callback fires only once, on the end line, with all lines gathered.
@@ -54,8 +54,7 @@ namespace Brimerel.E1.TrayApplication
                     return true;
                 }
             }
-            else if (contents.StartsWith(_eventString) &&
-                contents.Contains("programs"))
+            else if (contents.StartsWith(_eventString + " programs: "))
             {
                 if (ParseProgramsList(contents))
                 {

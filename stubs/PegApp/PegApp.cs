@@ -1,7 +1,7 @@
 // Stand-in for PegApp.exe, the PC program that plays a pipette for the Nimbus library's PegAppConnection.
 // It connects to the pipes NimbusRemote (command frames in) and NimbusOut (reply frames out) and runs
 // stubs/pipette (pipette.py beside it, --stdio) as the pipette: each frame (int32 length + text) goes to
-// the pipette as a line, and the pipette's output goes back in frames of at most 255 bytes. When the PC
+// the pipette as a line, and the pipette's output goes back in frames of at most 1024 bytes. When the PC
 // closes, it sends a zero length frame, stops the pipette and ends.
 using System;
 using System.Diagnostics;
@@ -40,7 +40,7 @@ namespace PegApp
             });
             new Thread(() =>
             {
-                var buffer = new byte[255];
+                var buffer = new byte[1024];
                 Stream output = pipette.StandardOutput.BaseStream;
                 for (int n; (n = output.Read(buffer, 0, buffer.Length)) > 0;)
                 {

@@ -258,8 +258,9 @@ class Pipette:
             self.fw = m.group(1).decode()
 
     def service_boot(self):
-        """Boot ROM: announces '5' until 'A', answers 'U3' with 'R', then takes start address and
-        size (4 bytes each, little-endian) and the image, and runs it as the bootloader."""
+        """Boot ROM: announces '5' until 'A', answers 'U3' with 'R' (not while "U3" is muted), then
+        takes start address and size (4 bytes each, little-endian) and the image, and runs it as
+        the bootloader."""
         self.link.drain()
         for _ in range(100):
             self.link.write(b"5")
@@ -270,6 +271,10 @@ class Pipette:
         self.link.write(b"5")
         if self.link.read(2, 5) != b"U3":
             return self.reboot()
+        if any(m in "U3" for m in self.muted):   # unanswered: boots again once the PC has given up
+            while self.link.baud() == termios.B115200:
+                time.sleep(0.05)
+            return Pipette.reboot(self)
         self.link.write(b"R")
         head = self.link.read(8, 5)
         image = head and self.link.read(int.from_bytes(head[4:], "little"), 10)

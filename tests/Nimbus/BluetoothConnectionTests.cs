@@ -28,6 +28,28 @@ namespace Tests.Nimbus
         }
 
         [Fact]
+        public void ALinkClosedByThePipetteIsReportedAndWritesOnItFail()
+        {
+            var disconnected = new System.Threading.ManualResetEventSlim();
+            using (BluetoothConnection connection = BluetoothConnection.GetBluetoothConnection("COM7", t => { }, c => disconnected.Set(), new ParserContainer(), "secret", "", true, _pipette.Address))
+            {
+                Assert.Equal(SerialConnection.ConnectionError.NO_ERROR, connection.Open());
+                _pipette.ControlBluetooth("off");
+                try
+                {
+                    Assert.True(disconnected.Wait(5000));
+                    connection.WriteLine("version");
+                    System.Threading.Thread.Sleep(500);
+                    Assert.False(connection.WriteLine("version"));
+                }
+                finally
+                {
+                    _pipette.ControlBluetooth("on");
+                }
+            }
+        }
+
+        [Fact]
         public void OpenToAnUnservedAddressFails()
         {
             using (BluetoothConnection connection = BluetoothConnection.GetBluetoothConnection("COM9", t => { }, null, new ParserContainer(), "secret", "", true, "00AA00BB00CC"))

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Text;
 using Nimbus;
@@ -26,7 +28,7 @@ namespace Tests.Nimbus
         }
 
         [Fact]
-        public void GetConnectionThenFilesAndDelete()
+        public void GetConnectionThenFilesDeleteAndFlashBootloaders()
         {
             byte[] data = Bytes(70000, 20);
             using (BootloaderConnection connection = Open())
@@ -45,6 +47,33 @@ namespace Tests.Nimbus
                 {
                     _pipette.Control("unmute");
                 }
+                // Boot loaders from a name without the lower-case ".mot": the source file stays as it was.
+                byte[] mot = Encoding.ASCII.GetBytes(Mot(2, 0x010000, Bytes(200, 25), 0x010000));
+                Assert.True(connection.FlashBootloaders(new List<string> { Temp("LOADER2.MOT", mot) }));
+                Assert.Equal(mot, File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "LOADER2.MOT")));
+            }
+        }
+
+        [Fact]
+        public void ServiceBootFailsWhenTheBootRomDoesNotAnswer()
+        {
+            string loader = Temp("bootloader.mot", Encoding.ASCII.GetBytes(Mot(1, 0x1000, Bytes(100, 26), 0x1000)));
+            _pipette.Control("mute U3");
+            try
+            {
+                using (BootloaderConnection connection = Open())
+                {
+                    Assert.False(connection.SendBootloaderToTarget(loader));
+                }
+            }
+            finally
+            {
+                _pipette.Control("unmute");
+            }
+            Thread.Sleep(1500);
+            using (BootloaderConnection connection = Open())
+            {
+                Assert.NotNull(Firmware(connection));
             }
         }
 

@@ -68,8 +68,11 @@ namespace Tests.Nimbus
                 byte[] bmot = Fetch(connection, "BOOT/stage1.bmot");
                 Assert.Equal(new byte[] { 0xB3, 0x14, 0x08, 0x00, 0x00, 0x00 }, bmot.Take(6));
                 Assert.Equal(20 * 22 + 7, bmot.Length);
-                Assert.True(connection.FlashBootloaders(new List<string> { Temp("boot1.mot", stage2) }));
+                // A name without the lower-case ".mot": the source file stays as it was.
+                string upper = Temp("LOADER1.MOT", stage2);
+                Assert.True(connection.FlashBootloaders(new List<string> { upper }));
                 Assert.Equal(version + 2, connection.GetBootloaderVersion());
+                Assert.Equal(stage2, File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "LOADER1.MOT")));
             }
         }
 
@@ -87,6 +90,33 @@ namespace Tests.Nimbus
                 Assert.Equal(DeviceConnection.operationModeId.bootloaderMode, connection.OperationMode);
                 Assert.True(connection.SendFirmwareImageToTarget(new List<string> { irom }, 460800));
                 Assert.Equal(DeviceConnection.operationModeId.applicationMode, connection.OperationMode);
+            }
+        }
+
+        [Fact]
+        public void ServiceBootFailsWhenTheBootRomDoesNotAnswer()
+        {
+            string loader = Temp("iramloader.mot", Encoding.ASCII.GetBytes(Mot(1, 0x1000, Bytes(100, 14), 0x1000)));
+            _pipette.Control("mute U3");
+            try
+            {
+                using (SerialConnection connection = OpenSerial(_pipette.Port))
+                {
+                    Assert.False(connection.SendBootloaderToTarget(loader));
+                }
+            }
+            finally
+            {
+                _pipette.Control("unmute");
+            }
+            // The waiter for the boot ROM's reply takes further bytes after its match.
+            var waiter = new ByteStreamWaiter(new List<byte> { 0x52 }, new System.Threading.ManualResetEvent(false));
+            Assert.False(waiter.ParseCharacter(0x52));
+            Assert.True(waiter.ParseCharacter(0x41));
+            System.Threading.Thread.Sleep(1500);
+            using (SerialConnection connection = OpenSerial(_pipette.Port))
+            {
+                Assert.NotNull(Firmware(connection));
             }
         }
 

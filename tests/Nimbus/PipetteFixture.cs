@@ -52,6 +52,12 @@ namespace Tests.Nimbus
             Control(_usb, line);
         }
 
+        /// <summary>Sends a control line to the Bluetooth stand-in ("off", "on").</summary>
+        public void ControlBluetooth(string line)
+        {
+            Control(_bluetooth, line);
+        }
+
         private static void Control(Process process, string line)
         {
             process.StandardInput.WriteLine(line);

@@ -37,6 +37,9 @@ namespace Tests.Nimbus
             string mot = Path.Combine(Path.GetTempPath(), "gap.mot"), bmot = Path.Combine(Path.GetTempPath(), "gap.bmot");
             File.WriteAllText(mot, Mot(3, 0x100, data.Take(10).ToArray(), 0) + Mot(3, 0x200, data.Skip(10).ToArray(), 0x100));
             var srec = new Srec(mot);
+            // Another Srec leaves this one's jump address as it was (the end record below has it).
+            new Srec();
+            Assert.Equal(0x100u, srec.JumpAddress);
             Assert.False(srec.IsContinuous);
             Assert.Equal(0x100u, srec.StartAddress);
             Assert.Equal(data, srec.BinaryData);

@@ -451,7 +451,8 @@ namespace Tests.Tray
                 .Select(l => l.Substring(l.IndexOf("<< ") + 3)).Where(l => !l.Contains("ramfile/dialog")).ToList();
             Assert.StartsWith("fsys save /release.xml ", saved[saved.IndexOf("reboot") - 1]);
             Assert.Contains(saved, l => l.Contains("FW0/iram.bin 5000"));
-            Assert.Contains("\"fwVersion\":\"1.31.2.105.001.007\"", _run.WaitPublished(pipette.DeviceId, "/shadow/update", skip, 10, p => p.Contains("fwVersion")));
+            // The shadow of the failed update above (the old version) may come after skip was taken.
+            _run.WaitPublished(pipette.DeviceId, "/shadow/update", skip, 10, p => p.Contains("\"fwVersion\":\"1.31.2.105.001.007\""));
 
             // Over Bluetooth an update is refused.
             Replug(pipette, "--bluetooth 00AB" + Process.GetCurrentProcess().Id.ToString("X8"));

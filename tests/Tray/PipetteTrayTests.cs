@@ -242,6 +242,24 @@ namespace Tests.Tray
         }
 
         [Fact]
+        public void APortThatFailsAPollDoesNotStopTheLaterPolls()
+        {
+            using (var run = new TrayRun(_display))
+            {
+                // A Bluetooth port whose address field is not hexadecimal makes the first poll throw.
+                string bad = Path.Combine(run.Dir, "COM30.pnp");
+                File.WriteAllText(bad, "Name=Standard Serial over Bluetooth link (COM30)\n"
+                    + @"PNPDeviceID=BTHENUM\{00001101-0000-1000-8000-00805F9B34FB}_LOCALMFG&0002\7&1D80ECD3&0&NOTHEX_C00000000" + "\n");
+                run.StartTray();
+                run.Trace("InTheHand.Net.Personal: ");
+                Thread.Sleep(3000);
+                File.Delete(bad);
+                Process pipette = run.Pipette("--serial PS000103");
+                run.Trace("open " + run.Port(pipette));
+            }
+        }
+
+        [Fact]
         public void AnUnpluggedPipetteIsLostAndExitLogsOutTheUsbPipettesStillConnected()
         {
             using (var run = new TrayRun(_display))

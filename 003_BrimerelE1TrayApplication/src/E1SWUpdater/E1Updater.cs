@@ -234,14 +234,15 @@ namespace E1SWUpdater
             DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
             DES.Key = System.Text.Encoding.ASCII.GetBytes(sKey);
             DES.IV = System.Text.Encoding.ASCII.GetBytes(sKey);
-            FileStream fsread = new FileStream(sInputFilename, FileMode.Open, FileAccess.Read);
-            ICryptoTransform desdecrypt = DES.CreateDecryptor();
-            CryptoStream cryptostreamDecr = new CryptoStream(fsread, desdecrypt, CryptoStreamMode.Read);
-            StreamWriter fsDecrypted = new StreamWriter(sOutputFilename);
-            fsDecrypted.Write(new StreamReader(cryptostreamDecr).ReadToEnd());
-            fsDecrypted.Flush();
-            fsDecrypted.Close();
-            fsread.Close();
+            // The files are closed also when decrypting throws.
+            using (FileStream fsread = new FileStream(sInputFilename, FileMode.Open, FileAccess.Read))
+            using (StreamWriter fsDecrypted = new StreamWriter(sOutputFilename))
+            {
+                ICryptoTransform desdecrypt = DES.CreateDecryptor();
+                CryptoStream cryptostreamDecr = new CryptoStream(fsread, desdecrypt, CryptoStreamMode.Read);
+                fsDecrypted.Write(new StreamReader(cryptostreamDecr).ReadToEnd());
+                fsDecrypted.Flush();
+            }
         }
 
         public static void AddFileToZip(string zipFilename, string fileToAdd)
