@@ -445,20 +445,25 @@ namespace Nimbus
 
         this.WriteLine("fsys load " + targetPath);
 
+        bool received = true;
         if (timeout == 0)
         {
           // With timeout 0 this waits with no limit, so a device that never finishes blocks the
           // caller.
           doneEvent.WaitOne();
         }
-        else if (!doneEvent.WaitOne(timeout))
+        else
         {
-          // A timed-out transfer fails and leaves the local file as it was.
-          this.Parsers.RemoveParser(receiverParser);
-          return false;
+          received = doneEvent.WaitOne(timeout);
         }
 
         if (!this.Parsers.RemoveParser(receiverParser))
+        {
+          return false;
+        }
+
+        // A timed-out transfer fails and leaves the local file as it was.
+        if (!received)
         {
           return false;
         }

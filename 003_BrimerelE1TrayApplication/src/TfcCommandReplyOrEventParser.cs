@@ -23,8 +23,9 @@ namespace Brimerel.E1.TrayApplication
         private object infoLock = new object();
 
         /// <summary>
-        /// Event, metadata and programs lines are told by their prefixes, so a name in them that
-        /// holds "pong", "metadata" or "event: " does not misroute them.
+        /// Event, metadata and programs lines are told by their prefixes before any other tfc line
+        /// holding "pong" counts as a pong, so a name in them that holds "pong", "metadata" or
+        /// "event: " does not misroute them.
         /// </summary>
         public override bool ParseCommand(string contents)
         {
@@ -32,17 +33,6 @@ namespace Brimerel.E1.TrayApplication
             if (contents.StartsWith(_eventString + " event: "))
             {
                 return ParseEvent(contents);
-            }
-            else if (contents.StartsWith(_eventString) &&
-                !contents.StartsWith(_eventString + " metadata: ") &&
-                !contents.StartsWith(_eventString + " programs: ") &&
-                contents.Contains("pong"))
-            {
-                lock (infoLock)
-                {
-                    _callback("pong");
-                }
-                return true;
             }
             else if (contents.StartsWith(_eventString + " metadata: "))
             {
@@ -61,6 +51,15 @@ namespace Brimerel.E1.TrayApplication
                     _callback(_programsList);
                     return true;
                 }
+            }
+            else if (contents.StartsWith(_eventString) &&
+                contents.Contains("pong"))
+            {
+                lock (infoLock)
+                {
+                    _callback("pong");
+                }
+                return true;
             }
             return false;
         }
