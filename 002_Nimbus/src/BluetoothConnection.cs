@@ -52,12 +52,12 @@ namespace Nimbus
       // after Join.
       object[] argObj = { result };
 
-      Thread blt_c = new Thread(OpenThread);
-      blt_c.Start(argObj);
+      Thread openerThread = new Thread(OpenThread);
+      openerThread.Start(argObj);
 
-      if (!blt_c.Join(TimeSpan.FromSeconds(30.0)))
+      if (!openerThread.Join(TimeSpan.FromSeconds(30.0)))
       {
-        blt_c.Abort();
+        openerThread.Abort();
       }
 
       return result.err;
@@ -216,8 +216,7 @@ namespace Nimbus
                      bool slowDetect = false,
                      string bltAddress = "")
     {
-      BluetoothConnection ret = new BluetoothConnection(portName, methodForTextOutput, methodForDisconnectionCallback, parsers, pwd, highestBaudRate, slowDetect, bltAddress);
-      return ret;
+      return new BluetoothConnection(portName, methodForTextOutput, methodForDisconnectionCallback, parsers, pwd, highestBaudRate, slowDetect, bltAddress);
     }
 
     protected override bool StartWriteStringThread(string s)
@@ -235,14 +234,14 @@ namespace Nimbus
       // The stream is passed with the data, so the writer uses the stream that exists when the
       // call is made.
       ThreadResult result = new ThreadResult();
-      Object[] argObj1 = { bltStream, byteArray, result };
+      Object[] threadArgs = { bltStream, byteArray, result };
 
-      Thread sendStr_t = new Thread(WriteByteArrayThread);
-      sendStr_t.Start(argObj1);
+      Thread writerThread = new Thread(WriteByteArrayThread);
+      writerThread.Start(threadArgs);
 
-      if (!sendStr_t.Join(TimeSpan.FromSeconds(5.0)))
+      if (!writerThread.Join(TimeSpan.FromSeconds(5.0)))
       {
-        sendStr_t.Abort();
+        writerThread.Abort();
         return false;
       }
       return result.result == String.Empty;
@@ -254,10 +253,10 @@ namespace Nimbus
       {
         Array argArray = (Array)args;
         Stream bltStream = (Stream)argArray.GetValue(0);
-        byte[] arg1 = (byte[])argArray.GetValue(1);
+        byte[] byteArray = (byte[])argArray.GetValue(1);
         if (!isDisposed)
         {
-          bltStream.Write(arg1, 0, arg1.Length);
+          bltStream.Write(byteArray, 0, byteArray.Length);
         }
       }
       // catch Abort to avoid logging it
