@@ -307,22 +307,22 @@ namespace Nimbus
                 this.Parsers.AddParser(fileReceiverparser);
                 WriteLine("fsys load " + targetPath);
 
-                Boolean courtisanAssured;
+                Boolean received;
                 // A timeout of 0 means an unlimited wait for the device to start sending.
                 if(timeout == 0)
                 {
                     start.WaitOne();
-                    courtisanAssured = true;
+                    received = true;
                 }
                 else
                 {
-                    courtisanAssured = start.WaitOne(timeout);
+                    received = start.WaitOne(timeout);
                 }
                     
                 
                 this.Parsers.RemoveParser(fileReceiverparser);
 
-                if(!courtisanAssured)
+                if(!received)
                 {
                     return false;
                 }
@@ -391,10 +391,8 @@ namespace Nimbus
                 address[0] = (byte)srec.StartAddress;
                 address[1] = (byte)(srec.StartAddress >> 8);
                 address[2] = (byte)(srec.StartAddress >> 16);
-                // The top address byte is taken by shifting right by handShakeDelayInMs, which is
-                // 24, so the four bytes go out least significant first; changing that constant
-                // also changes this shift and the one for the code size.
-                address[3] = (byte)(srec.StartAddress >> handShakeDelayInMs);
+                // The four bytes go out least significant first.
+                address[3] = (byte)(srec.StartAddress >> 24);
                 
                 if (!Write(address))
                 {
@@ -409,7 +407,7 @@ namespace Nimbus
                 address[0] = (byte)(data.Count);
                 address[1] = (byte)(data.Count >> 8);
                 address[2] = (byte)(data.Count >> 16);
-                address[3] = (byte)(data.Count >> handShakeDelayInMs);
+                address[3] = (byte)(data.Count >> 24);
 
                 if (!Write(address))
                 {
@@ -619,10 +617,10 @@ namespace Nimbus
             WriteLine("flashboot");
 
 
-            Boolean deleteOk = responseFound.Wait(5000);
+            Boolean flashOk = responseFound.Wait(5000);
 
             this.Parsers.RemoveParser(flashResultParser);
-            if(deleteOk)
+            if(flashOk)
             {
                 return true;
             }
@@ -901,7 +899,7 @@ namespace Nimbus
                     // SendFirmwareImageToTarget sets this flag after the write and the result
                     // wait, and only then joins this thread, so the loop ends once the load has
                     // finished or failed.
-                    if(firmwareLoadingIsReady == true)
+                    if(firmwareLoadingIsReady)
                     {
                         this.progressMethod(100, true);
                         return;

@@ -373,14 +373,14 @@ namespace Nimbus
       {
         // Each chunk is at most 0x40000 bytes (256 KiB), and each Write has its own time limit. A
         // failed chunk returns without sending the end-of-block marker.
-        int kilo = Math.Min(sRecContent.Count, 0x00040000);
-        byte[] chunk = sRecContent.GetRange(0, kilo).ToArray();
+        int chunkLength = Math.Min(sRecContent.Count, 0x00040000);
+        byte[] chunk = sRecContent.GetRange(0, chunkLength).ToArray();
         if (!this.Write(chunk))
         {
           return false;
         }
 
-        sRecContent.RemoveRange(0, kilo);
+        sRecContent.RemoveRange(0, chunkLength);
       }
 
       ManualResetEvent doneEvent = new ManualResetEvent(false);
@@ -595,10 +595,8 @@ namespace Nimbus
       this.Parsers.AddParser(resultParser);
 
       bool ret = this.Write(imageBytes);
-      {
-        if (ret)
-          ret = this.Write(image.EndOfBlock.ToArray());
-      }
+      if (ret)
+        ret = this.Write(image.EndOfBlock.ToArray());
 
       // Wait til device has processed the image load.
       if (ret)
@@ -799,9 +797,9 @@ namespace Nimbus
         EramloaderFileStream.Write(Eramloader, 0, Eramloader.Length);
         EramloaderFileStream.Close();
 
-        List<String> IRAMloaderFiles = new List<string>();
-        IRAMloaderFiles.Add(IRAMloaderTmp);
-        loadIsOk = SendFirmwareImageToTarget(IRAMloaderFiles, highestPossibleBaudRate);  // Load external memory loader
+        List<String> filenames = new List<string>();
+        filenames.Add(IRAMloaderTmp);
+        loadIsOk = SendFirmwareImageToTarget(filenames, highestPossibleBaudRate);  // Load external memory loader
         File.Delete(IRAMloaderTmp);
 
         if (loadIsOk)
@@ -813,18 +811,18 @@ namespace Nimbus
           codeFileStream.Close();
 
           // Save content to temp file
-          string ERAMloaderTmp = Path.GetTempFileName();
-          FileStream dataFileStream = new FileStream(ERAMloaderTmp, FileMode.Create);
+          string EROMcontentsTmp = Path.GetTempFileName();
+          FileStream dataFileStream = new FileStream(EROMcontentsTmp, FileMode.Create);
           dataFileStream.Write(EROMcontents, 0, EROMcontents.Length);
           dataFileStream.Close();
 
           // Load new 'dev' ROM content.
-          IRAMloaderFiles = new List<string>();
-          IRAMloaderFiles.Add(IRAMloaderTmp);
-          IRAMloaderFiles.Add(ERAMloaderTmp);
-          loadIsOk = SendFirmwareImageToTarget(IRAMloaderFiles, highestPossibleBaudRate);
+          filenames = new List<string>();
+          filenames.Add(IRAMloaderTmp);
+          filenames.Add(EROMcontentsTmp);
+          loadIsOk = SendFirmwareImageToTarget(filenames, highestPossibleBaudRate);
           File.Delete(IRAMloaderTmp);
-          File.Delete(ERAMloaderTmp);
+          File.Delete(EROMcontentsTmp);
         }
       }
       else
@@ -1186,9 +1184,9 @@ namespace Nimbus
               return;  // Port disposed.
             }
 
-            foreach (byte rDa in receivedData)
+            foreach (byte receivedByte in receivedData)
             {
-              ParseByte(rDa);
+              ParseByte(receivedByte);
             }
           }
           else
