@@ -17,9 +17,9 @@ namespace Nimbus
 
     public override bool ParseCommand(string contents)
     {
-      string[] ra = contents.Split(' ');
+      string[] fields = contents.Split(' ');
       int mask;
-      if (ra.Length >= 3 && int.TryParse(ra[2], out mask) && mask != 0)
+      if (fields.Length >= 3 && int.TryParse(fields[2], out mask) && mask != 0)
       {
         _connection.DebugMask = mask;
       }

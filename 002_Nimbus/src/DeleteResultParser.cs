@@ -15,8 +15,7 @@ namespace Nimbus
 
 		public DeleteResultParser(ManualResetEventSlim eventToTrigger, string filename) : base("")
 		{
-			char[] folder = new char[] { '/', '\\' };
-			filename = filename.Trim(folder);
+			filename = filename.Trim('/', '\\');
 			// The filename goes in unescaped, so regex characters such as '.' match loosely.
 			RegexMatch = @"fsys: del: [/\\]*" + filename + " (deleted|error)";
 			trigger = eventToTrigger;

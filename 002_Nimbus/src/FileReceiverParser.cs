@@ -32,7 +32,7 @@ namespace Nimbus
 				srecParser.AppendSrecord(contents);
 				// A jump address marks the end record, so the transfer is complete, and good when
 				// the addresses have no gap.
-				if(srecParser.JumpAddress!=null && srecParser.JumpAddress.HasValue)
+				if(srecParser.JumpAddress.HasValue)
 				{
 					this.ReceivingIsOk = srecParser.IsContinuous;
 					this.trigger.Set();

@@ -97,8 +97,7 @@ namespace Nimbus
             s = s.Trim();
             try
             {
-                Byte[] tempByteArray = new System.Text.ASCIIEncoding().GetBytes(s);
-                return Write(tempByteArray);
+                return Write(new System.Text.ASCIIEncoding().GetBytes(s));
             }
             catch (Exception e)
             {

@@ -335,16 +335,13 @@ namespace Nimbus
         /// <param name="filename"> Name of file to read. </param>
         public void ReadBareFile(string filename)
         {
-            List<byte> ls;
             // Reading the whole file into one array limits the image to int range.
             BinaryReader br = new BinaryReader(File.Open(filename, FileMode.Open, FileAccess.Read));
-            byte[] data = new byte[br.BaseStream.Length];
-            data = br.ReadBytes((int)br.BaseStream.Length);
+            byte[] data = br.ReadBytes((int)br.BaseStream.Length);
             br.Close();
-            ls = new List<byte>(data);
             // Address 0 makes a single area starting at zero, so IsContinuous is true for a bare
             // image read into an empty Srec.
-            AppendData(0, ls);
+            AppendData(0, new List<byte>(data));
             JumpAddress = 0x00000000;
         }
 
@@ -426,11 +423,11 @@ namespace Nimbus
         /// <param name="address"> 
         /// 2, 3 or 4 bytes long address for start of the data.
         /// </param>
-        /// <param name="array">
+        /// <param name="data">
         /// List of byte from one source file line.
         /// Convert to list of bytes with e.g. "...ToList()"
         /// </param>
-        private void AppendData(uint address, List<byte> array)
+        private void AppendData(uint address, List<byte> data)
         {
             // try to find contiguous areas in list of existing memory ranges
             foreach (Nimbus.MemoryArea ma in contents)
@@ -440,13 +437,13 @@ namespace Nimbus
                 // 0x20 bytes accepts a record at 0x1020.
                 if (ma.StartAddress + ma.Data.Count == address)
                 {
-                    ma.Data.AddRange(array);
+                    ma.Data.AddRange(data);
                     return;
                 }
             }
             // not contiguous. 
             // Add as a new entry if not found
-            MemoryArea newArea = new MemoryArea(address, array);
+            MemoryArea newArea = new MemoryArea(address, data);
             // Areas keep their order of arrival rather than address order, so StartAddress returns
             // the first area read and not necessarily the lowest address.
             contents.Add(newArea);
