@@ -49,10 +49,9 @@ namespace Brimerel.E1.TrayApplication
         public void Start()
         {
             //--- create an empty "dummy state" with no use (other than providing a current state that is != NULL)
-            var unusedState = new HsmState("Initial", this);
             // Sm_NewState ignores the call while the current state is null, so a placeholder with
             // no parent is needed for the first transition.
-            _currentState = unusedState;
+            _currentState = new HsmState("Initial", this);
 
             Sm_ChangeState(_initialState); // actual initial state
             Sm_DispatchQueuedMessages(); // Some events may have been queued during Sm_ChangeState transitions

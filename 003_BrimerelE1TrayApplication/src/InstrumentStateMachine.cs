@@ -456,7 +456,7 @@ public class InstrumentStateMachine : HsmMachine
                 else
                 {
                     (state as HsmStateProxy).Ponged = false;
-                    (state.Machine as InstrumentStateMachine).StateMachineEvents?.Invoke(state.Machine as InstrumentStateMachine, new InstrumentStateMachineEvents.PingEventArgs((InstrumentStateMachineEvents.PingEventArgs.PingType)((state as HsmStateProxy).Online ? 1 : 0)));
+                    (state.Machine as InstrumentStateMachine).StateMachineEvents?.Invoke(state.Machine as InstrumentStateMachine, new InstrumentStateMachineEvents.PingEventArgs((state as HsmStateProxy).Online ? InstrumentStateMachineEvents.PingEventArgs.PingType.CLOUD : InstrumentStateMachineEvents.PingEventArgs.PingType.PROXY));
                     // The PING timeout is one-shot and is re-armed on every round. If the re-arm
                     // is skipped, keep-alive stops.
                     InstrumentStateMachineEvents.TimeoutEventArgs.StartTimeout((state.Machine as InstrumentStateMachine).StateMachineEvents, state, InstrumentStateMachineEvents.TimeoutEventArgs.TimeoutId.PING);

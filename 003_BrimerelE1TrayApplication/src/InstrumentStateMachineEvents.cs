@@ -1160,7 +1160,7 @@ namespace Brimerel.E1.TrayApplication
                 /// </summary>
                 public void Add(TimeoutId timeoutId, System.Threading.Timer timer)
                 {
-                    if (_timers.ContainsKey(timeoutId) == true)
+                    if (_timers.ContainsKey(timeoutId))
                     {
                         _timers[timeoutId] = timer;
                     }
@@ -1176,7 +1176,7 @@ namespace Brimerel.E1.TrayApplication
                 /// </summary>
                 public void DisposeTimer(TimeoutId timeoutId)
                 {
-                    if (_timers.ContainsKey(timeoutId) == true)
+                    if (_timers.ContainsKey(timeoutId))
                     {
                         if (_timers[timeoutId] != null)
                         {
