@@ -475,7 +475,7 @@ namespace Brimerel.E1.TrayApplication
     {
       lock (stubNameLock)
       {
-        if (set == false)
+        if (!set)
         {
           if (aLock == e1ActionLock)
           {
@@ -577,7 +577,7 @@ namespace Brimerel.E1.TrayApplication
           }
           else
           {
-            ConsoleWriter.WriteLine((InstrumentInfo.SerialNumber == null ? "???????" : InstrumentInfo.SerialNumber) + " " + "open" + " " + Id);
+            ConsoleWriter.WriteLine((InstrumentInfo.SerialNumber == null ? "???????" : InstrumentInfo.SerialNumber) + " open " + Id);
             if (_e1Manager.OpenConnection(true, string.Empty) == ConnectionError.NO_ERROR)
             {
               success = true;
@@ -873,18 +873,16 @@ namespace Brimerel.E1.TrayApplication
 
         if (success)
         {
-          X509Certificate2 cert1 = null;
-
-          cert1 = Certificate.Create(cloudCertArray, cloudKeyArray);
+          X509Certificate2 deviceCertificate = Certificate.Create(cloudCertArray, cloudKeyArray);
           lock (e1CommLock)
           {
             SetCurrentStub(e1CommLock, true);
 
-            byte[] pfx = cert1.Export(X509ContentType.Pfx, InstrumentInfo.CpuId);
-            _e1Manager.WriteBytesToPath("device.pfx", pfx, string.Empty);
+            byte[] pfx = deviceCertificate.Export(X509ContentType.Pfx, InstrumentInfo.CpuId);
+            _e1Manager.WriteBytesToPath(E1Manager.DEVICE_CERTIFICATE_FILENAME, pfx, string.Empty);
 
             InstrumentInfo.HasDeviceId = !string.IsNullOrEmpty(InstrumentInfo.TFCDeviceId) 
-              && _e1Manager.WriteStringToPath("deviceid.xml", "<deviceId>" + InstrumentInfo.TFCDeviceId + "</deviceId>", string.Empty);
+              && _e1Manager.WriteStringToPath(E1Manager.DEVICE_ID_FILENAME, "<deviceId>" + InstrumentInfo.TFCDeviceId + "</deviceId>", string.Empty);
             success = InstrumentInfo.HasDeviceId && _e1Manager.GetHasDeviceCertificate();
 
             SetCurrentStub(e1CommLock, false);
@@ -1126,7 +1124,7 @@ namespace Brimerel.E1.TrayApplication
             linkCode);
         string message = (result == ProxyError.NoError) ? SUCCESS_JSON : GetErrorMessage(result, true);
         _mqttManager.PublishToTopic(topic, message);
-        ConsoleWriter.WriteLine(InstrumentInfo.SerialNumber + " " + "Link user acknowledged with" + " " + message);
+        ConsoleWriter.WriteLine(InstrumentInfo.SerialNumber + " Link user acknowledged with " + message);
         SetCurrentStub(e1ActionLock, false);
       }
     }
@@ -1324,7 +1322,7 @@ namespace Brimerel.E1.TrayApplication
       lock (e1ActionLock)
       {
         SetCurrentStub(e1ActionLock, true);
-        ConsoleWriter.WriteLine(InstrumentInfo.SerialNumber + (command.IsOfflineCommand ? " offline" : string.Empty) + " cmd " + command.Key + " " + command.ExecutionId + " " + "IN PROGRESS");
+        ConsoleWriter.WriteLine(InstrumentInfo.SerialNumber + (command.IsOfflineCommand ? " offline" : string.Empty) + " cmd " + command.Key + " " + command.ExecutionId + " IN PROGRESS");
         string topic = string.Format(MqttTopicTemplates.REMOTE_COMMAND_ACK,
             Statics.TFC_MODEL_TYPE,
             InstrumentInfo.TFCDeviceId,
@@ -1384,7 +1382,7 @@ namespace Brimerel.E1.TrayApplication
               command.ExecutionId);
           _mqttManager.PublishToTopic(topic, result);
           PublishClearShadow();
-          ConsoleWriter.WriteLine(InstrumentInfo.SerialNumber + (command.IsOfflineCommand ? " offline" : string.Empty) + " cmd " + command.Key + " " + "Result:" + " " + result);
+          ConsoleWriter.WriteLine(InstrumentInfo.SerialNumber + (command.IsOfflineCommand ? " offline" : string.Empty) + " cmd " + command.Key + " Result: " + result);
         }
 
         if (command.Key == "UPDATE_DEVICE_FIRMWARE")
@@ -1579,7 +1577,7 @@ namespace Brimerel.E1.TrayApplication
           {
             StateMachineEvents?.Invoke(this, new InstrumentStateMachineEvents.ErrorEventArgs(ProxyError.ProgramNotFound));
           }
-          else if (_e1Manager.GetFile(selectedName, _e1Manager.TempPath, 20000))
+          else if (_e1Manager.GetFile(selectedName, _e1Manager.TempPath, E1Manager.DEFAULT_DEVICE_FILE_DOWNLOAD_TIMEOUT))
           {
             string source = _e1Manager.TempPath + Path.GetFileName(selectedName);
             string destination = _e1Manager.TempPath + Path.GetFileNameWithoutExtension(selectedName) + ".e1";
@@ -1609,7 +1607,7 @@ namespace Brimerel.E1.TrayApplication
         SetCurrentStub(e1ActionLock, true);
         InstrumentUserSlot slot = InstrumentInfo.Slots.Single(s => s.Number == InstrumentInfo.UserNumber);
         FileInfo fi = new FileInfo(filePath);
-        string deviceStatus = "{\"fileName\":\"" + programName + ".e1\",\"fileSize\":\"" + fi.Length.ToString() + "\"}";
+        string uploadRequest = "{\"fileName\":\"" + programName + ".e1\",\"fileSize\":\"" + fi.Length.ToString() + "\"}";
 
         _replyReceived_SecureUploadUrl = false;
 
@@ -1621,7 +1619,7 @@ namespace Brimerel.E1.TrayApplication
               Statics.TFC_MODEL_TYPE,
               InstrumentInfo.TFCDeviceId,
               slot.PrincipalId), 
-              deviceStatus);
+              uploadRequest);
           for (int jj = 0; jj < 20; jj++)
           {
             Thread.Sleep(100);
@@ -1720,9 +1718,9 @@ namespace Brimerel.E1.TrayApplication
           bool earlierCommands = false;
           try
           {
-            string[] splittedUpdaterVersion = InstrumentInfo.FirmwareVersion.Split('.');
-            Version updaterVersion = new Version(int.Parse(splittedUpdaterVersion[0]), int.Parse(splittedUpdaterVersion[1]), 0, int.Parse(splittedUpdaterVersion[3]));
-            earlierCommands = updaterVersion.CompareTo(new Version(1, 28, 0, 188)) <= 0;
+            string[] splittedFirmwareVersion = InstrumentInfo.FirmwareVersion.Split('.');
+            Version firmwareVersion = new Version(int.Parse(splittedFirmwareVersion[0]), int.Parse(splittedFirmwareVersion[1]), 0, int.Parse(splittedFirmwareVersion[3]));
+            earlierCommands = firmwareVersion.CompareTo(new Version(1, 28, 0, 188)) <= 0;
           }
           catch
           {
@@ -1932,13 +1930,13 @@ namespace Brimerel.E1.TrayApplication
                 if (success)
                 {
                   string targetPathAndReleaseFile = extractFolder + "release.xml";
-                  string[] splittedUpdaterVersion = GetVersionInPackage().Split('.');
-                  string updaterVersion = "<release>\r\n\t<version value=\"" + splittedUpdaterVersion[0] + "." + splittedUpdaterVersion[1] + "." + splittedUpdaterVersion[2] + "\" />\r\n</release>\r\n";
+                  string[] splittedPackageVersion = GetVersionInPackage().Split('.');
+                  string releaseXml = "<release>\r\n\t<version value=\"" + splittedPackageVersion[0] + "." + splittedPackageVersion[1] + "." + splittedPackageVersion[2] + "\" />\r\n</release>\r\n";
                   try
                   {
                     if (File.Exists(targetPathAndReleaseFile))
                       File.Delete(targetPathAndReleaseFile);
-                    File.WriteAllText(targetPathAndReleaseFile, updaterVersion);
+                    File.WriteAllText(targetPathAndReleaseFile, releaseXml);
                   }
                   catch (Exception)
                   {
@@ -2074,8 +2072,7 @@ namespace Brimerel.E1.TrayApplication
         lock (e1CommLock)
         {
           SetCurrentStub(e1CommLock, true);
-          bool success = false;
-          success = GetMetaData();
+          bool success = GetMetaData();
           if (success)
           {
             success = InstrumentInfo.FirmwareVersion == command.Parameters.Version;
@@ -2125,7 +2122,7 @@ namespace Brimerel.E1.TrayApplication
           lock (e1CommLock)
           {
             SetCurrentStub(e1CommLock, true);
-            result = _e1Manager.WriteStringToPath("serial.xml", "<serial value=\"" + serialNumber + "\" />", string.Empty);
+            result = _e1Manager.WriteStringToPath(E1Manager.DEVICE_SERIAL_FILENAME, "<serial value=\"" + serialNumber + "\" />", string.Empty);
             SetCurrentStub(e1CommLock, false);
           }
         }
@@ -2170,7 +2167,7 @@ namespace Brimerel.E1.TrayApplication
         _replyReceived_GetMetadata = false;
         _publishUpdateMetadata = publishUpdateMetadata;
         bool result = _e1Manager.GetMetadata();
-        if (false == publishUpdateMetadata) 
+        if (!publishUpdateMetadata) 
         {
           if (result)
           {
@@ -2493,17 +2490,17 @@ namespace Brimerel.E1.TrayApplication
       try
       {
         string[] lines = programsList.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-        string hexString = string.Empty;
+        string entry = string.Empty;
         InstrumentInfo.ProgramList.Status = "SUCCESS";
         InstrumentInfo.ProgramList.Result = new ProgramsJson { Programs = new List<ProgramJson>() };
         foreach (string line in lines)
         {
           ProgramJson pgmjs = new ProgramJson();
           // First, remove the preamble
-          hexString = line.Substring(line.IndexOf("tfc: programs: ") + "tfc: programs: ".Length);
+          entry = line.Substring(line.IndexOf("tfc: programs: ") + "tfc: programs: ".Length);
           // Then, parse UTF8 name
-          pgmjs.Name = ConvertToUtf8(hexString.Substring(hexString.IndexOf("\"") + 1, hexString.LastIndexOf("\"") - hexString.IndexOf("\"") - 1));
-          string[] remainingString = hexString.Split(' ');
+          pgmjs.Name = ConvertToUtf8(entry.Substring(entry.IndexOf("\"") + 1, entry.LastIndexOf("\"") - entry.IndexOf("\"") - 1));
+          string[] remainingString = entry.Split(' ');
           pgmjs.FilePath = remainingString[0].Trim(new char[] { ':' });
           pgmjs.QuickUse = ((remainingString[1] == "q:") ? "true" : "false");
           pgmjs.Type = remainingString[2].Trim(new char[] { ':' });
@@ -2525,26 +2522,26 @@ namespace Brimerel.E1.TrayApplication
       // Remove console printout prefix
       int offset = ("tfc: metadata: ").Length;
       string[] lines = metadata.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-      string hexString = string.Empty;
+      string entry = string.Empty;
       int currentSlotNumber = -1;
 
       foreach (string line in lines)
       {
         int len = line.Length - offset;
-        hexString = line.Substring(offset, len);
-        if (hexString.Contains("serialNumber: "))
+        entry = line.Substring(offset, len);
+        if (entry.Contains("serialNumber: "))
         {
           InstrumentInfo.Slots = null;
-          string cpu_id = hexString.Substring("serialNumber".Length + 2, hexString.Length - ("serialNumber".Length + 2));
+          string cpu_id = entry.Substring("serialNumber".Length + 2, entry.Length - ("serialNumber".Length + 2));
           if ((cpu_id != null) && (cpu_id != string.Empty))
           {
             InstrumentInfo.CpuId = cpu_id;
           }
         }
 
-        if (hexString.Contains("secSerialNumber: "))
+        if (entry.Contains("secSerialNumber: "))
         {
-          string serial_number = hexString.Substring("secSerialNumber".Length + 2, hexString.Length - ("secSerialNumber".Length + 2));
+          string serial_number = entry.Substring("secSerialNumber".Length + 2, entry.Length - ("secSerialNumber".Length + 2));
           if ((serial_number != null) && (serial_number != string.Empty) && !serial_number.Contains("?"))
           {
             InstrumentInfo.SerialNumber = serial_number;
@@ -2553,35 +2550,35 @@ namespace Brimerel.E1.TrayApplication
           }
         }
 
-        if (hexString.Contains("fwVersion: "))
+        if (entry.Contains("fwVersion: "))
         {
-          string version = hexString.Substring("fwVersion".Length + 2, hexString.Length - ("fwVersion".Length + 2));
+          string version = entry.Substring("fwVersion".Length + 2, entry.Length - ("fwVersion".Length + 2));
           if ((version != null) && (version != string.Empty))
           {
             InstrumentInfo.FirmwareVersion = version;
           }
         }
 
-        if (hexString.Contains("hwVersion: "))
+        if (entry.Contains("hwVersion: "))
         {
-          string version = hexString.Substring("hwVersion".Length + 2, hexString.Length - ("hwVersion".Length + 2));
+          string version = entry.Substring("hwVersion".Length + 2, entry.Length - ("hwVersion".Length + 2));
           if ((version != null) && (version != string.Empty))
           {
             InstrumentInfo.HardwareVersion = version;
           }
         }
 
-        if (hexString.Contains("deviceId: "))
+        if (entry.Contains("deviceId: "))
         {
-          string deviceId = hexString.Substring("deviceId".Length + 2, hexString.Length - ("deviceId".Length + 2));
+          string deviceId = entry.Substring("deviceId".Length + 2, entry.Length - ("deviceId".Length + 2));
           bool hasDeviceId = !string.IsNullOrWhiteSpace(deviceId) && !string.Equals(deviceId.ToLower(), "null");
           InstrumentInfo.TFCDeviceId = hasDeviceId ? deviceId : string.Empty;
           InstrumentInfo.HasDeviceId = hasDeviceId;
         }
 
-        if (hexString.Contains("currmodel: "))
+        if (entry.Contains("currmodel: "))
         {
-          string modelNumberString = hexString.Substring("currmodel".Length + 2, hexString.Length - ("currmodel".Length + 2));
+          string modelNumberString = entry.Substring("currmodel".Length + 2, entry.Length - ("currmodel".Length + 2));
           int modelNumberInt = -1;
           if (Int32.TryParse(modelNumberString, out modelNumberInt))
           {
@@ -2589,9 +2586,9 @@ namespace Brimerel.E1.TrayApplication
           }
         }
 
-        if (hexString.Contains("curruser: "))
+        if (entry.Contains("curruser: "))
         {
-          string userNumberString = hexString.Substring("curruser".Length + 2, hexString.Length - ("curruser".Length + 2));
+          string userNumberString = entry.Substring("curruser".Length + 2, entry.Length - ("curruser".Length + 2));
           int userNumber = -1;
           if (Int32.TryParse(userNumberString, out userNumber))
           {
@@ -2599,27 +2596,27 @@ namespace Brimerel.E1.TrayApplication
           }
         }
 
-        if (hexString.Contains("curruserpath: "))
+        if (entry.Contains("curruserpath: "))
         {
-          string userPath = hexString.Substring("curruserpath".Length + 2, hexString.Length - ("curruserpath".Length + 2));
+          string userPath = entry.Substring("curruserpath".Length + 2, entry.Length - ("curruserpath".Length + 2));
           if ((userPath != null) && (userPath != string.Empty))
           {
             InstrumentInfo.UserPath = userPath;
           }
         }
 
-        if (hexString.Contains("productCode: "))
+        if (entry.Contains("productCode: "))
         {
-          string productCode = hexString.Substring("productCode".Length + 2, hexString.Length - ("productCode".Length + 2));
+          string productCode = entry.Substring("productCode".Length + 2, entry.Length - ("productCode".Length + 2));
           if ((productCode != null) && (productCode != string.Empty))
           {
             InstrumentInfo.ProductCode = productCode;
           }
         }
 
-        if (hexString.Contains("slot: "))
+        if (entry.Contains("slot: "))
         {
-          string slotNumberString = hexString.Substring("slot".Length + 2, hexString.Length - ("slot".Length + 2));
+          string slotNumberString = entry.Substring("slot".Length + 2, entry.Length - ("slot".Length + 2));
           int slotNumberInt = -1;
           if (Int32.TryParse(slotNumberString, out slotNumberInt))
           {
@@ -2643,9 +2640,9 @@ namespace Brimerel.E1.TrayApplication
           }
         }
 
-        if (hexString.StartsWith("pname: "))
+        if (entry.StartsWith("pname: "))
         {
-          string pipetteName = hexString.Substring("pname".Length + 2, hexString.Length - ("pname".Length + 2));
+          string pipetteName = entry.Substring("pname".Length + 2, entry.Length - ("pname".Length + 2));
           if (InstrumentInfo.Slots == null)
             throw new ApplicationException("No user slots defined");
           InstrumentUserSlot slot = InstrumentInfo.Slots.SingleOrDefault(s => s.Number == currentSlotNumber);
@@ -2654,9 +2651,9 @@ namespace Brimerel.E1.TrayApplication
           slot.PipetteName = ConvertToUtf8(pipetteName.Substring(1, pipetteName.Length - 2));
         }
 
-        if (hexString.StartsWith("user: "))
+        if (entry.StartsWith("user: "))
         {
-          string userName = hexString.Substring("user".Length + 2, hexString.Length - ("user".Length + 2));
+          string userName = entry.Substring("user".Length + 2, entry.Length - ("user".Length + 2));
           if (InstrumentInfo.Slots == null)
             throw new ApplicationException("No user slots defined");
           InstrumentUserSlot slot = InstrumentInfo.Slots.SingleOrDefault(s => s.Number == currentSlotNumber);
@@ -2665,9 +2662,9 @@ namespace Brimerel.E1.TrayApplication
           slot.Name = ConvertToUtf8(userName.Substring(1, userName.Length - 2));
         }
 
-        if (hexString.Contains("principalId"))
+        if (entry.Contains("principalId"))
         {
-          string principalId = hexString.Substring("principalId".Length + 2, hexString.Length - ("principalId".Length + 2));
+          string principalId = entry.Substring("principalId".Length + 2, entry.Length - ("principalId".Length + 2));
           if (InstrumentInfo.Slots == null)
             throw new ApplicationException("No user slots defined");
           InstrumentUserSlot slot = InstrumentInfo.Slots.SingleOrDefault(s => s.Number == currentSlotNumber);
@@ -2698,7 +2695,7 @@ namespace Brimerel.E1.TrayApplication
       lock (e1ActionLock)
       {
         SetCurrentStub(e1ActionLock, true);
-        ConsoleWriter.WriteLine(InstrumentInfo.SerialNumber + " " + "Update metadata to the cloud");
+        ConsoleWriter.WriteLine(InstrumentInfo.SerialNumber + " Update metadata to the cloud");
         _mqttManager.PublishToTopic(string.Format(MqttTopicTemplates.UPDATE_METADATA,
             Statics.TFC_MODEL_TYPE,
             InstrumentInfo.TFCDeviceId),
@@ -2712,7 +2709,7 @@ namespace Brimerel.E1.TrayApplication
       lock (e1ActionLock)
       {
         SetCurrentStub(e1ActionLock, true);
-        ConsoleWriter.WriteLine(InstrumentInfo.SerialNumber + " " + "Update FW version to the cloud");
+        ConsoleWriter.WriteLine(InstrumentInfo.SerialNumber + " Update FW version to the cloud");
         _mqttManager.PublishToTopic(string.Format(MqttTopicTemplates.SHADOW_MESSAGE,
             InstrumentInfo.TFCDeviceId),
             JsonConvert.SerializeObject(new Firmware
