@@ -113,9 +113,7 @@ namespace Brimerel.E1.TrayApplication
             parserContainer.AddParser(versionParser);
             parserContainer.AddParser(tfcCmdReplyOrEventParser);
 
-            var result = Open(parserContainer, isUsb);
-
-            return result;
+            return Open(parserContainer, isUsb);
         }
 
         public bool CloseConnection()
@@ -621,7 +619,6 @@ namespace Brimerel.E1.TrayApplication
                     // Reads the number between the first colon and the first space. If either is
                     // missing the parse fails or throws, and the value stays -1.
                     var valueStart = text.IndexOf(':') + 1;
-                    text.IndexOf(' ');
                     if (!int.TryParse(text.Substring(valueStart, text.IndexOf(' ') - valueStart), out dialogValue))
                     {
                         dialogValue = -1;

@@ -164,18 +164,18 @@ namespace Brimerel.E1.TrayApplication
                     // Lost devices stay in _foundInstruments; only DeviceLostForGood removes them, so
                     // a device that returns on the same port is reported as reconnected rather than
                     // new.
-                    removed.ToList().ForEach(id =>
+                    removed.ForEach(id =>
                     {
                         var instrument = _foundInstruments[id];
                         LostInstrument?.Invoke(this, instrument.Id);
                     });
-                    added.ToList().ForEach(id =>
+                    added.ForEach(id =>
                     {
-                        var intrument = foundDevices[id];
-                        _foundInstruments.Add(id, intrument);
-                        NewInstrument?.Invoke(this, intrument);
+                        var instrument = foundDevices[id];
+                        _foundInstruments.Add(id, instrument);
+                        NewInstrument?.Invoke(this, instrument);
                     });
-                    reconnected.ToList().ForEach(id =>
+                    reconnected.ForEach(id =>
                     {
                         var instrument = _foundInstruments[id];
                         ReconnectedInstrument?.Invoke(this, instrument.Id);
@@ -286,7 +286,6 @@ namespace Brimerel.E1.TrayApplication
                 // is this an actual bluetooth device
                 var pattern = "(COM\\d+)";
                 var regex = new System.Text.RegularExpressions.Regex(pattern);
-                var btInfo = new List<string>();
                 var hwVariants = devId.Split('&');
                 string bluetoothAddr = string.Empty;
                 if (hwVariants.Length > 4)
@@ -308,7 +307,6 @@ namespace Brimerel.E1.TrayApplication
                         {
                             return null;
                         }
-                        btInfo.Add($"{serialNumber} {bluetoothAddr} ({port})");
                     }
                 }
 

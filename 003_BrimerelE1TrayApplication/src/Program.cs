@@ -48,8 +48,8 @@ namespace Brimerel.E1.TrayApplication
                 {
                     // TRACE is accepted as the only argument or as the second one, so "RESTART
                     // TRACE" both traces and is reported as a restart below.
-                    if ((args.Length == 1 && (args[0]=="TRACE"))
-                        | ((args.Length == 2 && args[1] == "TRACE")))
+                    if ((args.Length == 1 && args[0] == "TRACE")
+                        || (args.Length == 2 && args[1] == "TRACE"))
                     {
                         trace = true;
 

@@ -224,20 +224,20 @@ namespace Brimerel.E1.TrayApplication
             {
                 // Items whose Tag is an InstrumentConnection are drawn as a multi-line instrument
                 // card; all others use the default renderer.
-                var info = e.Item.Tag as InstrumentConnection;
-                if (info != null)
+                var instrument = e.Item.Tag as InstrumentConnection;
+                if (instrument != null)
                 {
-                    var a = info.InstrumentInfo;
-                    var sn = (a.SerialNumber == string.Empty || a.SerialNumber == null)
+                    var info = instrument.InstrumentInfo;
+                    var sn = (info.SerialNumber == string.Empty || info.SerialNumber == null)
                         ? Properties.Resources.NotAvailable
-                        : a.SerialNumber;
-                    var connection = (a.ConnectionType == ConnectionType.Bluetooth)
+                        : info.SerialNumber;
+                    var connection = (info.ConnectionType == ConnectionType.Bluetooth)
                         ? "Bluetooth"
                         : "USB";
-                    var fw = ((a.FirmwareVersion == null) || (a.FirmwareVersion == string.Empty))
+                    var fw = ((info.FirmwareVersion == null) || (info.FirmwareVersion == string.Empty))
                         ? Properties.Resources.NotAvailable
-                        : a.FirmwareVersion;
-                     var cloudFlag = (a.ConnectedToCloud)
+                        : info.FirmwareVersion;
+                     var cloudFlag = (info.ConnectedToCloud)
                         ? "Connected to Brimerel Fisher Cloud"
                         : "Not connected to Brimerel Fisher Cloud";
 
@@ -254,8 +254,8 @@ namespace Brimerel.E1.TrayApplication
                             itemBrush,
                             new PointF(e.TextRectangle.X, e.TextRectangle.Y + 7));
                         e.Graphics.DrawString(cloudFlag,
-                            a.ConnectedToCloud ? boldFont : e.TextFont,
-                            a.ConnectedToCloud ? connectedBrush : textBrush,
+                            info.ConnectedToCloud ? boldFont : e.TextFont,
+                            info.ConnectedToCloud ? connectedBrush : textBrush,
                             new PointF(e.TextRectangle.X, e.TextRectangle.Bottom - (2 * e.TextFont.Height) + 13));
                     }
                 }
@@ -272,9 +272,9 @@ namespace Brimerel.E1.TrayApplication
 
     public class RestartScheduledEventArgs : EventArgs
     {
-        public RestartScheduledEventArgs(bool bluetoohFailure = false)
+        public RestartScheduledEventArgs(bool bluetoothFailure = false)
         {
-            this.BluetoothFailure = bluetoohFailure;
+            this.BluetoothFailure = bluetoothFailure;
         }
         public bool BluetoothFailure { get; set; }
     }
