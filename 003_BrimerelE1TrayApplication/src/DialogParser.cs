@@ -16,7 +16,7 @@ namespace Brimerel.E1.TrayApplication
         #endregion
 
         public DialogParser(Dictionary<string, string> data)
-            : base($"^dialog:")
+            : base("^dialog:")
         {
             Data = data;
         }

@@ -1,4 +1,4 @@
 namespace Brimerel.E1.TrayApplication
 {
-    public delegate void TfcCommandReplyOrEvent(string eventName, object data = default(object), int error = 0);
+    public delegate void TfcCommandReplyOrEvent(string eventName, object data = null, int error = 0);
 }

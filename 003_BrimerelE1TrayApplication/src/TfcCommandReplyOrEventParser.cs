@@ -17,7 +17,7 @@ namespace Brimerel.E1.TrayApplication
 
         private string _metadata;
         private string _programsList;
-        private string _eventString = "tfc:";
+        private string _tfcString = "tfc:";
         private TfcCommandReplyOrEvent _callback;
 
         private object infoLock = new object();
@@ -30,11 +30,11 @@ namespace Brimerel.E1.TrayApplication
         public override bool ParseCommand(string contents)
         {
             // Check if it is an event
-            if (contents.StartsWith(_eventString + " event: "))
+            if (contents.StartsWith(_tfcString + " event: "))
             {
                 return ParseEvent(contents);
             }
-            else if (contents.StartsWith(_eventString + " metadata: "))
+            else if (contents.StartsWith(_tfcString + " metadata: "))
             {
                 // Metadata arrives as several lines between a begin and an end marker; the
                 // callback fires only once, on the end line, with all lines gathered.
@@ -44,7 +44,7 @@ namespace Brimerel.E1.TrayApplication
                     return true;
                 }
             }
-            else if (contents.StartsWith(_eventString + " programs: "))
+            else if (contents.StartsWith(_tfcString + " programs: "))
             {
                 if (ParseProgramsList(contents))
                 {
@@ -52,7 +52,7 @@ namespace Brimerel.E1.TrayApplication
                     return true;
                 }
             }
-            else if (contents.StartsWith(_eventString) &&
+            else if (contents.StartsWith(_tfcString) &&
                 contents.Contains("pong"))
             {
                 lock (infoLock)
@@ -68,21 +68,21 @@ namespace Brimerel.E1.TrayApplication
         /// Returns true only on the end marker. The begin line resets the buffer, and every other
         /// line, markers excluded, is appended with a newline.
         /// </summary>
-        private bool ParseMetadata(string eventString)
+        private bool ParseMetadata(string contents)
         {
-            if (eventString.Contains("tfc: metadata: begin"))
+            if (contents.Contains("tfc: metadata: begin"))
             {
                 _metadata = string.Empty;
                 return false;
             }
-            if (eventString.Contains("tfc: metadata: end"))
+            if (contents.Contains("tfc: metadata: end"))
             {
                 return true;
             }
 
             // If no begin line was seen, the first append starts from null, which string
             // concatenation treats as empty.
-            _metadata += eventString + Environment.NewLine;
+            _metadata += contents + Environment.NewLine;
 
             return false;
         }
@@ -91,19 +91,19 @@ namespace Brimerel.E1.TrayApplication
         /// Same begin/end buffering as ParseMetadata, kept in its own buffer so both lists can be
         /// collected at once.
         /// </summary>
-        private bool ParseProgramsList(string eventString)
+        private bool ParseProgramsList(string contents)
         {
-            if (eventString.Contains("tfc: programs: begin"))
+            if (contents.Contains("tfc: programs: begin"))
             {
                 _programsList = string.Empty;
                 return false;
             }
-            if (eventString.Contains("tfc: programs: end"))
+            if (contents.Contains("tfc: programs: end"))
             {
                 return true;
             }
 
-            _programsList += eventString + Environment.NewLine;
+            _programsList += contents + Environment.NewLine;
 
             return false;
         }

@@ -21,7 +21,7 @@ namespace Brimerel.E1.TrayApplication
         {
             var value = string.Empty;
 
-            if (contents.StartsWith("version: serial:"))
+            if (contents.StartsWith(_idString))
             {
                 // Skips the prefix plus one more character, the space after the colon: "version:
                 // serial: 123" gives "123".
@@ -40,7 +40,7 @@ namespace Brimerel.E1.TrayApplication
                 return true;
             }
 
-            if (contents.StartsWith("version: fw:"))
+            if (contents.StartsWith(_fwString))
             {
                 value = contents.Substring(_fwString.Length + 1, contents.Length - _fwString.Length - 1);
 

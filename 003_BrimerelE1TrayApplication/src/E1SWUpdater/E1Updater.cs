@@ -249,7 +249,7 @@ namespace E1SWUpdater
         {
             using (Package zip = System.IO.Packaging.Package.Open(zipFilename, FileMode.OpenOrCreate))
             {
-                // The bare name: the part is /<name> either way, also where ".\<name>" would stay in the part name
+                // The part is named by the bare file name: /<name>
                 string destFilename = Path.GetFileName(fileToAdd);
                 Uri uri = PackUriHelper.CreatePartUri(new Uri(destFilename, UriKind.Relative));
                 if (zip.PartExists(uri))
