@@ -1,5 +1,5 @@
 #!/bin/bash
-# Starts the tray program on this machine with its stand-ins (PLAN.md "A run here"): builds, starts Xvfb and
+# Starts the tray program on this machine with its stand-ins: builds, starts Xvfb and
 # trayer when no display answers, starts stubs/cloud, makes a run folder with the tray build and an
 # exe.config set to CUST with the cloud URLs on this machine, and starts the tray program there (MONO_IOMAP=all,
 # the pty library of stubs/pipette preloaded). Arguments go to the tray program (e.g. TRACE).
