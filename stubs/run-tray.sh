@@ -11,7 +11,7 @@ run=${RUN_DIR:-/tmp/brimerel-run}
 export DISPLAY=${DISPLAY:-:99}
 
 dotnet build "$root/BrimerelE1.slnx" -nologo -v q >/dev/null
-build=$root/003_BrimerelE1TrayApplication/src/bin/Debug
+build=$root/BrimerelE1TrayApplication/src/bin/Debug
 
 if ! xdotool getdisplaygeometry >/dev/null 2>&1; then
     Xvfb "$DISPLAY" -screen 0 1024x768x24 >/dev/null 2>&1 &

@@ -32,7 +32,7 @@ namespace Tests.Tray
             Cloud = new CloudFixture();
             Root = Cloud.Root;
             string configuration = Path.GetFileName(BinDir.TrimEnd('/'));
-            string build = Path.Combine(Root, "003_BrimerelE1TrayApplication", "src", "bin", configuration);
+            string build = Path.Combine(Root, "BrimerelE1TrayApplication", "src", "bin", configuration);
             RunDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tray-run-" + Guid.NewGuid().ToString("N"))).FullName;
             foreach (string file in Directory.GetFiles(build))
             {
