@@ -655,14 +655,14 @@ namespace Brimerel.E1.TrayApplication
             // Only menu items made in ToolStripMenuItemInstruments carry a connection in Tag.
             if (!(sender is ToolStripMenuItem))
             {
-                ConsoleWriter.WriteLine($"ERROR: can't dump null.");
+                ConsoleWriter.WriteLine("ERROR: can't dump null.");
                 return;
             }
 
             connection = (InstrumentConnection)((ToolStripMenuItem)sender).Tag;
             if (connection == null)
             {
-                ConsoleWriter.WriteLine($"ERROR: can't dump null connection.");
+                ConsoleWriter.WriteLine("ERROR: can't dump null connection.");
                 return;
             }
 
