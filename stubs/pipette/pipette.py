@@ -330,7 +330,7 @@ class Pipette:
             self.files["PROG/%d.prg" % n] = self.files.pop(path)
             self.send("tfc: event: startwindow")
         elif path.startswith("ramfile/delprog/"):
-            self.delete_program(field(text, "name") or "")
+            self.delete_program(latin(field(text, "name") or ""))
 
     def delete_program(self, name):
         gone = [p for p, n, _, _ in self.programs() if n == name]

@@ -254,14 +254,14 @@ namespace Tests.Tray
         public void ProgramIsDownloadedToThePipetteListedUploadedBackAndDeleted()
         {
             LinkedPipette pipette = Shared;
-            byte[] program = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?>\n<program><name value=\"Serial dilution\"/><type value=\"pipetting\"/></program>\n");
+            byte[] program = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?>\n<program><name value=\"Serial dilution ä\"/><type value=\"pipetting\"/></program>\n");
             File.WriteAllBytes(Path.Combine(_run.Cloud.Folder, "files", "dilution.e1"), program);
             int skip = _run.Published(pipette.DeviceId).Count;
             int shown = pipette.Pipette.Dialogs.Count;
 
-            string id = _run.Command(pipette.DeviceId, "FILE_TRANSFER_TO_E1", new { name = "Serial dilution", secureUrl = "files/dilution.e1" });
+            string id = _run.Command(pipette.DeviceId, "FILE_TRANSFER_TO_E1", new { name = "Serial dilution ä", secureUrl = "files/dilution.e1" });
             Assert.Equal("{\"status\":\"SUCCESS\"}", _run.WaitResult(pipette.DeviceId, id, skip).ToString(Newtonsoft.Json.Formatting.None));
-            Assert.Equal(new[] { "Downloading|Serial dilution", "Downloading|Serial dilution|completed" },
+            Assert.Equal(new[] { "Downloading|Serial dilution ä", "Downloading|Serial dilution ä|completed" },
                 pipette.Pipette.Dialogs.Skip(shown).Select(d => d.Substring(d.IndexOf(": ") + 2)));
             string stored = Directory.GetFiles(Path.Combine(pipette.Store, "PROG")).Single(f => File.ReadAllBytes(f).SequenceEqual(program));
             string path = "PROG/" + Path.GetFileName(stored);
@@ -269,17 +269,17 @@ namespace Tests.Tray
             id = _run.Command(pipette.DeviceId, "GET_FILE_LIST_FROM_E1");
             JObject list = _run.WaitResult(pipette.DeviceId, id, skip);
             Assert.Equal("SUCCESS", (string)list["status"]);
-            Assert.Contains(list["result"]["programs"], p => (string)p["name"] == "Serial dilution" && (string)p["filePath"] == path);
+            Assert.Contains(list["result"]["programs"], p => (string)p["name"] == "Serial dilution ä" && (string)p["filePath"] == path);
 
-            id = _run.Command(pipette.DeviceId, "FILE_TRANSFER_TO_CLOUD", new { name = "Serial dilution", type = "pipetting", quickUse = "false" });
+            id = _run.Command(pipette.DeviceId, "FILE_TRANSFER_TO_CLOUD", new { name = "Serial dilution ä", type = "pipetting", quickUse = "false" });
             JObject upload = _run.WaitResult(pipette.DeviceId, id, skip);
             Assert.Equal("SUCCESS", (string)upload["status"]);
             string asset = (string)upload["result"]["assetId"];
-            Assert.Equal(program, File.ReadAllBytes(Path.Combine(_run.Cloud.Folder, "uploads", asset + "_Serial dilution.e1")));
+            Assert.Equal(program, File.ReadAllBytes(Path.Combine(_run.Cloud.Folder, "uploads", asset + "_Serial dilution ä.e1")));
             Assert.Contains(_run.Published(pipette.DeviceId), p => p.Item2 == $"tfc/e1/{pipette.DeviceId}/file/uploadcompleted/{pipette.PrincipalId}/{asset}");
 
             // Firmware newer than 1.28.x.188: the name goes in a delprog file.
-            id = _run.Command(pipette.DeviceId, "DELETE_FILE_ON_E1", new { name = "Serial dilution" });
+            id = _run.Command(pipette.DeviceId, "DELETE_FILE_ON_E1", new { name = "Serial dilution ä" });
             Succeeded(_run.WaitResult(pipette.DeviceId, id, skip));
             Assert.False(File.Exists(stored));
             Assert.Contains("<< fsys save ramfile/delprog/delprog.xml", File.ReadAllText(pipette.Pipette.Log));
