@@ -6,6 +6,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Brimerel.E1.CloudWrapper
 {
@@ -73,8 +74,8 @@ namespace Brimerel.E1.CloudWrapper
                 {
                     throw new TimeoutException();
                 }
-                _stream = new SslStream(_tcpClient.GetStream(), false);
-                _stream.AuthenticateAsClient(_host, new X509CertificateCollection { certificate }, SslProtocols.Tls12, false);
+                _stream = new SslStream(new InlineStream(_tcpClient.Client), false);
+                _stream.AuthenticateAsClientAsync(_host, new X509CertificateCollection { certificate }, SslProtocols.Tls12, false).GetAwaiter().GetResult();
 
                 byte[] clientId = Encoding.UTF8.GetBytes(_clientId);
                 MemoryStream body = new MemoryStream();
@@ -184,8 +185,7 @@ namespace Brimerel.E1.CloudWrapper
                     }
                     while (length > 0);
                     packet.Write(body, 0, body.Length);
-                    _stream.Write(packet.ToArray());
-                    _stream.Flush();
+                    _stream.WriteAsync(packet.ToArray(), 0, (int)packet.Length).GetAwaiter().GetResult();
                     return true;
                 }
                 catch (Exception)
@@ -224,12 +224,7 @@ namespace Brimerel.E1.CloudWrapper
 
         private int ReadByte()
         {
-            int b = _stream.ReadByte();
-            if (b < 0)
-            {
-                throw new EndOfStreamException();
-            }
-            return b;
+            return ReadExactly(1)[0];
         }
 
         private int ReadRemainingLength()
@@ -253,7 +248,7 @@ namespace Brimerel.E1.CloudWrapper
             int offset = 0;
             while (offset < count)
             {
-                int read = _stream.Read(buffer, offset, count - offset);
+                int read = _stream.ReadAsync(buffer, offset, count - offset).GetAwaiter().GetResult();
                 if (read <= 0)
                 {
                     throw new EndOfStreamException();
@@ -261,6 +256,43 @@ namespace Brimerel.E1.CloudWrapper
                 offset += read;
             }
             return buffer;
+        }
+
+        /// <summary>
+        /// The socket under the TLS stream. Mono's SslStream runs each blocking read and write as a thread-pool task
+        /// and waits for it, so a publish could wait for seconds while the tray's tasks hold the pool threads. Its
+        /// asynchronous calls, which this class is given, do the I/O on the calling thread and return a finished task.
+        /// </summary>
+        private class InlineStream : NetworkStream
+        {
+            public InlineStream(Socket socket) : base(socket, false)
+            {
+            }
+
+            public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            {
+                try
+                {
+                    return Task.FromResult(Read(buffer, offset, count));
+                }
+                catch (Exception e)
+                {
+                    return Task.FromException<int>(e);
+                }
+            }
+
+            public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            {
+                try
+                {
+                    Write(buffer, offset, count);
+                    return Task.CompletedTask;
+                }
+                catch (Exception e)
+                {
+                    return Task.FromException(e);
+                }
+            }
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using Brimerel.E1.CloudWrapper;
 using Xunit;
 
@@ -57,6 +58,40 @@ namespace Tests.CloudWrapper
             Assert.True(mqtt.UnsubscribeFromTopic(linkCodeTopic));
             Assert.True(mqtt.PublishToTopic(getLinkCodeTopic, ""));
             Assert.Null(received.Take(2000));
+        }
+
+        [Fact]
+        public void MqttRoundTripGoesThroughWhileTheThreadPoolIsBusy()
+        {
+            string response = _cloud.Register("GH_56");
+            string deviceId = CloudManager.ParseDeviceInitializationResponse(response, DeviceInitializationResponseParts.DeviceId);
+            MqttManager mqtt = new MqttManager("test_" + Guid.NewGuid(), "localhost", _cloud.MqttPort);
+            BlockingQueue received = new BlockingQueue();
+            mqtt.MessagePublishReceived += (sender, e) => received.Add(e.Topic + " " + Encoding.UTF8.GetString(e.Message));
+            Assert.True(mqtt.InitConnection(_cloud.DeviceCertificate(response)));
+            Assert.True(mqtt.SubscribeToTopic(string.Format(MqttTopicTemplates.LINKCODE, Statics.TFC_MODEL_TYPE, deviceId)));
+
+            // The tray's tasks wait on its locks on pool threads; a publish must not wait for one of them.
+            ThreadPool.GetMinThreads(out int workers, out int ports);
+            using (ManualResetEvent release = new ManualResetEvent(false))
+            {
+                try
+                {
+                    for (int i = 0; i < workers + 20; i++)
+                    {
+                        ThreadPool.QueueUserWorkItem(_ => release.WaitOne());
+                    }
+                    bool published = false;
+                    Thread publisher = new Thread(() => published = mqtt.PublishToTopic(string.Format(MqttTopicTemplates.GET_LINKCODE, Statics.TFC_MODEL_TYPE, deviceId), ""));
+                    publisher.Start();
+                    Assert.True(publisher.Join(5000) && published);
+                    Assert.Matches("linkcode {\"linkCode\": \"[0-9]{6}\"}$", received.Take(5000));
+                }
+                finally
+                {
+                    release.Set();
+                }
+            }
         }
 
         [Fact]
